@@ -1,0 +1,49 @@
+namespace SystemTrayApp
+{
+    using System;
+    using System.Windows.Forms;
+
+    using System.IO;
+
+
+
+    class ProcessIcon : IDisposable
+    {
+        internal NotifyIcon ni;
+        
+        public ProcessIcon()
+        {            
+            ni = new NotifyIcon();                       
+
+        }
+
+
+
+        public void Display()
+        {
+
+            // Put the icon in the system tray and allow it react to mouse clicks.               
+            ni.MouseClick += new MouseEventHandler(ni_MouseClick);
+            ni.Icon = Properties.Resources.SystemTrayApp;
+            ni.Text = "MELSALIO eSMART Device Agent";
+            ni.Visible = true;
+
+            // Attach a context menu.
+            ni.ContextMenuStrip = new ContextMenus().Create();
+
+        }
+
+        public void Dispose()
+        {
+
+            // When the application closes, this will remove the icon from the system tray immediately.
+            ni.Dispose();
+        }
+
+
+        internal void ni_MouseClick(object sender, MouseEventArgs e)
+        {
+        }
+
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace TorleRio
+{
+    /// <summary>
+    /// Holds the workstation list as deserialized from JSON; the property name must match the JSON
+    /// key.
+    /// </summary>
+    public class RemoteWorkstation
+    {
+        public List<WorkstationInfo> WorkStations { get; set; }
+    }
+}
