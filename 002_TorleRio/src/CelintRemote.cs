@@ -2,6 +2,7 @@ using log4net;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using WorkstationInfo = ng2app.WorkstationInfo;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;

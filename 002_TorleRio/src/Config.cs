@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using WorkstationInfo = ng2app.WorkstationInfo;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;

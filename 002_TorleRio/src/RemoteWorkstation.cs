@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using WorkstationInfo = ng2app.WorkstationInfo;
 
 namespace TorleRio
 {

@@ -30,7 +30,7 @@ namespace SystemTrayApp
                         PipeName,
                         PipeDirection.Out,
                         1,
-                        PipeTransmissionMode.Message
+                        PipeTransmissionMode.Byte
                     );
 
                     pipeServer.WaitForConnection();

@@ -158,7 +158,7 @@ namespace ng2app
                         return;
                     }
                     // 繪製文字
-                    TextRenderer.DrawText(e.Graphics, line, font, new Point(leftMargin, topMargin), textColor, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(e.Graphics, line, font, new Point(leftMargin, topMargin), textColor, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding | TextFormatFlags.NoClipping);
                     topMargin += lineHeight;
                     linesPrinted++;
                 }

@@ -82,7 +82,7 @@ namespace SystemTrayApp.src
             {
                 logger.Debug("cancel msr");
 
-                Dictionary<string, string> config = ng2app.Config.getConfig();
+                IDictionary<string, string> config = ng2app.Config.getConfig();
                 string t_dir_printer = config["directPrinter"];
                 if (t_dir_printer != "direct")
                 {
@@ -108,7 +108,7 @@ namespace SystemTrayApp.src
             {
                 logger.Debug("ms_write:" + tips + "->" + buf);
 
-                Dictionary<string, string> config = ng2app.Config.getConfig();
+                IDictionary<string, string> config = ng2app.Config.getConfig();
                 string s_msu_name = config["msuName"];
                 string msuCom = config["msuComPort"];
 
@@ -330,7 +330,7 @@ namespace SystemTrayApp.src
 
                 int iResult = 0;
 
-                Dictionary<string, string> config = ng2app.Config.getConfig();
+                IDictionary<string, string> config = ng2app.Config.getConfig();
                 string t_dir_printer = config["directPrinter"];
                 logger.Debug("print: directPrinter " + t_dir_printer);
 
@@ -402,7 +402,7 @@ namespace SystemTrayApp.src
                 buf = buf.Trim();
                 // Each "&EJT&"-separated chunk is one page; empty chunks, such as those from a
                 // leading or doubled separator, are skipped.
-                string[] tmp = buf.Split("&EJT&");
+                string[] tmp = ng2app.StringExtension.Split(buf, "&EJT&");
                 for (int j = 0; j < tmp.Length; j++)
                 {
                     var parsestr = tmp[j];
@@ -503,7 +503,7 @@ namespace SystemTrayApp.src
                 {
                     int iResult = 0;
 
-                    Dictionary<string, string> config = ng2app.Config.getConfig();
+                    IDictionary<string, string> config = ng2app.Config.getConfig();
                     string s_msu_name = config["msuName"];
                     string s_com = config["msuComPort"];
 
@@ -612,7 +612,7 @@ namespace SystemTrayApp.src
             {
                 int iResult = 0;
 
-                Dictionary<string, string> config = ng2app.Config.getConfig();
+                IDictionary<string, string> config = ng2app.Config.getConfig();
                 string s_msu_name = config["msuName"];
                 string s_com = config["msuComPort"];
 
@@ -719,7 +719,7 @@ namespace SystemTrayApp.src
 
             try
             {
-                Dictionary<string, string> config = ng2app.Config.getConfig();
+                IDictionary<string, string> config = ng2app.Config.getConfig();
                 string s_msu_name = config["msuName"];
                 string s_com = config["msuComPort"];
                 logger.Debug("print: OpenMsu()" + s_com);
@@ -756,7 +756,7 @@ namespace SystemTrayApp.src
         {   
             lock (lockPrinter)
             {
-                Dictionary<string, string> config = ng2app.Config.getConfig();
+                IDictionary<string, string> config = ng2app.Config.getConfig();
                 string t_dir_printer = config["directPrinter"];
                 if (!t_dir_printer.Contains("direct"))
                 {
@@ -1016,7 +1016,7 @@ namespace SystemTrayApp.src
 
         public bool detectMsuOnline()
         {
-            Dictionary<string, string> config = ng2app.Config.getConfig();
+            IDictionary<string, string> config = ng2app.Config.getConfig();
             string msuName = config["msuName"];
             string msuCom = config["msuComPort"];
             logger.Debug("MSWRITE: OpenMsu()" + msuCom);

@@ -1,0 +1,5 @@
+using System.Windows.Forms;
+namespace SystemTrayApp.src
+{
+    public class FormCustomSetting : Form { }
+}

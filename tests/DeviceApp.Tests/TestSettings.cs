@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
+
+namespace DeviceApp.Tests
+{
+    /// <summary>
+    /// Under dotnet test the program's reads beside MainModule find nothing, so a test hands the
+    /// shipped config.xml (with its own changes) to both parts through their public SingletonSession
+    /// members, as Config.readFile would.
+    /// </summary>
+    static class TestSettings
+    {
+        public static string BinDir => AppDomain.CurrentDomain.BaseDirectory;
+
+        public static void Use(Dictionary<string, string> changes = null)
+        {
+            var ng = ng2app.SingletonSession.GetInstance;
+            var tr = TorleRio.SingletonSession.GetInstance;
+            ng.settingsBO = Load<ng2app.Settings>(changes);
+            tr.settingsBO = Load<TorleRio.Settings>(changes);
+            ng.settingsDictionary = ToDictionary(ng.settingsBO);
+            tr.settingsDictionary = ToDictionary(tr.settingsBO);
+        }
+
+        static T Load<T>(Dictionary<string, string> changes)
+        {
+            T settings;
+            using (var reader = File.OpenText(Path.Combine(BinDir, "config.xml")))
+                settings = (T)new XmlSerializer(typeof(T)).Deserialize(reader);
+            if (changes != null)
+                foreach (var change in changes)
+                    typeof(T).GetProperty(change.Key).SetValue(settings, change.Value);
+            return settings;
+        }
+
+        static ConcurrentDictionary<string, string> ToDictionary(object settings)
+        {
+            var dict = new ConcurrentDictionary<string, string>();
+            foreach (var prop in settings.GetType().GetProperties())
+                dict[prop.Name] = (string)prop.GetValue(settings) ?? "";
+            return dict;
+        }
+    }
+}
