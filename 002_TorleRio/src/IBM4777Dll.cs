@@ -440,7 +440,7 @@ namespace TorleRio
                 // The greeting is already framed: length 4 followed by "INIT". The reply is read
                 // into 8 bytes but not inspected.
                 byte[] buff = { 0x04, 0x49, 0x4E, 0x49, 0x54 };
-                X509Certificate2 clientCertificate = new X509Certificate2(Application.StartupPath + "/torlerio.pfx", "<pfx-password>");
+                X509Certificate2 clientCertificate = new X509Certificate2(Application.StartupPath + "/torlerio.pfx", "<certificate-password>");
                 X509CertificateCollection clientCertificateCollection = new X509CertificateCollection(new X509Certificate[] { clientCertificate });
                 IPAddress ipAddr = IPAddress.Parse(remoteIPAddress);
                 String port = Config.getConfig()["msuTcpPort"];

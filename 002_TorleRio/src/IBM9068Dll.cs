@@ -1594,7 +1594,7 @@ namespace TorleRio
                              };
 
             X509Certificate2 clientCertificate = new X509Certificate2(
-                Application.StartupPath + "/torlerio.pfx", "<PFX_PASSWORD>");
+                Application.StartupPath + "/torlerio.pfx", "<certificate-password>");
 
             X509CertificateCollection clientCertificatesCollection = new X509CertificateCollection(new X509Certificate[] { clientCertificate });
 

@@ -738,7 +738,7 @@ namespace TorleRio
             // Handshake payload is a count byte (4) followed by "INIT", the same length-prefix
             // format secureSocketClient uses.
             byte[] startInitPrinterCmd = new byte[] { 0x04, (byte)'I', (byte)'N', (byte)'I', (byte)'T' };
-            X509Certificate2 certificate = new X509Certificate2(Application.StartupPath+"/torlerio.pfx", "<PFX_PASSWORD>");
+            X509Certificate2 certificate = new X509Certificate2(Application.StartupPath+"/torlerio.pfx", "<certificate-password>");
             X509CertificateCollection clientCertificates = new X509CertificateCollection(
                 new X509Certificate[] { certificate });
             try

@@ -510,7 +510,7 @@ namespace TorleRio
                 var certificate =
                     new X509Certificate2(
                         Application.StartupPath + "/torlerio.pfx",
-                        "<PFX_PASSWORD>");
+                        "<certificate-password>");
 
                 X509CertificateCollection certificates = new X509CertificateCollection(new X509Certificate[] { certificate });
 
