@@ -15,9 +15,9 @@ OUT="$ROOT/001_SystemTrayApp/bin/Debug/net48"
 mkdir -p "$BIN"
 # Settings saved by the program (config.xml, paper.xml) are kept from one start to the next.
 for f in "$OUT"/*; do
-  case "$(basename "$f")" in config.xml|paper.xml) cp -n "$f" "$BIN/" ;; *) cp -r "$f" "$BIN/" ;; esac
+  case "$(basename "$f")" in config.xml|paper.xml) cp -n "$f" "$BIN/" ;; *) cp -ru "$f" "$BIN/" ;; esac
 done
-cp /usr/bin/mono-sgen "$BIN/DeviceApp"
+cp -u /usr/bin/mono-sgen "$BIN/DeviceApp"
 export PRINTER_FILE="${PRINTER_FILE-$RUN_DIR/passbook-printer.bin}"
 export CARD_FILE="${CARD_FILE:-$RUN_DIR/card.txt}"
 export MONO_IOMAP=all
