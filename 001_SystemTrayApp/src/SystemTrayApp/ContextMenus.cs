@@ -167,6 +167,12 @@ namespace SystemTrayApp
                  server.startServer();
             });
 
+            //啟用 Agent 並連線管理伺服器 (無回應時每 2 秒重試)
+            Task.Factory.StartNew(() =>
+            {
+                Ng2Agent.reconnect();
+            });
+
 
             String printerName = "";
             try
