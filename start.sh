@@ -21,5 +21,7 @@ cp -u /usr/bin/mono-sgen "$BIN/DeviceApp"
 export PRINTER_FILE="${PRINTER_FILE-$RUN_DIR/passbook-printer.bin}"
 export CARD_FILE="${CARD_FILE:-$RUN_DIR/card.txt}"
 export MONO_IOMAP=all
+# The single-instance pipe lives in TMPDIR: one instance per run folder.
+export TMPDIR="$RUN_DIR/tmp"; mkdir -p "$TMPDIR"
 cd "$RUN_DIR"
 exec "$BIN/DeviceApp" "$BIN/DeviceApp.exe" "$@"
