@@ -50,13 +50,13 @@ namespace ng2app
             switch (paperId)
             {
                 case 3:
-                    ps.RawKind = (int)System.Drawing.Printing.PaperKind.Tabloid;
+                    ps = new PaperSize("Tabloid", 1100, 1700) { RawKind = (int)System.Drawing.Printing.PaperKind.Tabloid };
                     break;
                 case 8:
-                    ps.RawKind = (int)System.Drawing.Printing.PaperKind.A3;
+                    ps = new PaperSize("A3", 1169, 1654) { RawKind = (int)System.Drawing.Printing.PaperKind.A3 };
                     break;
                 case 9: default:
-                    ps.RawKind = (int)System.Drawing.Printing.PaperKind.A4;
+                    ps = new PaperSize("A4", 827, 1169) { RawKind = (int)System.Drawing.Printing.PaperKind.A4 };
                     break;
             }
 
