@@ -47,11 +47,11 @@ unsigned short MagAbort(int handle)
 /* The parameters the unit was opened with: port and mode (little-endian words), option S. */
 unsigned short MagReadDevParms(int handle, unsigned char *param, unsigned short *count)
 {
-    if (!opened || handle != 1 || *count < 5)
+    if (!opened || handle != 1)
         return RC_NO_DEVICE;
     unsigned char p[5] = { open_port & 0xff, open_port >> 8, open_mode & 0xff, open_mode >> 8, open_option_s != 0 };
-    memcpy(param, p, 5);
-    *count = 5;
+    *count = *count < 5 ? *count : 5;
+    memcpy(param, p, *count);
     return 0;
 }
 
