@@ -86,16 +86,54 @@ namespace DeviceApp.Tests
             Assert.Null(RemoteServer.dropDownEvent);
         }
 
+        static Form InsertPrompt()
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                var prompt = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Text == "存摺印錄" && f.Visible);
+                if (prompt != null) return prompt;
+                System.Threading.Thread.Sleep(100);
+            }
+            return null;
+        }
+
         [Fact]
         public void InsertPromptForARemotePrinterClosesWithoutWaiting()
         {
             // A remote printer leaves no local driver handle.
-            Assert.Equal(0, IBM9068Dll.Instance().intPtrHandle);
+            IBM9068Dll.Instance().ClosePrinterReal();
             var alert = new AlertClass();
             alert.setTips("請挿入 [ 測試單據 ] 印錄!");
             alert.Show();
             alert.ShowDirect();
-            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Text == "存摺印錄");
+            Assert.Null(Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "存摺印錄"));
+        }
+
+        [Fact]
+        public void InsertPromptWaitsForThePassbookUntilCancelled()
+        {
+            TestSettings.Use();
+            var printer = IBM9068Dll.Instance();
+            // The printer stand-in has a passbook in whenever PRINTER_FILE names a file.
+            Environment.SetEnvironmentVariable("PRINTER_FILE", Path.Combine(TestSettings.BinDir, "passbook-printer.bin"));
+            try
+            {
+                Assert.Equal(0, printer.OpenPrinter("LOCAL", "COM2"));
+                var inserted = System.Threading.Tasks.Task.Run(() => new AlertClass().ShowDirect());
+                Assert.True(inserted.Wait(5000));
+
+                Environment.SetEnvironmentVariable("PRINTER_FILE", "");
+                var cancelled = System.Threading.Tasks.Task.Run(() => new AlertClass().ShowDirect());
+                Form prompt = InsertPrompt();
+                Assert.False(cancelled.IsCompleted);
+                prompt.Invoke((MethodInvoker)(() => Click(prompt, "取消")));
+                Assert.True(cancelled.Wait(5000));
+            }
+            finally
+            {
+                printer.ClosePrinterReal();
+                Environment.SetEnvironmentVariable("PRINTER_FILE", null);
+            }
         }
 
         [Fact]

@@ -23,6 +23,7 @@ namespace SystemTrayApp.src
         /// </summary>
         public string returnMessage = "-1,使用者取消";
         int iCountDown = 0;
+        bool bCancel = false;
 
         private System.ComponentModel.IContainer components = null;
         private Label labelMessage;
@@ -51,17 +52,22 @@ namespace SystemTrayApp.src
 
         private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
         {
-            returnMessage = UtcPrinter.Instance().print(tips, buf);
+            try
+            {
+                returnMessage = UtcPrinter.Instance().print(tips, buf);
+            }
+            catch (Exception ex)
+            {
+                logger.Error("print", ex);
+            }
+            // The form is closed on its own thread, whichever thread showed it.
+            this.BeginInvoke((MethodInvoker)printDone);
         }
 
-        private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void printDone()
         {
-            if (e.Error != null)
-            {
-                logger.Error("print", e.Error);
-            }
             // After a cancel the form is already closed when the print ends.
-            if (this.Visible)
+            if (!bCancel)
             {
                 progressBar1.Value = 100;
                 this.Close();
@@ -83,6 +89,7 @@ namespace SystemTrayApp.src
         {
             logger.Info("User Cancel Print");
             IBM9068Dll.Instance().setForceStop();
+            bCancel = true;
             returnMessage = "-1,使用者取消";
             this.Close();
         }
@@ -136,7 +143,6 @@ namespace SystemTrayApp.src
             // backgroundWorker1
             // 
             this.backgroundWorker1.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker1_DoWork);
-            this.backgroundWorker1.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorker1_RunWorkerCompleted);
             // 
             // timer1
             // 

@@ -42,19 +42,24 @@ namespace SystemTrayApp.src
         {
             IDictionary<string, string> config = ng2app.Config.getConfig();
             logger.Info("WindowsPrint: " + config["preferedPrinter"] + " " + config["preferedPaper"]);
-            // An empty answer means the job went to the printer.
-            string error = PrinterBase.WindowsPrintWithFormType(config["preferedPrinter"], config["preferedPaper"], "", printBuf);
-            result = "".Equals(error) ? "0,OK" : "-1," + error;
+            try
+            {
+                // An empty answer means the job went to the printer.
+                string error = PrinterBase.WindowsPrintWithFormType(config["preferedPrinter"], config["preferedPaper"], "", printBuf);
+                result = "".Equals(error) ? "0,OK" : "-1," + error;
+            }
+            catch (Exception ex)
+            {
+                // Under Mono a printer that is not installed throws instead of reporting an error.
+                logger.Error("WindowsPrint", ex);
+                result = "-1," + ex.Message;
+            }
+            // The outcome is shown on the form's own thread, whichever thread showed it.
+            this.BeginInvoke((MethodInvoker)showResult);
         }
 
-        private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void showResult()
         {
-            // Under Mono a printer that is not installed throws here instead of reporting an error.
-            if (e.Error != null)
-            {
-                logger.Error("WindowsPrint", e.Error);
-                result = "-1," + e.Error.Message;
-            }
             progressBar1.Style = ProgressBarStyle.Blocks;
             progressBar1.Value = 100;
             labelMessage.Text = result.StartsWith("0,") ? tips + " 列印完成" : tips + " 列印失敗: " + result.Substring(3);
@@ -124,7 +129,6 @@ namespace SystemTrayApp.src
             // backgroundWorker1
             // 
             this.backgroundWorker1.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker1_DoWork);
-            this.backgroundWorker1.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.backgroundWorker1_RunWorkerCompleted);
             // 
             // timerClose
             // 
