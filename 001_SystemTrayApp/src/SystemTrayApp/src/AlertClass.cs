@@ -20,6 +20,11 @@ namespace SystemTrayApp.src
         private Thread alertThread = null;
         private volatile bool bDone = false;
         private volatile bool bCancel = false;
+        /// <summary>
+        /// The prompt that Show put up and ShowDirect has not ended yet. print shows one at a time,
+        /// under its lock.
+        /// </summary>
+        private static AlertClass shownAlert = null;
 
         public void setTips(string tips)
         {
@@ -36,6 +41,7 @@ namespace SystemTrayApp.src
             alertThread.SetApartmentState(ApartmentState.STA);
             alertThread.IsBackground = true;
             alertThread.Start();
+            shownAlert = this;
         }
 
         /// <summary>
@@ -57,6 +63,22 @@ namespace SystemTrayApp.src
             }
             bDone = true;
             alertThread.Join();
+            shownAlert = null;
+        }
+
+        /// <summary>
+        /// print returns without ShowDirect when the user cancels its open-failure prompt (or the
+        /// open throws); FormPrintControl then closes the prompt still up here.
+        /// </summary>
+        public static void closeShown()
+        {
+            AlertClass alert = shownAlert;
+            if (alert != null)
+            {
+                alert.bDone = true;
+                alert.alertThread.Join();
+                shownAlert = null;
+            }
         }
 
         /// <summary>

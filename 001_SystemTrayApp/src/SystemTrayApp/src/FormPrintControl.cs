@@ -60,6 +60,7 @@ namespace SystemTrayApp.src
             {
                 logger.Error("print", ex);
             }
+            AlertClass.closeShown();
             // The form is closed on its own thread, whichever thread showed it.
             this.BeginInvoke((MethodInvoker)printDone);
         }
