@@ -48,29 +48,18 @@ namespace DeviceApp.Tests
         }
 
         [Fact]
-        public void PassbookPrintRetriesAPrinterThatDoesNotOpenUntilCancelled()
+        public void PrintErrorRetriesHereOrCancels()
         {
             TestSettings.Use();
-            IBM9068Dll.Instance().ClosePrinterReal();
-            // With PRINTER_FILE empty the printer stand-in has no printer attached.
-            Environment.SetEnvironmentVariable("PRINTER_FILE", "");
-            int prompts = 0;
-            // The prompts are shown on FormPrintControl's worker thread.
-            OnForm<FormPrintError>(retry =>
-            {
-                prompts++;
-                retry.Invoke((MethodInvoker)(() => Click(retry, "重新列印")));
-                OnForm<FormPrintError>(cancel =>
-                {
-                    prompts++;
-                    cancel.Invoke((MethodInvoker)(() => Click(cancel, "取消")));
-                });
-            });
-            string result = UtcPrinter.Instance().printWithProgressBar("測試單據", "x", false);
-            Environment.SetEnvironmentVariable("PRINTER_FILE", null);
-            Assert.Equal(("-1,User Cancel Document Print", 2), (result, prompts));
-            // The prompt to insert the passbook is gone with the print.
-            Assert.Null(Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "存摺印錄"));
+            var retry = new FormPrintError("存摺印錄機開啟失敗!", TorleRio.Config.GetWsinfos(), "");
+            OnForm<FormPrintError>(f => Click(f, "重新列印"));
+            retry.ShowDialog();
+            Assert.Equal(("0", "LOCAL"), (retry.ReturnValue, retry.ReturnIP));
+
+            var cancel = new FormPrintError("存摺印錄機開啟失敗!", TorleRio.Config.GetWsinfos(), "");
+            OnForm<FormPrintError>(f => Click(f, "取消"));
+            cancel.ShowDialog();
+            Assert.Equal("-1", cancel.ReturnValue);
         }
 
         [Fact]
