@@ -578,10 +578,6 @@ namespace SystemTrayApp.src
                         }
 
                         ResponseToClient(asyncWs, asyncWsmsg, buf);
-
-                        // After a successful reply this throw sends control to the catch below,
-                        // which then sends a second "-2" reply on the same message.
-                        throw new AccessViolationException("Corrupted state exception");
                     }
                 }
                 catch (AccessViolationException e)
@@ -680,18 +676,26 @@ namespace SystemTrayApp.src
         }
 
         /// <summary>
-        /// Wraps data as a RESPONSE command inside an APP-TO-NG2 envelope, addressed back to the
-        /// sender with the request's matcherId and guid so the front end can pair reply and
-        /// request. The tip field comes from the shared asyncTips, not from a parameter.
+        /// Replies for the async requests; the tip field comes from the shared asyncTips.
         /// </summary>
         private static void ResponseToClient(StaWebsocketController ws, WsMessage wsmsg, string data)
+        {
+            ws.asyncSend(ResponseText(wsmsg, asyncTips, data));
+        }
+
+        /// <summary>
+        /// Wraps data as a RESPONSE command inside an APP-TO-NG2 envelope, addressed back to the
+        /// sender with the request's matcherId and guid so the front end can pair reply and
+        /// request.
+        /// </summary>
+        public static string ResponseText(WsMessage wsmsg, string tip, string data)
         {
             // 準備接口
             WsCommandMessage commandMessage = new WsCommandMessage();
             commandMessage.action = "RESPONSE";
             commandMessage.format = "JSON";
             commandMessage.data = data;   // 資料
-            commandMessage.tip = asyncTips;
+            commandMessage.tip = tip;
 
             // 準備封包
             WsMessage message = new WsMessage();
@@ -705,8 +709,7 @@ namespace SystemTrayApp.src
             message.message = serializer.Serialize(commandMessage);
 
             // 轉成序列化格式傳送             
-            string sendMessage = serializer.Serialize(message);
-            ws.asyncSend(sendMessage);
+            return serializer.Serialize(message);
         }
 
         /// <summary>
@@ -777,9 +780,8 @@ namespace SystemTrayApp.src
                 var iBM9068Dll = TorleRio.IBM9068Dll.Instance();
 
                 int iResultFromPrint = 0;
-                // This reads the port from config key "com", not "printerComPort" as print does,
-                // and neither checks the open result nor closes the printer.
-                string com = config["com"];
+                // This neither checks the open result nor closes the printer.
+                string com = config["printerComPort"];
                 logger.Debug("print: OpenPrinter()" + com);
 
                 iResultFromPrint = iBM9068Dll.OpenPrinter("LOCAL", com);    // 本地端連接
@@ -902,6 +904,7 @@ namespace SystemTrayApp.src
                             {
                                 // 取得使用者選擇的資料夾路徑
                                 folderPath = fbd.SelectedPath;
+                                ng2app.IniUtil.IniWriteValue("esmart", asyncTips, folderPath, "MelsalioFileLocation.ini");
                             }
                         }
                     }
@@ -968,6 +971,7 @@ namespace SystemTrayApp.src
                             {
                                 // 取得使用者選擇的檔案路徑
                                 fileName = fbd.FileName;
+                                ng2app.IniUtil.IniWriteValue("esmart", asyncTips, Path.GetDirectoryName(fileName), "MelsalioFileLocation.ini");
                             }
                         }
                     }
