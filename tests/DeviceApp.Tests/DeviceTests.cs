@@ -19,10 +19,10 @@ namespace DeviceApp.Tests
     /// </summary>
     public class DeviceTests
     {
-        static readonly string PrinterFile = Path.Combine(TestSettings.BinDir, "passbook-printer.bin");
-        static readonly string CardFile = Path.Combine(TestSettings.BinDir, "card.txt");
+        internal static readonly string PrinterFile = Path.Combine(TestSettings.BinDir, "passbook-printer.bin");
+        internal static readonly string CardFile = Path.Combine(TestSettings.BinDir, "card.txt");
 
-        static void Use(string msuName)
+        internal static void Use(string msuName)
         {
             TestSettings.Use(new Dictionary<string, string> { { "msuName", msuName } });
             // A driver stays in mock mode once a mock test has opened it.

@@ -1,11 +1,18 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using DeviceId;
 using ng2app;
 using Newtonsoft.Json;
@@ -23,30 +30,45 @@ namespace DeviceApp.Tests
     /// class. StaWebsocketServer itself loads its certificate from Application.StartupPath, which
     /// under dotnet test is the SDK's testhost folder, so the server is set up here with the
     /// certificate from the test bin folder. The port is not the shipped one, so a running
-    /// DeviceApp does not get in the way.
+    /// DeviceApp does not get in the way. Under Mono every BackgroundWorker of a form completes on
+    /// the thread of the one WinForms synchronization control, which in the program is its main
+    /// thread running Application.Run; a thread here plays that part for the class.
     /// </summary>
     public class WsServerFixture : IDisposable
     {
         public static readonly Dictionary<string, string> Settings = new Dictionary<string, string> { { "port", "38094" } };
-        readonly string oldDir = Environment.CurrentDirectory;
+        public static string Url;
+        readonly string oldDir = Environment.CurrentDirectory, workDir = Path.Combine(Path.GetTempPath(), "ws-" + Guid.NewGuid());
         readonly WebSocketServer server;
+        static readonly FieldInfo invokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+        readonly object oldControl;
+        Control mainControl;
 
         public WsServerFixture()
         {
             TestSettings.Use(Settings);
-            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ws-" + Guid.NewGuid())).FullName;
+            Environment.CurrentDirectory = Directory.CreateDirectory(workDir).FullName;
             var config = Config.getConfig();
             server = new WebSocketServer(IPAddress.Parse(config["ip"]), int.Parse(config["port"]), true);
             server.SslConfiguration.ServerCertificate = new X509Certificate2(Path.Combine(TestSettings.BinDir, "localhost.pfx"), "PFX_PASSWORD_PLACEHOLDER");
             server.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
             server.AddWebSocketService<StaWebsocketController>("/");
             server.Start();
+            oldControl = invokeControl.GetValue(null);
+            var ready = new ManualResetEventSlim();
+            new Thread(() => { mainControl = new Control(); mainControl.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true }.Start();
+            ready.Wait();
+            invokeControl.SetValue(null, mainControl);
+            Url = "wss://" + config["ip"] + ":" + config["port"] + "/";
         }
 
         public void Dispose()
         {
             server.Stop();
+            invokeControl.SetValue(null, oldControl);
+            mainControl.BeginInvoke((MethodInvoker)Application.ExitThread);
             Environment.CurrentDirectory = oldDir;
+            Directory.Delete(workDir, true);
         }
     }
 
@@ -64,9 +86,9 @@ namespace DeviceApp.Tests
         /// Sends one command as the front end does and returns the replies that came within wait
         /// milliseconds of the first.
         /// </summary>
-        List<WsMessage> Ask(WsCommandMessage command, int wait = 0)
+        List<WsMessage> Ask(WsCommandMessage command, int wait = 0, string url = null)
         {
-            using var ws = new WebSocket("wss://" + config["ip"] + ":" + config["port"] + "/");
+            using var ws = new WebSocket(url ?? WsServerFixture.Url);
             ws.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
             ws.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
             var received = new BlockingCollection<string>();
@@ -82,11 +104,19 @@ namespace DeviceApp.Tests
             return replies;
         }
 
-        WsCommandMessage Reply(string action, string tip = "T1", string data = null)
+        WsCommandMessage Reply(string action, string tip = "T1", string data = null, int wait = 0)
         {
-            var reply = Ask(new WsCommandMessage { action = action, tip = tip, data = data })[0];
-            return JsonConvert.DeserializeObject<WsCommandMessage>(reply.message);
+            return Reply(new WsCommandMessage { action = action, tip = tip, data = data }, wait);
         }
+
+        WsCommandMessage Reply(WsCommandMessage command, int wait = 0)
+        {
+            var replies = Ask(command, wait);
+            Assert.Single(replies);
+            return JsonConvert.DeserializeObject<WsCommandMessage>(replies[0].message);
+        }
+
+        static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
         [Fact]
         public void MatcherIdAndMachineInfoAnswerWithTheStationFacts()
@@ -116,11 +146,114 @@ namespace DeviceApp.Tests
 
         [Theory]
         [InlineData("GetMELSALIOAgent", null, "{\"returnCode\":\"0\"}")]
+        [InlineData("WebStamp", "STAMP", "OK")]
         [InlineData("NoSuchAction", null, "{\"returnCode\":\"-1\"}")]
         [InlineData("SetMk", "", "{\"returnCode\":\"-1\",\"description\":\"工作站驗證碼不能為空\"}")]
-        public void ReturnCodeCommandsAnswerTheirCode(string action, string data, string expected)
+        public void FixedAnswerCommandsAnswerTheirCode(string action, string data, string expected)
         {
             Assert.Equal(expected, Reply(action, "HOST3", data).data);
+        }
+
+        [Fact]
+        public void PassbookCommandsDetectPrintEachFormAndEject()
+        {
+            DeviceTests.Use("IBM4777");
+            File.Delete(DeviceTests.PrinterFile);
+            Assert.Equal("true", Reply("DetectPrinter").data);
+            Assert.Equal("0,OK", Reply(new WsCommandMessage { action = "Print", tip = "存摺", format = "BASE64", data = Base64("SINGLE PART") }).data);
+            var forms = new List<string> { JsonConvert.SerializeObject(new WsMultiForm { tip = "A", data = "FORM ONE" }), JsonConvert.SerializeObject(new WsMultiForm { tip = "B", data = "FORM TWO" }) };
+            Assert.Equal("0,OK", Reply(new WsCommandMessage { action = "Print", tip = "存摺", format = "TEXT", forms = forms }).data);
+            string sent = File.ReadAllText(DeviceTests.PrinterFile, Encoding.GetEncoding(28591));
+            Assert.True(sent.IndexOf("SINGLE PART") < sent.IndexOf("FORM ONE") && sent.IndexOf("FORM ONE") < sent.IndexOf("FORM TWO"), sent);
+
+            long before = new FileInfo(DeviceTests.PrinterFile).Length;
+            Assert.Equal("", Reply("Eject").data);
+            Assert.True(new FileInfo(DeviceTests.PrinterFile).Length > before);
+            Assert.Equal("true", Reply("DetectPrinter").data);
+        }
+
+        static bool Listening(int port)
+        {
+            try { new TcpClient("127.0.0.1", port).Close(); return true; }
+            catch (SocketException) { return false; }
+        }
+
+        [Fact]
+        public void WindowsPrintInTheStartedProgramPrintsOnThePdfPrinter()
+        {
+            // The paper sizes are read beside MainModule, so this command runs in the program as
+            // start.sh starts it, with its own port and its own single-instance pipe folder.
+            string run = Path.Combine(Path.GetTempPath(), "ws-app-" + Guid.NewGuid()), bin = run + "/C:/ProgramData/ESMART_HOME/MELSALIODeviceAPP/bin";
+            Directory.CreateDirectory(bin);
+            Directory.CreateDirectory(run + "/tmp");
+            File.WriteAllText(bin + "/config.xml", File.ReadAllText(TestSettings.BinDir + "/config.xml").Replace("<port>38005</port>", "<port>38095</port>"));
+            var psi = new ProcessStartInfo("bash", Path.GetFullPath(TestSettings.BinDir + "/../../../../../start.sh")) { UseShellExecute = false };
+            psi.EnvironmentVariables["RUN_DIR"] = run;
+            psi.EnvironmentVariables["TMPDIR"] = run + "/tmp";
+            using var app = Process.Start(psi);
+            try
+            {
+                for (int i = 0; i < 100 && !Listening(38095); i++)
+                    Thread.Sleep(200);
+                var print = new WsCommandMessage { action = "WindowsPrint", tip = "報表", format = "BASE64", data = Base64("Windows 列印\nsecond line") };
+                Assert.Equal("0,OK", JsonConvert.DeserializeObject<WsCommandMessage>(Ask(print, 0, "wss://127.0.0.1:38095/")[0].message).data);
+            }
+            finally
+            {
+                app.Kill();
+                app.WaitForExit();
+                Directory.Delete(run, true);
+            }
+        }
+
+        [Theory]
+        [InlineData("IBM4777")]
+        [InlineData("MRW")]
+        public void StripeCommandsWriteReadOnceDetectAndCancel(string msuName)
+        {
+            DeviceTests.Use(msuName);
+            File.Delete(DeviceTests.CardFile);
+            Assert.Equal("0,OK", Reply("MsWrite", "寫入", ":909090900010000=03").data);
+            Assert.Equal("0,:909090900010000=03", Reply("MsRead", "讀取", "", 1500).data);
+            Assert.Equal("true", Reply("DetectMsu").data);
+            Assert.Equal("0,OK", Reply("MsCancel").data);
+        }
+
+        /// <summary>
+        /// Makes the choice in the open common dialog titled title and accepts it (bounded wait).
+        /// </summary>
+        static void Choose(string title, Action<Form> choice)
+        {
+            Form dialog = null;
+            for (int i = 0; i < 100 && dialog == null; i++, Thread.Sleep(100))
+                dialog = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Text == title && f.Visible);
+            dialog.Invoke((MethodInvoker)(() => { choice(dialog); ((Button)dialog.AcceptButton).PerformClick(); }));
+        }
+
+        [Fact]
+        public async Task PickersReplyTheChoiceAndKeepItsFolderForNextTime()
+        {
+            // Under dotnet test IniUtil keeps the file beside MainModule, the Mono launcher.
+            string ini = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "MelsalioFileLocation.ini");
+            bool hadIni = File.Exists(ini);
+            string dirTip = "DIR-" + Guid.NewGuid(), fileTip = "FILE-" + Guid.NewGuid(), file = Path.Combine(Environment.CurrentDirectory, "報表.pdf");
+            try
+            {
+                var folder = Task.Run(() => Reply("SelectDirectory", dirTip));
+                Choose("Browse For Folder", f => { var tree = f.Controls.OfType<TreeView>().Single(); tree.SelectedNode = tree.Nodes[0].Nodes[0]; });
+                string home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                Assert.Equal(home, (await folder).data);
+                Assert.Equal(home, IniUtil.IniReadValue("esmart", dirTip, "MelsalioFileLocation.ini"));
+
+                var chosen = Task.Run(() => Reply("SelectFile", fileTip, "pdf"));
+                Choose("請選擇檔案", f => f.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = file);
+                Assert.Equal(file, (await chosen).data);
+                Assert.Equal(Environment.CurrentDirectory, IniUtil.IniReadValue("esmart", fileTip, "MelsalioFileLocation.ini"));
+            }
+            finally
+            {
+                if (!hadIni) File.Delete(ini);
+            }
         }
     }
 }

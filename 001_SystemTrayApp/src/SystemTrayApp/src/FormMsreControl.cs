@@ -96,12 +96,13 @@ namespace SystemTrayApp.src
 
         /// <summary>
         /// Closing here raises FormClosed, which checks returnMessage to decide whether to cancel
-        /// the device.
+        /// the device. The form is not disposed here: under Mono this handler runs on the thread of
+        /// the first WinForms synchronization context, not the dialog's, and disposing the modal
+        /// form from there leaves ShowDialog waiting.
         /// </summary>
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             this.Close();
-            this.Dispose();
         }
 
         private void invokeFromWorker(string action)

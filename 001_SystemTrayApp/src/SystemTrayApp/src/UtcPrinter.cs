@@ -780,13 +780,14 @@ namespace SystemTrayApp.src
                 var iBM9068Dll = TorleRio.IBM9068Dll.Instance();
 
                 int iResultFromPrint = 0;
-                // This neither checks the open result nor closes the printer.
+                // This does not check the open result.
                 string com = config["printerComPort"];
                 logger.Debug("print: OpenPrinter()" + com);
 
                 iResultFromPrint = iBM9068Dll.OpenPrinter("LOCAL", com);    // 本地端連接
 
                 iBM9068Dll.ParseContext("&EJTNW&");
+                iBM9068Dll.ClosePrinter();     // 關閉連線
             }
             return "";
         }
