@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
@@ -82,18 +81,24 @@ namespace DeviceApp.Tests
             config = Config.getConfig();
         }
 
+        static WebSocket Connect(string url)
+        {
+            var ws = new WebSocket(url);
+            ws.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+            ws.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+            ws.Connect();
+            return ws;
+        }
+
         /// <summary>
         /// Sends one command as the front end does and returns the replies that came within wait
         /// milliseconds of the first.
         /// </summary>
         List<WsMessage> Ask(WsCommandMessage command, int wait = 0, string url = null)
         {
-            using var ws = new WebSocket(url ?? WsServerFixture.Url);
-            ws.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-            ws.SslConfiguration.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+            using var ws = Connect(url ?? WsServerFixture.Url);
             var received = new BlockingCollection<string>();
             ws.OnMessage += (s, e) => received.Add(e.Data);
-            ws.Connect();
             var request = new WsMessage { type = "NG2-TO-APP", from = "NG2", to = "Agent", matcherId = "M1", guid = "G1", format = "JSON", message = JsonConvert.SerializeObject(command) };
             ws.Send(JsonConvert.SerializeObject(request));
             var replies = new List<WsMessage>();
@@ -172,12 +177,6 @@ namespace DeviceApp.Tests
             Assert.Equal("true", Reply("DetectPrinter").data);
         }
 
-        static bool Listening(int port)
-        {
-            try { new TcpClient("127.0.0.1", port).Close(); return true; }
-            catch (SocketException) { return false; }
-        }
-
         [Fact]
         public void WindowsPrintInTheStartedProgramPrintsOnThePdfPrinter()
         {
@@ -193,8 +192,9 @@ namespace DeviceApp.Tests
             using var app = Process.Start(psi);
             try
             {
-                for (int i = 0; i < 100 && !Listening(38095); i++)
-                    Thread.Sleep(200);
+                for (int i = 0; i < 100; i++, Thread.Sleep(200))
+                    using (var ws = Connect("wss://127.0.0.1:38095/"))
+                        if (ws.ReadyState == WebSocketState.Open) break;
                 var print = new WsCommandMessage { action = "WindowsPrint", tip = "報表", format = "BASE64", data = Base64("Windows 列印\nsecond line") };
                 Assert.Equal("0,OK", JsonConvert.DeserializeObject<WsCommandMessage>(Ask(print, 0, "wss://127.0.0.1:38095/")[0].message).data);
             }
