@@ -446,7 +446,6 @@ namespace TorleRio
           catch (AuthenticationException sslError)
           {
             // 鉴权失败程序从监听开始重新进行
-            handler.Shutdown(SocketShutdown.Both);
             handler.Close();
 
             logger.Debug("Close IBM9068 Socket " + sslError.Message);

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using SystemTrayApp.src;
@@ -25,9 +24,7 @@ namespace DeviceApp.Tests
         static void Use(string msuName)
         {
             TestSettings.Use(new Dictionary<string, string> { { "msuName", msuName } });
-            // A driver stays in mock mode once a mock test has opened it.
-            foreach (object driver in new object[] { TorleRio.IBM9068Dll.Instance(), TorleRio.IBM4777Dll.Instance(), TorleRio.PromagMrwDll.Instance() })
-                driver.GetType().GetField("bMock", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(driver, false);
+            TestSettings.Unmock();
             Environment.SetEnvironmentVariable("PRINTER_FILE", PrinterFile);
             Environment.SetEnvironmentVariable("CARD_FILE", CardFile);
         }

@@ -25,6 +25,13 @@ namespace DeviceApp.Tests
             tr.settingsDictionary = ToDictionary(tr.settingsBO);
         }
 
+        /// <summary>A driver stays in mock mode once a mock test has opened it.</summary>
+        public static void Unmock()
+        {
+            foreach (object driver in new object[] { TorleRio.IBM9068Dll.Instance(), TorleRio.IBM4777Dll.Instance(), TorleRio.PromagMrwDll.Instance() })
+                driver.GetType().GetField("bMock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(driver, false);
+        }
+
         static T Load<T>(Dictionary<string, string> changes)
         {
             T settings;
