@@ -10,9 +10,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using ng2app;
-using SystemTrayApp.src;
 using TorleRio;
 using Xunit;
 
@@ -98,35 +96,26 @@ namespace DeviceApp.Tests
         }
 
         [Fact]
-        public void AWorkstationThatAnswersTheBroadcastIsOfferedInPrintError()
+        public void AWorkstationThatAnswersIsRecordedInTheWorkstationList()
         {
+            // Only the answer: asking (FormPrintError) broadcasts on the subnet of the host name's
+            // addresses, which under Mono are the network interfaces' (not loopback) here.
             int port = FreePort();
             TestSettings.Use(new Dictionary<string, string> { { "printerTcpPort", port.ToString() } });
             RemoteServer.startBroadcastService();
-
-            var form = new FormPrintError("存摺印錄機開啟失敗!", TorleRio.Config.GetWsinfos(), "");
-            var combo = form.Controls.OfType<ComboBox>().Single();
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            int ticks = 0;
-            timer.Tick += (s, e) =>
-            {
-                object answered = combo.Items.Cast<WorkstationInfo>().FirstOrDefault(w => w.wsno == "WS42");
-                if (answered == null && ++ticks < 100) return;
-                timer.Stop();
-                combo.SelectedItem = answered;
-                form.Controls.OfType<Button>().First(b => b.Text == "遠端列印").PerformClick();
-                if (form.Visible) form.Close();
-            };
-            form.Shown += (s, e) =>
+            var answered = new WorkstationInfo { wsno = "WS42", ip = "127.0.0.2" };
+            try
             {
                 // Another workstation's answer; the service ignores datagrams from this host's own addresses.
-                using (var other = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
-                    other.Send(Encoding.UTF8.GetBytes("WS42"), 4, "127.0.0.1", port);
-                timer.Start();
-            };
-            try { form.ShowDialog(); }
-            finally { TorleRio.Config.GetWsinfos().Remove(new WorkstationInfo { wsno = "WS42" }); }
-            Assert.Equal(("0", "127.0.0.2"), (form.ReturnValue, form.ReturnIP));
+                using (var other = new UdpClient(new IPEndPoint(IPAddress.Parse(answered.ip), 0)))
+                    for (int i = 0; i < 50 && !TorleRio.Config.GetWsinfos().Contains(answered); i++)
+                    {
+                        other.Send(Encoding.UTF8.GetBytes(answered.wsno), 4, "127.0.0.1", port);
+                        Thread.Sleep(100);
+                    }
+                Assert.Equal(answered.ip, TorleRio.Config.GetWsinfos().Single(w => w.Equals(answered)).ip);
+            }
+            finally { TorleRio.Config.GetWsinfos().Remove(answered); }
         }
     }
 }
