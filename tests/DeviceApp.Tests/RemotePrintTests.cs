@@ -67,7 +67,7 @@ namespace DeviceApp.Tests
             // copied there runs the calls; the launcher copy makes config.xml beside MainModule).
             File.Copy("/usr/bin/mono-sgen", Path.Combine(bin, "DeviceApp"), true);
             File.Copy("/usr/lib/mono/4.5/csharp.exe", Path.Combine(bin, "csharp.exe"), true);
-            File.WriteAllText(Path.Combine(bin, "remote-print-service.csx"), "TorleRio.Config.getConfig()[\"printerTcpPort\"] = \"" + port + "\";\n"
+            File.WriteAllText(Path.Combine(bin, "remote-print-service.csx"), "TorleRio.Config.getConfig()[\"printerTcpPort\"] = \"" + port + "\"; TorleRio.Config.getConfig()[\"printerPageWaitMilliSecs\"] = \"0\";\n"
                 + "TorleRio.RemoteServer.startPrinterService(); System.Console.ReadLine(); TorleRio.RemoteServer.stopPrinterService();");
             var psi = new ProcessStartInfo(Path.Combine(bin, "DeviceApp"), Path.Combine(bin, "csharp.exe") + " -r:DeviceApp.exe remote-print-service.csx")
             { WorkingDirectory = bin, UseShellExecute = false, RedirectStandardInput = true };
