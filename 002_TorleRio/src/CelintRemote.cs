@@ -74,9 +74,8 @@ namespace TorleRio
     public static void udpBroadcastServiceClient(Form userDropdownEvent)
     {
       string tcpPort = Config.getConfig()["printerTcpPort"];
-      udpBroadcastMessage(Encoding.UTF8.GetBytes("FindMelsalioDeviceApp"), Int32.Parse(tcpPort));
-      
       dropDownEvent = userDropdownEvent;
+      udpBroadcastMessage(Encoding.UTF8.GetBytes("FindMelsalioDeviceApp"), Int32.Parse(tcpPort));
     }
 
     public static IPAddress GetBroadcastAddress()
