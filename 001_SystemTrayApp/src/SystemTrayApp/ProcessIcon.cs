@@ -31,6 +31,10 @@ namespace SystemTrayApp
             // Attach a context menu.
             ni.ContextMenuStrip = new ContextMenus().Create();
 
+            // Exit ends the process with Environment.Exit, past Program.Main's using: the icon is
+            // removed here, on the exiting thread, and not later by its finalizer (which hangs Mono).
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => ni.Dispose();
+
         }
 
         public void Dispose()
