@@ -105,10 +105,8 @@ namespace DeviceApp.Tests
         public void WindowsPrintGivesAPdfHoldingTheText()
         {
             Assert.Contains("PDF", PrinterSettings.InstalledPrinters.Cast<string>()); // stubs/cups-pdf.sh sets it up
-            string marker = Guid.NewGuid().ToString();
-            File.WriteAllText(Path.Combine(TestSettings.BinDir, "windows-print.txt"), File.ReadAllText(Path.Combine(TestSettings.BinDir, "windows-test.txt")) + marker);
             File.WriteAllText(Path.Combine(TestSettings.BinDir, "windows-print.csx"),
-                "ng2app.PrinterBase.WindowsPrintWithFormType(\"PDF\", \"A4\", \"\", System.IO.File.ReadAllText(\"windows-print.txt\"));");
+                "ng2app.PrinterBase.WindowsPrintWithFormType(\"PDF\", \"A4\", \"\", System.IO.File.ReadAllText(\"windows-test.txt\"));");
             // ConfigPaper reads paper.xml beside MainModule, so the print runs, as start.sh starts the
             // program, from a copy of the Mono launcher in the bin folder (csharp.exe runs the call).
             string host = Path.Combine(TestSettings.BinDir, "DeviceApp");
@@ -123,17 +121,18 @@ namespace DeviceApp.Tests
             }
 
             string pdfText = "", pdfDir = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
-            for (int i = 0; i < 60 && !pdfText.Contains(marker); i++)
+            const string printed = "Windows 印表機測試 WINDOWS PRINT TEST";
+            for (int i = 0; i < 60 && !pdfText.Contains(printed); i++)
             {
                 Thread.Sleep(500);
                 foreach (var pdf in Directory.Exists(pdfDir) ? new DirectoryInfo(pdfDir).GetFiles("*.pdf").Where(f => f.LastWriteTime >= start) : new FileInfo[0])
                 {
                     var psiText = new ProcessStartInfo("pdftotext", "\"" + pdf.FullName + "\" -") { UseShellExecute = false, RedirectStandardOutput = true };
                     using (Process t = Process.Start(psiText))
-                        if (t.StandardOutput.ReadToEnd() is string s && s.Contains(marker)) pdfText = s;
+                        if (t.StandardOutput.ReadToEnd() is string s && s.Contains(printed)) pdfText = s;
                 }
             }
-            Assert.Contains("Windows 印表機測試 WINDOWS PRINT TEST", pdfText);
+            Assert.Contains(printed, pdfText);
             Assert.Contains("第二行 second line", pdfText);
         }
     }
