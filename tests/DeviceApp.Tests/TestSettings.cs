@@ -2,6 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Serialization;
 
 namespace DeviceApp.Tests
@@ -14,6 +18,21 @@ namespace DeviceApp.Tests
     static class TestSettings
     {
         public static string BinDir => AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>
+        /// Under Mono every form's BackgroundWorker completion runs on the thread that owns WinForms'
+        /// shared invoke control. In the program that is its main thread, which keeps pumping; the
+        /// tests get such a thread before any test runs, so dialogs close whatever thread shows them.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void StartUiThread()
+        {
+            var ready = new ManualResetEventSlim();
+            Control main = null;
+            new Thread(() => { main = new Control(); main.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true }.Start();
+            ready.Wait();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, main);
+        }
 
         public static void Use(Dictionary<string, string> changes = null)
         {
@@ -51,4 +70,10 @@ namespace DeviceApp.Tests
             return dict;
         }
     }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class ModuleInitializerAttribute : Attribute { }
 }

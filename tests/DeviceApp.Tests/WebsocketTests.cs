@@ -39,9 +39,6 @@ namespace DeviceApp.Tests
         public static string Url;
         readonly string oldDir = Environment.CurrentDirectory, workDir = Path.Combine(Path.GetTempPath(), "ws-" + Guid.NewGuid());
         readonly WebSocketServer server;
-        static readonly FieldInfo invokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-        readonly object oldControl;
-        Control mainControl;
 
         public WsServerFixture()
         {
@@ -53,19 +50,12 @@ namespace DeviceApp.Tests
             server.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
             server.AddWebSocketService<StaWebsocketController>("/");
             server.Start();
-            oldControl = invokeControl.GetValue(null);
-            var ready = new ManualResetEventSlim();
-            new Thread(() => { mainControl = new Control(); mainControl.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true }.Start();
-            ready.Wait();
-            invokeControl.SetValue(null, mainControl);
             Url = "wss://" + config["ip"] + ":" + config["port"] + "/";
         }
 
         public void Dispose()
         {
             server.Stop();
-            invokeControl.SetValue(null, oldControl);
-            mainControl.BeginInvoke((MethodInvoker)Application.ExitThread);
             Environment.CurrentDirectory = oldDir;
             Directory.Delete(workDir, true);
         }
