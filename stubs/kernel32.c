@@ -3,6 +3,7 @@
  * libkernel32.so beside DeviceApp.exe. It reads and writes the INI file for real: "[section]"
  * lines, then "key=value" lines; section and key names match without regard to case. The file is
  * kept as UTF-8; a '\' in the path is taken as '/', as Windows does. */
+#include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -14,20 +15,11 @@ static char *to_utf8(const uint16_t *s)
     size_t n = 0;
     while (s[n])
         n++;
-    char *out = malloc(n * 3 + 1), *o = out;
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80)
-            *o++ = c;
-        else if (c < 0x800)
-            *o++ = 0xC0 | c >> 6, *o++ = 0x80 | (c & 0x3F);
-        else if (c < 0x10000)
-            *o++ = 0xE0 | c >> 12, *o++ = 0x80 | (c >> 6 & 0x3F), *o++ = 0x80 | (c & 0x3F);
-        else
-            *o++ = 0xF0 | c >> 18, *o++ = 0x80 | (c >> 12 & 0x3F), *o++ = 0x80 | (c >> 6 & 0x3F), *o++ = 0x80 | (c & 0x3F);
-    }
+    size_t in_left = n * 2, out_left = n * 3;
+    char *out = malloc(out_left + 1), *in = (char *)s, *o = out;
+    iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
+    iconv(cd, &in, &in_left, &o, &out_left);
+    iconv_close(cd);
     *o = 0;
     return out;
 }
@@ -35,25 +27,14 @@ static char *to_utf8(const uint16_t *s)
 /* Copies UTF-8 text into out as UTF-16, at most size - 1 units and a NUL; gives the units copied. */
 static uint32_t from_utf8(const char *s, uint16_t *out, uint32_t size)
 {
-    const unsigned char *p = (const unsigned char *)s;
-    uint32_t n = 0;
-    while (*p) {
-        uint32_t c = *p++;
-        int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-        c &= more ? 0x3F >> more : 0x7F;
-        while (more-- && (*p & 0xC0) == 0x80)
-            c = c << 6 | (*p++ & 0x3F);
-        if (c >= 0x10000) {
-            if (n + 2 >= size)
-                break;
-            out[n++] = 0xD800 + ((c - 0x10000) >> 10);
-            out[n++] = 0xDC00 + (c & 0x3FF);
-        } else {
-            if (n + 1 >= size)
-                break;
-            out[n++] = c;
-        }
-    }
+    if (size == 0)
+        return 0;
+    size_t in_left = strlen(s), out_left = (size - 1) * 2;
+    char *in = (char *)s, *o = (char *)out;
+    iconv_t cd = iconv_open("UTF-16LE", "UTF-8");
+    iconv(cd, &in, &in_left, &o, &out_left);
+    iconv_close(cd);
+    uint32_t n = (uint32_t)((uint16_t *)o - out);
     out[n] = 0;
     return n;
 }

@@ -16,7 +16,7 @@ namespace ng2app
     class EmbededWsMessageHandler : IEmbededWsMessageHandler
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(EmbededWsMessageHandler));
-        private static readonly JsonSerializerCompat serializer = new JsonSerializerCompat();
+        private static readonly JsonSerializerCompat serializer = UtcPrinter.serializer;
 
         public void process(StaWebsocketController wsb, MessageEventArgs evt)
         {
