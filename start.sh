@@ -20,7 +20,6 @@ done
 cp -u /usr/bin/mono-sgen "$BIN/DeviceApp"
 export PRINTER_FILE="${PRINTER_FILE-$RUN_DIR/passbook-printer.bin}"
 export CARD_FILE="${CARD_FILE:-$RUN_DIR/card.txt}"
-export MONO_IOMAP=all
 # The Windows printer stand-in (CUPS queue PDF), where CUPS is installed.
 [ ! -x "$ROOT/stubs/cups-pdf.sh" ] || "$ROOT/stubs/cups-pdf.sh" || echo "start.sh: no CUPS printer PDF" >&2
 # The single-instance pipe lives in TMPDIR: one instance per run folder.

@@ -283,6 +283,9 @@ namespace SystemTrayApp
             if (result == DialogResult.Yes)
             {
                 Application.Restart();
+                // The listener threads of TorleRio.RemoteServer keep the process alive after the
+                // message loop ends: it ends here, as Exit ends it.
+                Environment.Exit(0);
             }
         }
 

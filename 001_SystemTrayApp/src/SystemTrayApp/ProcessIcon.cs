@@ -4,6 +4,7 @@ namespace SystemTrayApp
     using System.Windows.Forms;
 
     using System.IO;
+    using System.Threading;
 
 
 
@@ -32,8 +33,14 @@ namespace SystemTrayApp
             ni.ContextMenuStrip = new ContextMenus().Create();
 
             // Exit ends the process with Environment.Exit, past Program.Main's using: the icon is
-            // removed here, on the exiting thread, and not later by its finalizer (which hangs Mono).
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => ni.Dispose();
+            // removed here, and not later by its finalizer (which hangs Mono), on the thread that
+            // shows it, whichever thread exits (Ng2Agent exits from a worker).
+            SynchronizationContext ui = SynchronizationContext.Current;
+            Thread uiThread = Thread.CurrentThread;
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+            {
+                if (Thread.CurrentThread == uiThread) ni.Dispose(); else ui.Send(state => ni.Dispose(), null);
+            };
 
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Threading;
 using System.Windows.Forms;
 using log4net;
 using TorleRio;
@@ -9,16 +8,20 @@ namespace SystemTrayApp.src
 {
     /// <summary>
     /// The prompt to insert the passbook during UtcPrinter.print. print runs on
-    /// FormPrintControl's worker, which has no message loop, so the prompt runs its own on a thread
-    /// of its own; the calling thread waits on IBM9068Dll.DetectPaper, and the prompt's cancel
-    /// button ends that wait with setForceStop.
+    /// FormPrintControl's worker, which has no message loop, so the prompt is shown on the thread of
+    /// that dialog, whose loop runs while the worker waits on IBM9068Dll.DetectPaper; the prompt's
+    /// cancel button ends that wait with setForceStop.
     /// </summary>
     public class AlertClass
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(AlertClass));
+        /// <summary>
+        /// The dialog whose thread shows the prompts of print on this thread: FormPrintControl sets
+        /// it on its worker.
+        /// </summary>
+        [ThreadStatic] internal static Control owner;
         private string tips = "";
-        private Thread alertThread = null;
-        private volatile bool bDone = false;
+        private Form prompt = null;
         private volatile bool bCancel = false;
         /// <summary>
         /// The prompt that Show put up and ShowDirect has not ended yet. print shows one at a time,
@@ -37,10 +40,7 @@ namespace SystemTrayApp.src
         /// </summary>
         public void Show()
         {
-            alertThread = new Thread(new ThreadStart(runPrompt));
-            alertThread.SetApartmentState(ApartmentState.STA);
-            alertThread.IsBackground = true;
-            alertThread.Start();
+            owner.Invoke((MethodInvoker)(() => { prompt = createPrompt(); prompt.Show(); }));
             shownAlert = this;
         }
 
@@ -49,7 +49,7 @@ namespace SystemTrayApp.src
         /// </summary>
         public void ShowDirect()
         {
-            if (alertThread == null)
+            if (prompt == null)
             {
                 Show();
             }
@@ -61,24 +61,17 @@ namespace SystemTrayApp.src
                 bool paperIn = iBM9068Dll.DetectPaper();
                 logger.Debug("DetectPaper " + paperIn);
             }
-            bDone = true;
-            alertThread.Join();
-            shownAlert = null;
+            close();
         }
 
         /// <summary>
         /// print returns without ShowDirect when the user cancels its open-failure prompt (or the
-        /// open throws); FormPrintControl then closes the prompt still up here.
+        /// open throws), and FormPrintControl's cancel ends the print: each closes the prompt still
+        /// up here.
         /// </summary>
         public static void closeShown()
         {
-            AlertClass alert = shownAlert;
-            if (alert != null)
-            {
-                alert.bDone = true;
-                alert.alertThread.Join();
-                shownAlert = null;
-            }
+            shownAlert?.close();
         }
 
         /// <summary>
@@ -89,9 +82,30 @@ namespace SystemTrayApp.src
             ShowDirect();
         }
 
-        private void runPrompt()
+        /// <summary>
+        /// The prompt is closed on its own thread, without waiting for it; a prompt already closed
+        /// (its cancel button) is left.
+        /// </summary>
+        private void close()
         {
-            Form prompt = new Form()
+            shownAlert = null;
+            if (prompt.IsDisposed)
+            {
+                return;
+            }
+            if (prompt.InvokeRequired)
+            {
+                prompt.BeginInvoke((MethodInvoker)prompt.Dispose);
+            }
+            else
+            {
+                prompt.Dispose();
+            }
+        }
+
+        private Form createPrompt()
+        {
+            Form form = new Form()
             {
                 Width = 640,
                 Height = 200,
@@ -110,18 +124,11 @@ namespace SystemTrayApp.src
                 logger.Info("User Cancel Detect Paper");
                 bCancel = true;
                 IBM9068Dll.Instance().setForceStop();
-                prompt.Close();
+                form.Dispose();
             };
-            // The waiting thread cannot close a form of this thread itself; it raises bDone.
-            System.Windows.Forms.Timer timerDone = new System.Windows.Forms.Timer() { Interval = 200, Enabled = true };
-            timerDone.Tick += (sender, e) =>
-            {
-                if (bDone) prompt.Close();
-            };
-            prompt.Controls.Add(textLabel);
-            prompt.Controls.Add(buttonCancel);
-            Application.Run(prompt);
-            timerDone.Dispose();
+            form.Controls.Add(textLabel);
+            form.Controls.Add(buttonCancel);
+            return form;
         }
     }
 }

@@ -98,7 +98,7 @@ namespace SystemTrayApp.src
         /// Closing here raises FormClosed, which checks returnMessage to decide whether to cancel
         /// the device. The form is not disposed here: under Mono this handler runs on the thread of
         /// the first WinForms synchronization context, not the dialog's, and disposing the modal
-        /// form from there leaves ShowDialog waiting.
+        /// form from there leaves ShowDialog waiting. UtcPrinter disposes it once ShowDialog returns.
         /// </summary>
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -628,8 +628,9 @@ namespace SystemTrayApp.src
                 {
                     bw.CancelAsync();
                 }
-                if (timerMsuWrite != null) timerMsuWrite.Dispose();
             }
+            // The write countdown ends with the form, whatever the result.
+            if (timerMsuWrite != null) timerMsuWrite.Dispose();
         }
 
         public void minimizeFromWindow()

@@ -8,8 +8,8 @@ namespace SystemTrayApp.src
 {
     /// <summary>
     /// Progress dialog of a passbook print: UtcPrinter.print runs on the background worker while
-    /// the form shows tips and a bar that rises each second. The worker's prompts (AlertClass,
-    /// FormPrintError) are shown from that worker thread.
+    /// the form shows tips and a bar that rises each second. The worker's insert prompt (AlertClass)
+    /// is shown on this form's thread, its open-failure prompt (FormPrintError) from the worker.
     /// </summary>
     public class FormPrintControl : Form
     {
@@ -54,6 +54,7 @@ namespace SystemTrayApp.src
         {
             try
             {
+                AlertClass.owner = this;
                 returnMessage = UtcPrinter.Instance().print(tips, buf);
             }
             catch (Exception ex)
@@ -90,6 +91,7 @@ namespace SystemTrayApp.src
         {
             logger.Info("User Cancel Print");
             IBM9068Dll.Instance().setForceStop();
+            AlertClass.closeShown();
             bCancel = true;
             returnMessage = "-1,使用者取消";
             this.Close();

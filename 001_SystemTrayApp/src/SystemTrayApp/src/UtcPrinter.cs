@@ -250,11 +250,11 @@ namespace SystemTrayApp.src
 
         /// <summary>
         /// Modal wrappers: each blocks the calling thread until its form closes, then returns the
-        /// form's result string.
+        /// form's result string and disposes the form, which stops its timers.
         /// </summary>
         public string readMsrWithProgressBar(string tips)
         {
-            FormMsreControl msrcontrol = new FormMsreControl();
+            using FormMsreControl msrcontrol = new FormMsreControl();
             msrcontrol.tips = tips;
             msrcontrol.action = "read";
             msrcontrol.StartPosition = FormStartPosition.CenterScreen;
@@ -264,7 +264,7 @@ namespace SystemTrayApp.src
 
         public string writeMsrWithProgressBar(string tips, string buf, string from)
         {
-            FormMsreControl msrcontrol = new FormMsreControl();
+            using FormMsreControl msrcontrol = new FormMsreControl();
             msrcontrol.action = "write";
             msrcontrol.tips = tips;
             msrcontrol.buf = buf;
@@ -276,7 +276,7 @@ namespace SystemTrayApp.src
 
         public string printWindowsWithProgressBar(string tips, string buf)
         {
-            FormWindowsPrinterControl control = new FormWindowsPrinterControl(tips);
+            using FormWindowsPrinterControl control = new FormWindowsPrinterControl(tips);
             control.printBuf = buf;
             control.StartPosition = FormStartPosition.CenterScreen;
             control.ShowDialog();
@@ -287,7 +287,7 @@ namespace SystemTrayApp.src
 
         public string printWithProgressBar(string tips, string buf, bool cancelable)
         {
-            FormPrintControl printControl = new FormPrintControl();
+            using FormPrintControl printControl = new FormPrintControl();
             printControl.tips = tips;
             printControl.buf = buf;
             printControl.StartPosition = FormStartPosition.CenterScreen;
@@ -441,11 +441,21 @@ namespace SystemTrayApp.src
                             emptyline = 0;
                         }
 
-                        bool iResult2 = iBM9068Dll.ParseContext(line[i] + "\n");
+                        bool iResult2;
+                        try
+                        {
+                            iResult2 = iBM9068Dll.ParseContext(line[i] + "\n");
+                        }
+                        catch (FormatException)
+                        {
+                            // A command whose parameter is not a number (IBM9068Dll.DeParam).
+                            iResult2 = false;
+                        }
                         if (!iResult2)
                         {
                             logger.Info("print: error " + line[i]);
-                            // This returns without ejecting or calling ClosePrinter.
+                            // This returns without ejecting; the printer is released for the next print.
+                            iBM9068Dll.ClosePrinter();
                             return "-2,印表錯誤";
                         }
                     }
@@ -676,10 +686,12 @@ namespace SystemTrayApp.src
         }
 
         /// <summary>
-        /// Replies for the async requests; the tip field comes from the shared asyncTips.
+        /// Replies for the async requests; the tip field comes from the shared asyncTips. A request
+        /// is answered once: a later read from the tray leaves its result in asyncMsdata.
         /// </summary>
         private static void ResponseToClient(StaWebsocketController ws, WsMessage wsmsg, string data)
         {
+            asyncWs = null;
             ws.asyncSend(ResponseText(wsmsg, asyncTips, data));
         }
 
@@ -786,7 +798,7 @@ namespace SystemTrayApp.src
 
                 iResultFromPrint = iBM9068Dll.OpenPrinter("LOCAL", com);    // 本地端連接
 
-                iBM9068Dll.ParseContext("&EJTNW&");
+                iBM9068Dll.ParseContext("&EJT&");
                 iBM9068Dll.ClosePrinter();     // 關閉連線
             }
             return "";
