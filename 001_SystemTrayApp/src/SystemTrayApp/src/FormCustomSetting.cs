@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Drawing.Printing;
 using System.Windows.Forms;
 using log4net;
@@ -66,33 +65,84 @@ namespace SystemTrayApp.src
 
         private void InitializeComponent()
         {
-            this.labelPrinter = new Label() { Left = 20, Top = 23, Width = 130, Text = "連續印表機" };
-            this.comboPrinter = new ComboBox() { Name = "comboPrinter", Left = 150, Top = 20, Width = 300, DropDownStyle = ComboBoxStyle.DropDownList };
-            this.labelPaper = new Label() { Left = 20, Top = 68, Width = 130, Text = "紙張" };
-            this.comboPaper = new ComboBox() { Name = "comboPaper", Left = 150, Top = 65, Width = 300, DropDownStyle = ComboBoxStyle.DropDownList };
-            this.buttonOK = new Button() { Name = "buttonOK", Text = "確定", Left = 100, Top = 120, Width = 120, Height = 36 };
-            this.buttonCancel = new Button() { Name = "buttonCancel", Text = "取消", Left = 250, Top = 120, Width = 120, Height = 36 };
+            this.labelPrinter = new System.Windows.Forms.Label();
+            this.comboPrinter = new System.Windows.Forms.ComboBox();
+            this.labelPaper = new System.Windows.Forms.Label();
+            this.comboPaper = new System.Windows.Forms.ComboBox();
+            this.buttonOK = new System.Windows.Forms.Button();
+            this.buttonCancel = new System.Windows.Forms.Button();
             this.SuspendLayout();
-            this.buttonOK.Click += new EventHandler(this.buttonOK_Click);
-            this.buttonCancel.Click += new EventHandler(this.buttonCancel_Click);
+            // 
+            // labelPrinter
+            // 
+            this.labelPrinter.Location = new System.Drawing.Point(20, 23);
+            this.labelPrinter.Name = "labelPrinter";
+            this.labelPrinter.Size = new System.Drawing.Size(130, 23);
+            this.labelPrinter.TabIndex = 0;
+            this.labelPrinter.Text = "連續印表機";
+            // 
+            // comboPrinter
+            // 
+            this.comboPrinter.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.comboPrinter.Location = new System.Drawing.Point(150, 20);
+            this.comboPrinter.Name = "comboPrinter";
+            this.comboPrinter.Size = new System.Drawing.Size(300, 24);
+            this.comboPrinter.TabIndex = 1;
+            // 
+            // labelPaper
+            // 
+            this.labelPaper.Location = new System.Drawing.Point(20, 68);
+            this.labelPaper.Name = "labelPaper";
+            this.labelPaper.Size = new System.Drawing.Size(130, 23);
+            this.labelPaper.TabIndex = 2;
+            this.labelPaper.Text = "紙張";
+            // 
+            // comboPaper
+            // 
+            this.comboPaper.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.comboPaper.Location = new System.Drawing.Point(150, 65);
+            this.comboPaper.Name = "comboPaper";
+            this.comboPaper.Size = new System.Drawing.Size(300, 24);
+            this.comboPaper.TabIndex = 3;
+            // 
+            // buttonOK
+            // 
+            this.buttonOK.Location = new System.Drawing.Point(100, 120);
+            this.buttonOK.Name = "buttonOK";
+            this.buttonOK.Size = new System.Drawing.Size(120, 36);
+            this.buttonOK.TabIndex = 4;
+            this.buttonOK.Text = "確定";
+            this.buttonOK.Click += new System.EventHandler(this.buttonOK_Click);
+            // 
+            // buttonCancel
+            // 
+            this.buttonCancel.Location = new System.Drawing.Point(250, 120);
+            this.buttonCancel.Name = "buttonCancel";
+            this.buttonCancel.Size = new System.Drawing.Size(120, 36);
+            this.buttonCancel.TabIndex = 5;
+            this.buttonCancel.Text = "取消";
+            this.buttonCancel.Click += new System.EventHandler(this.buttonCancel_Click);
+            // 
+            // FormCustomSetting
+            // 
+            this.AcceptButton = this.buttonOK;
+            this.CancelButton = this.buttonCancel;
+            this.ClientSize = new System.Drawing.Size(480, 175);
             this.Controls.Add(this.labelPrinter);
             this.Controls.Add(this.comboPrinter);
             this.Controls.Add(this.labelPaper);
             this.Controls.Add(this.comboPaper);
             this.Controls.Add(this.buttonOK);
             this.Controls.Add(this.buttonCancel);
-            this.AcceptButton = this.buttonOK;
-            this.CancelButton = this.buttonCancel;
-            this.Font = new Font("微軟正黑體", 10F);
-            this.ClientSize = new Size(480, 175);
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
+            this.Font = new System.Drawing.Font("微軟正黑體", 10F);
+            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+            this.Icon = SystemTrayApp.Properties.Resources.SystemTrayApp;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
-            this.ShowInTaskbar = false;
-            this.Icon = SystemTrayApp.Properties.Resources.SystemTrayApp;
             this.Name = "FormCustomSetting";
+            this.ShowInTaskbar = false;
             this.Text = "各項設定";
-            this.Load += new EventHandler(this.FormCustomSetting_Load);
+            this.Load += new System.EventHandler(this.FormCustomSetting_Load);
             this.ResumeLayout(false);
         }
     }
