@@ -11,7 +11,7 @@
 #define MRW_WRITE_FAILED -2
 #define MRW_NO_DATA -3
 
-static int opened, device_type, error_check;
+static int opened;
 
 int Open(int com_port, const char *settings)
 {
@@ -27,15 +27,14 @@ int Close(void)
     return 0;
 }
 
+/* The unit's settings change nothing here. */
 int SetDeviceType(int type)
 {
-    device_type = type;
     return 0;
 }
 
 int SetErrorCheck(int on)
 {
-    error_check = on;
     return 0;
 }
 

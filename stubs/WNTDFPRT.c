@@ -13,7 +13,6 @@
 #define ST_PASSBOOK_IN 8
 
 static int opened, in_trans;
-static unsigned short env_vars[16];
 
 static const char *printer_file(void)
 {
@@ -74,7 +73,7 @@ unsigned short PrtGetEnvVars(int handle, unsigned short component, unsigned shor
 {
     if (!opened || handle != 1 || var_id >= 16)
         return RC_NO_DEVICE;
-    *value = env_vars[var_id];
+    *value = 0;
     return 0;
 }
 

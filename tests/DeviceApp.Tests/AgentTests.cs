@@ -1,79 +1,104 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace DeviceApp.Tests
 {
+    /// <summary>
+    /// The agent against the management server stand-in (stubs/MgmServer/mgm_server.py) on a port of
+    /// its own: the stand-in logs what it gets, a line each.
+    /// </summary>
     public class AgentTests
     {
-        // Kept open to the end of the run: a closed link makes the agent reactivate in a loop.
-        static TcpClient serverLink;
+        static Process StartMgm(int port, BlockingCollection<string> lines)
+        {
+            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(TestSettings.Repo, "stubs/MgmServer/mgm_server.py") + "\" " + port)
+            { UseShellExecute = false, RedirectStandardOutput = true };
+            Process mgm = Process.Start(psi);
+            mgm.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+            mgm.BeginOutputReadLine();
+            return mgm;
+        }
+
+        static string Next(BlockingCollection<string> lines, string start)
+        {
+            while (lines.TryTake(out string line, 15000))
+                if (line.StartsWith(start)) return line.Substring(start.Length);
+            throw new TimeoutException("no " + start);
+        }
+
+        /// <summary>
+        /// Clicks the OK button of the message box titled title once it shows (xdotool; 30 s at most).
+        /// </summary>
+        static void ClickOk(string title)
+        {
+            const string script = "for i in $(seq 150); do for w in $(xdotool search --onlyvisible --name .); do "
+                + "if [ \"$(xdotool getwindowname $w)\" = \"$1\" ]; then eval $(xdotool getwindowgeometry --shell $w); "
+                + "xdotool mousemove $((X + WIDTH / 2)) $((Y + HEIGHT - 22)); sleep 0.3; xdotool click 1 mousemove 0 0; exit 0; fi; done; sleep 0.2; done; exit 1";
+            var psi = new ProcessStartInfo("bash", "-c '" + script + "' bash " + title) { UseShellExecute = false };
+            using (Process p = Process.Start(psi))
+            {
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, "no box " + title);
+            }
+        }
 
         [Fact]
         public void AgentActivatesThenSaysHelloOnItsLink()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int mgmPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var mgm = new HttpListener();
-            mgm.Prefixes.Add($"http://127.0.0.1:{mgmPort}/");
-            mgm.Start();
-            var ws = new TcpListener(IPAddress.Loopback, 0);
-            ws.Start();
-            TestSettings.Use(new Dictionary<string, string> {
-                { "mgmUrl", $"http://127.0.0.1:{mgmPort}/activate" },
-                { "wsUrl", $"ws://127.0.0.1:{((IPEndPoint)ws.LocalEndpoint).Port}/AppToServer/" } });
-            var settings = ng2app.SingletonSession.GetInstance.settingsDictionary;
-            new Thread(ng2app.Ng2Agent.reconnect) { IsBackground = true }.Start();
+            int port = TestSettings.FreePort();
+            var lines = new BlockingCollection<string>();
+            using Process mgm = StartMgm(port, lines);
+            try
+            {
+                TestSettings.Use(new Dictionary<string, string> {
+                    { "mgmUrl", $"http://127.0.0.1:{port}/activate" },
+                    { "wsUrl", $"ws://127.0.0.1:{port}/AppToServer/" } });
+                var settings = ng2app.SingletonSession.GetInstance.settingsDictionary;
+                new Thread(ng2app.Ng2Agent.reconnect) { IsBackground = true }.Start();
 
-            var pending = mgm.BeginGetContext(null, null);
-            Assert.True(pending.AsyncWaitHandle.WaitOne(10000));
-            var post = mgm.EndGetContext(pending);
-            var activation = JObject.Parse(new StreamReader(post.Request.InputStream).ReadToEnd());
-            var reply = Encoding.UTF8.GetBytes("{\"status\":\"OK\"}");
-            post.Response.ContentLength64 = reply.Length;
-            post.Response.OutputStream.Write(reply, 0, reply.Length);
-            post.Response.Close();
-            mgm.Stop();
-            Assert.Equal("Activate-Agent", (string)activation["action"]);
-            Assert.Equal(settings["brno"], (string)activation["brno"]);
-            Assert.Equal(settings["wsno"], (string)activation["wsno"]);
-            Assert.Equal(settings["MachineGUID"], (string)activation["machineGuid"]);
-            Assert.True((bool)activation["reuseMatcherId"]);
+                var activation = JObject.Parse(Next(lines, "ACTIVATE "));
+                Assert.Equal("Activate-Agent", (string)activation["action"]);
+                Assert.Equal(settings["brno"], (string)activation["brno"]);
+                Assert.Equal(settings["wsno"], (string)activation["wsno"]);
+                Assert.Equal(settings["MachineGUID"], (string)activation["machineGuid"]);
+                Assert.True((bool)activation["reuseMatcherId"]);
+                var hello = JObject.Parse(Next(lines, "WS-RECV " + settings["MachineGUID"] + " "));
+                Assert.Equal("Hello", (string)hello["message"]);
+                Assert.Equal(settings["brno"] + settings["wsno"], (string)hello["to"]);
+            }
+            finally { mgm.Kill(); }
+        }
 
-            Assert.True(ws.Server.Poll(10000000, SelectMode.SelectRead));
-            serverLink = ws.AcceptTcpClient();
-            ws.Stop();
-            serverLink.ReceiveTimeout = 10000;
-            var reader = new BinaryReader(serverLink.GetStream());
-            var request = "";
-            while (!request.EndsWith("\r\n\r\n"))
-                request += (char)reader.ReadByte();
-            Assert.StartsWith("GET /AppToServer/" + settings["MachineGUID"] + " ", request);
-            var key = Regex.Match(request, @"Sec-WebSocket-Key: *(\S+)").Groups[1].Value;
-            var accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-            var head = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
-            serverLink.GetStream().Write(head, 0, head.Length);
-            reader.ReadByte();
-            int size = reader.ReadByte() & 127;
-            if (size == 126)
-                size = reader.ReadByte() << 8 | reader.ReadByte();
-            var mask = reader.ReadBytes(4);
-            var data = reader.ReadBytes(size);
-            for (int i = 0; i < size; i++)
-                data[i] ^= mask[i % 4];
-            var hello = JObject.Parse(Encoding.UTF8.GetString(data));
-            Assert.Equal("Hello", (string)hello["message"]);
-            Assert.Equal(settings["brno"] + settings["wsno"], (string)hello["to"]);
+        [Fact]
+        public void ARefusedActivationEndsTheProgramOnceItsBoxIsClosed()
+        {
+            int port = TestSettings.FreePort();
+            var lines = new BlockingCollection<string>();
+            using Process mgm = StartMgm(port, lines);
+            // The tray icon docks in a system tray, as on a desktop.
+            using Process tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 200 --heighttype pixel --height 32 --SetDockType false") { UseShellExecute = false });
+            string run = TestSettings.NewRun("<wsno>99</wsno>", "<wsno></wsno>", ":38080/", ":" + port + "/", "<port>38005</port>", "<port>38097</port>");
+            using Process app = TestSettings.StartProgram(run);
+            try
+            {
+                // The stand-in refuses an empty wsno: the agent's box 連線失敗, then its OK button.
+                ClickOk("啟用");
+                Assert.True(app.WaitForExit(15000), "the program is still running");
+                Assert.Equal(255, app.ExitCode);
+            }
+            finally
+            {
+                if (!app.HasExited) app.Kill();
+                tray.Kill();
+                mgm.Kill();
+                Directory.Delete(run, true);
+            }
         }
     }
 }

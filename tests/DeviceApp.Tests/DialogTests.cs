@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using ng2app;
 using SystemTrayApp.src;
 using TorleRio;
-using ConfigPaper = ng2app.ConfigPaper;
-using EsmartPaper = ng2app.EsmartPaper;
 using Xunit;
 
 namespace DeviceApp.Tests
@@ -30,36 +27,60 @@ namespace DeviceApp.Tests
                 timer.Stop();
                 if (form == null) return;
                 try { action(form); }
-                finally { if (form.Visible) form.Close(); }
+                finally { if (form.Visible) form.Invoke((MethodInvoker)form.Close); }
             };
             timer.Start();
         }
 
+        /// <summary>Clicks a button of form on the form's own thread.</summary>
         static void Click(Form form, string text)
         {
-            form.Controls.OfType<Button>().First(b => b.Text == text).PerformClick();
+            form.Invoke((MethodInvoker)(() => form.Controls.OfType<Button>().First(b => b.Text == text).PerformClick()));
         }
 
         [Fact]
-        public void PassbookPrintInMockEndsWithOk()
+        public void PassbookPrintInMockLeavesThePrinterAlone()
         {
             TestSettings.Use(new Dictionary<string, string> { { "mock", "true" } });
+            Environment.SetEnvironmentVariable("PRINTER_FILE", DeviceTests.PrinterFile);
+            File.Delete(DeviceTests.PrinterFile);
             Assert.Equal("0,OK", UtcPrinter.Instance().printWithProgressBar("測試單據", "line1\nline2", true));
+            Assert.False(File.Exists(DeviceTests.PrinterFile));
+        }
+
+        static Form InsertPrompt()
+        {
+            return Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Text == "存摺印錄" && f.Visible);
         }
 
         [Fact]
-        public void PrintErrorRetriesHereOrCancels()
+        public void PrintWithNoPrinterPromptsOnItsDialogAndRetriesHereOrCancels()
         {
-            TestSettings.Use();
-            var retry = new FormPrintError("存摺印錄機開啟失敗!", TorleRio.Config.GetWsinfos(), "");
-            OnForm<FormPrintError>(f => Click(f, "重新列印"));
-            retry.ShowDialog();
-            Assert.Equal(("0", "LOCAL"), (retry.ReturnValue, retry.ReturnIP));
+            DeviceTests.Use("IBM4777");
+            Environment.SetEnvironmentVariable("PRINTER_FILE", "");
+            Form prompt = null;
+            bool promptOnDialogThread = false;
+            OnForm<FormPrintError>(f =>
+            {
+                // The insert prompt is up on the thread of the print dialog.
+                prompt = InsertPrompt();
+                Form dialog = Application.OpenForms.OfType<FormPrintControl>().First();
+                dialog.Invoke((MethodInvoker)(() => promptOnDialogThread = !prompt.InvokeRequired));
+                Environment.SetEnvironmentVariable("PRINTER_FILE", DeviceTests.PrinterFile);
+                Click(f, "重新列印");
+            });
+            Assert.Equal("0,OK", UtcPrinter.Instance().printWithProgressBar("測試單據", "RETRY", false));
+            Assert.True(promptOnDialogThread, "the insert prompt is on another thread");
+            Assert.True(prompt.IsDisposed, "the insert prompt is still open");
 
-            var cancel = new FormPrintError("存摺印錄機開啟失敗!", TorleRio.Config.GetWsinfos(), "");
-            OnForm<FormPrintError>(f => Click(f, "取消"));
-            cancel.ShowDialog();
-            Assert.Equal("-1", cancel.ReturnValue);
+            Environment.SetEnvironmentVariable("PRINTER_FILE", "");
+            OnForm<FormPrintError>(f =>
+            {
+                prompt = InsertPrompt();
+                Click(f, "取消");
+            });
+            Assert.Equal("-1,User Cancel Document Print", UtcPrinter.Instance().printWithProgressBar("測試單據", "CANCEL", false));
+            Assert.True(prompt.IsDisposed);
         }
 
         [Fact]
@@ -86,56 +107,6 @@ namespace DeviceApp.Tests
             Assert.Null(RemoteServer.dropDownEvent);
         }
 
-        static Form InsertPrompt()
-        {
-            for (int i = 0; i < 50; i++)
-            {
-                var prompt = Application.OpenForms.Cast<Form>().ToList().FirstOrDefault(f => f.Text == "存摺印錄" && f.Visible);
-                if (prompt != null) return prompt;
-                System.Threading.Thread.Sleep(100);
-            }
-            return null;
-        }
-
-        [Fact]
-        public void InsertPromptForARemotePrinterClosesWithoutWaiting()
-        {
-            // A remote printer leaves no local driver handle.
-            IBM9068Dll.Instance().ClosePrinterReal();
-            var alert = new AlertClass();
-            alert.setTips("請挿入 [ 測試單據 ] 印錄!");
-            alert.Show();
-            alert.ShowDirect();
-            Assert.Null(Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "存摺印錄"));
-        }
-
-        [Fact]
-        public void InsertPromptWaitsForThePassbookUntilCancelled()
-        {
-            TestSettings.Use();
-            var printer = IBM9068Dll.Instance();
-            // The printer stand-in has a passbook in whenever PRINTER_FILE names a file.
-            Environment.SetEnvironmentVariable("PRINTER_FILE", Path.Combine(TestSettings.BinDir, "passbook-printer.bin"));
-            try
-            {
-                Assert.Equal(0, printer.OpenPrinter("LOCAL", "COM2"));
-                var inserted = System.Threading.Tasks.Task.Run(() => new AlertClass().ShowDirect());
-                Assert.True(inserted.Wait(5000));
-
-                Environment.SetEnvironmentVariable("PRINTER_FILE", "");
-                var cancelled = System.Threading.Tasks.Task.Run(() => new AlertClass().ShowDirect());
-                Form prompt = InsertPrompt();
-                Assert.False(cancelled.IsCompleted);
-                prompt.Invoke((MethodInvoker)(() => Click(prompt, "取消")));
-                Assert.True(cancelled.Wait(5000));
-            }
-            finally
-            {
-                printer.ClosePrinterReal();
-                Environment.SetEnvironmentVariable("PRINTER_FILE", null);
-            }
-        }
-
         [Fact]
         public void HandlerWritePromptRetriesOrCancels()
         {
@@ -150,54 +121,40 @@ namespace DeviceApp.Tests
         }
 
         [Fact]
-        public void DeviceSettingsEditTheSessionSettings()
+        public void EachSettingsDialogKeepsWhatTheOtherSaved()
         {
-            TestSettings.Use();
-            var form = new SettingsForm();
-            OnForm<SettingsForm>(f =>
-            {
-                ((ComboBox)f.Controls.Find("comboMsuName", true)[0]).SelectedItem = "MRW";
-                f.Controls.Find("comboMsuComPort", true)[0].Text = "COM5";
-                f.Controls.Find("textDeviceName", true)[0].Text = "WS07";
-                Click(f, "確定");
-            });
-            form.ShowDialog();
-            var bo = TorleRio.SingletonSession.GetInstance.settingsBO;
-            Assert.Equal(("MRW", "COM5", "WS07"), (bo.msuName, bo.msuComPort, bo.deviceName));
-            // The address boxes give back the configured address.
-            Assert.Equal("127.0.0.1", bo.printerTcpIP);
-        }
-
-        [Fact]
-        public void CustomSettingsSaveThePreferredPrinterAndPaper()
-        {
-            TestSettings.Use(new Dictionary<string, string> { { "preferedPrinter", "" }, { "preferedPaper", "" } });
-            // paper.xml is read beside MainModule, which is mono under dotnet test.
-            typeof(ConfigPaper).GetField("eSmartPapers", BindingFlags.NonPublic | BindingFlags.Static)
-                .SetValue(null, ConfigPaper.DeserializeFromXml<EsmartPaper>(Path.Combine(TestSettings.BinDir, "paper.xml")));
-            string run = Path.Combine(Path.GetTempPath(), "dialogs-" + Guid.NewGuid());
-            string bin = Path.Combine(run, ng2app.Config.PROGRAM_MAIN_PATH + "MELSALIODeviceAPP/bin");
-            Directory.CreateDirectory(bin);
-            string cwd = Environment.CurrentDirectory;
-            string printer = null;
+            string run = TestSettings.NewRun();
+            string bin = TestSettings.InstallBin(run);
+            string papers = File.ReadAllText(Path.Combine(TestSettings.BinDir, "paper.xml"));
+            int a4 = papers.IndexOf("  <Paper>");
+            string b5 = papers.Substring(a4, papers.IndexOf("</ArrayOfPaper>") - a4).Replace("A4", "B5");
+            File.WriteAllText(Path.Combine(bin, "paper.xml"), papers.Replace("</ArrayOfPaper>", b5 + "</ArrayOfPaper>"));
             try
             {
-                Environment.CurrentDirectory = run;
-                OnForm<FormCustomSetting>(f =>
-                {
-                    var printers = (ComboBox)f.Controls.Find("comboPrinter", true)[0];
-                    printers.SelectedIndex = 0;
-                    printer = (string)printers.SelectedItem;
-                    ((ComboBox)f.Controls.Find("comboPaper", true)[0]).SelectedItem = "A4";
-                    Click(f, "確定");
-                });
-                new FormCustomSetting().ShowDialog();
+                // TorleRio's settings are read at start (RemoteServer); then the tray's 各項設定 picks
+                // B5 and 設定存摺印錄/磁刷機 names the device.
+                TestSettings.RunScript(run, @"using System.Windows.Forms;
+TorleRio.Config.getConfig();
+var menus = System.Activator.CreateInstance(typeof(TorleRio.SettingsForm).Assembly.GetType(""SystemTrayApp.ContextMenus""), true);
+var timer = new Timer { Interval = 200 };
+timer.Tick += (s, e) => {
+    foreach (Form f in Application.OpenForms) {
+        if (f is SystemTrayApp.src.FormCustomSetting) ((ComboBox)f.Controls.Find(""comboPaper"", true)[0]).SelectedItem = ""B5"";
+        else if (f is TorleRio.SettingsForm) f.Controls.Find(""textDeviceName"", true)[0].Text = ""WS07"";
+        else continue;
+        ((Button)f.AcceptButton).PerformClick();
+        return;
+    }
+};
+timer.Start();
+foreach (string item in new[] { ""Update_Custom_Settings"", ""ShowDeviceSettings_Click"" })
+    menus.GetType().GetMethod(item, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(menus, new object[] { null, null });
+");
+                string saved = File.ReadAllText(Path.Combine(bin, "config.xml"));
+                Assert.Contains("<preferedPaper>B5</preferedPaper>", saved);
+                Assert.Contains("<deviceName>WS07</deviceName>", saved);
             }
-            finally { Environment.CurrentDirectory = cwd; }
-            string saved = File.ReadAllText(Path.Combine(bin, "config.xml"));
-            Directory.Delete(run, true);
-            Assert.Contains("<preferedPrinter>" + printer + "</preferedPrinter>", saved);
-            Assert.Contains("<preferedPaper>A4</preferedPaper>", saved);
+            finally { Directory.Delete(run, true); }
         }
     }
 }

@@ -22,15 +22,6 @@ namespace DeviceApp.Tests
     /// </summary>
     public class RemotePrintTests
     {
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         /// <summary>A client of the print service, as IBM9068Dll's remote side connects (the service starts 3 s late).</summary>
         static SslStream Connect(int port, X509CertificateCollection certificates)
         {
@@ -58,7 +49,7 @@ namespace DeviceApp.Tests
         [Fact]
         public void PrintServicePrintsTheFramesOfACertifiedWorkstationAndRefusesOthers()
         {
-            int port = FreePort();
+            int port = TestSettings.FreePort();
             string bin = TestSettings.BinDir, printerFile = Path.Combine(bin, "remote-printer.bin");
             File.Delete(printerFile);
             var certificate = new X509Certificate2(Path.Combine(bin, "torlerio.pfx"), "<certificate-password>");
@@ -100,7 +91,7 @@ namespace DeviceApp.Tests
         {
             // Only the answer: asking (FormPrintError) broadcasts on the subnet of the host name's
             // addresses, which under Mono are the network interfaces' (not loopback) here.
-            int port = FreePort();
+            int port = TestSettings.FreePort();
             TestSettings.Use(new Dictionary<string, string> { { "printerTcpPort", port.ToString() } });
             RemoteServer.startBroadcastService();
             var answered = new WorkstationInfo { wsno = "WS42", ip = "127.0.0.2" };

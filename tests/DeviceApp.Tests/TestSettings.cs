@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -18,6 +21,66 @@ namespace DeviceApp.Tests
     static class TestSettings
     {
         public static string BinDir => AppDomain.CurrentDomain.BaseDirectory;
+        public static string Repo => Path.GetFullPath(Path.Combine(BinDir, "../../../../.."));
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// A run folder holding the install layout that start.sh lays the program out in, with the
+        /// shipped config.xml changed by the (old, new) text pairs.
+        /// </summary>
+        public static string NewRun(params string[] replacements)
+        {
+            string run = Path.Combine(Path.GetTempPath(), "run-" + Guid.NewGuid());
+            string config = File.ReadAllText(Path.Combine(BinDir, "config.xml"));
+            for (int i = 0; i < replacements.Length; i += 2)
+                config = config.Replace(replacements[i], replacements[i + 1]);
+            Directory.CreateDirectory(InstallBin(run));
+            File.WriteAllText(Path.Combine(InstallBin(run), "config.xml"), config);
+            return run;
+        }
+
+        public static string InstallBin(string run) => run + "/" + ng2app.Config.PROGRAM_MAIN_PATH + "MELSALIODeviceAPP/bin";
+
+        /// <summary>The program, started in run by start.sh.</summary>
+        public static Process StartProgram(string run)
+        {
+            var psi = new ProcessStartInfo("bash", Path.Combine(Repo, "start.sh")) { UseShellExecute = false };
+            psi.EnvironmentVariables["RUN_DIR"] = run;
+            return Process.Start(psi);
+        }
+
+        /// <summary>
+        /// Runs C# statements (Mono's csharp.exe) in a process laid out in run as start.sh lays out
+        /// the program, so that its reads and writes beside the main module and under the working
+        /// directory meet in the same files.
+        /// </summary>
+        public static void RunScript(string run, string script)
+        {
+            string bin = InstallBin(run);
+            foreach (string file in Directory.GetFiles(BinDir))
+                if (!File.Exists(Path.Combine(bin, Path.GetFileName(file))))
+                    File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+            File.Copy("/usr/bin/mono-sgen", Path.Combine(bin, "DeviceApp"), true);
+            File.Copy("/usr/lib/mono/4.5/csharp.exe", Path.Combine(bin, "csharp.exe"), true);
+            // The program's binding redirects (its resources need them).
+            File.Copy(Path.Combine(bin, "DeviceApp.exe.config"), Path.Combine(bin, "csharp.exe.config"), true);
+            File.WriteAllText(Path.Combine(run, "script.csx"), script);
+            var psi = new ProcessStartInfo(Path.Combine(bin, "DeviceApp"), "\"" + bin + "/csharp.exe\" \"-r:" + bin + "/DeviceApp.exe\" -r:System.Windows.Forms script.csx")
+            { WorkingDirectory = run, UseShellExecute = false, RedirectStandardInput = true };
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardInput.Close();
+                if (!p.WaitForExit(60000)) p.Kill();
+            }
+        }
 
         /// <summary>
         /// Under Mono every form's BackgroundWorker completion runs on the thread that owns WinForms'

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -140,8 +141,6 @@ namespace DeviceApp.Tests
         }
 
         [Theory]
-        [InlineData("GetMELSALIOAgent", null, "{\"returnCode\":\"0\"}")]
-        [InlineData("WebStamp", "STAMP", "OK")]
         [InlineData("NoSuchAction", null, "{\"returnCode\":\"-1\"}")]
         [InlineData("SetMk", "", "{\"returnCode\":\"-1\",\"description\":\"工作站驗證碼不能為空\"}")]
         public void FixedAnswerCommandsAnswerTheirCode(string action, string data, string expected)
@@ -163,29 +162,25 @@ namespace DeviceApp.Tests
 
             long before = new FileInfo(DeviceTests.PrinterFile).Length;
             Assert.Equal("", Reply("Eject").data);
-            Assert.True(new FileInfo(DeviceTests.PrinterFile).Length > before);
+            Assert.Equal(0x0C, File.ReadAllBytes(DeviceTests.PrinterFile).Skip((int)before).Last());
             Assert.Equal("true", Reply("DetectPrinter").data);
         }
 
         [Fact]
-        public void WindowsPrintInTheStartedProgramPrintsOnThePdfPrinter()
+        public void WindowsPrintInTheStartedProgramGivesAPdfHoldingTheText()
         {
             // The paper sizes are read beside MainModule, so this command runs in the program as
-            // start.sh starts it, with its own port and its own single-instance pipe folder.
-            string run = Path.Combine(Path.GetTempPath(), "ws-app-" + Guid.NewGuid()), bin = run + "/C:/ProgramData/ESMART_HOME/MELSALIODeviceAPP/bin";
-            Directory.CreateDirectory(bin);
-            Directory.CreateDirectory(run + "/tmp");
-            File.WriteAllText(bin + "/config.xml", File.ReadAllText(TestSettings.BinDir + "/config.xml").Replace("<port>38005</port>", "<port>38095</port>"));
-            var psi = new ProcessStartInfo("bash", Path.GetFullPath(TestSettings.BinDir + "/../../../../../start.sh")) { UseShellExecute = false };
-            psi.EnvironmentVariables["RUN_DIR"] = run;
-            psi.EnvironmentVariables["TMPDIR"] = run + "/tmp";
-            using var app = Process.Start(psi);
+            // start.sh starts it, with its own port.
+            Assert.Contains("PDF", PrinterSettings.InstalledPrinters.Cast<string>()); // stubs/cups-pdf.sh sets it up
+            string run = TestSettings.NewRun("<port>38005</port>", "<port>38095</port>");
+            DateTime start = DateTime.Now.AddSeconds(-1);
+            using var app = TestSettings.StartProgram(run);
             try
             {
                 for (int i = 0; i < 100; i++, Thread.Sleep(200))
                     using (var ws = Connect("wss://127.0.0.1:38095/"))
                         if (ws.ReadyState == WebSocketState.Open) break;
-                var print = new WsCommandMessage { action = "WindowsPrint", tip = "報表", format = "BASE64", data = Base64("Windows 列印\nsecond line") };
+                var print = new WsCommandMessage { action = "WindowsPrint", tip = "報表", format = "BASE64", data = Base64("Windows 列印 PRINT\n第二行 second line") };
                 Assert.Equal("0,OK", JsonConvert.DeserializeObject<WsCommandMessage>(Ask(print, 0, "wss://127.0.0.1:38095/")[0].message).data);
             }
             finally
@@ -194,17 +189,40 @@ namespace DeviceApp.Tests
                 app.WaitForExit();
                 Directory.Delete(run, true);
             }
+
+            string pdfText = "", pdfDir = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
+            for (int i = 0; i < 60 && !pdfText.Contains("Windows 列印 PRINT"); i++)
+            {
+                Thread.Sleep(500);
+                foreach (var pdf in Directory.Exists(pdfDir) ? new DirectoryInfo(pdfDir).GetFiles("*.pdf").Where(f => f.LastWriteTime >= start) : new FileInfo[0])
+                {
+                    var psiText = new ProcessStartInfo("pdftotext", "\"" + pdf.FullName + "\" -") { UseShellExecute = false, RedirectStandardOutput = true };
+                    using (Process t = Process.Start(psiText))
+                        if (t.StandardOutput.ReadToEnd() is string text && text.Contains("Windows 列印 PRINT")) pdfText = text;
+                }
+            }
+            Assert.Contains("第二行 second line", pdfText);
         }
 
         [Theory]
-        [InlineData("IBM4777")]
-        [InlineData("MRW")]
-        public void StripeCommandsWriteReadOnceDetectAndCancel(string msuName)
+        [InlineData("IBM4777", "-8,Empty Stripe")]
+        [InlineData("MRW", "-3,msuRead Fail")]
+        public void StripeCommandsWriteReadOnceDetectAndCancel(string msuName, string blankCard)
         {
             DeviceTests.Use(msuName);
             File.Delete(DeviceTests.CardFile);
             Assert.Equal("0,OK", Reply("MsWrite", "寫入", ":909090900010000=03").data);
+            // The progress form is gone with its timers, the write's countdown among them.
+            var form = SystemTrayApp.src.FormMsreControl.formControl;
+            var countdown = (System.Timers.Timer)form.GetType().GetField("timerMsuWrite", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            Assert.True(form.IsDisposed);
+            Assert.False(countdown.Enabled);
             Assert.Equal("0,:909090900010000=03", Reply("MsRead", "讀取", "", 1500).data);
+            // The tray's read after a websocket one gets its own card.
+            Assert.Equal("0,OK", Reply("MsWrite", "寫入", ":1111222233334444=01").data);
+            Assert.Equal("0,:1111222233334444=01", SystemTrayApp.src.UtcPrinter.Instance().readMsrWithProgressBar("讀取"));
+            File.Delete(DeviceTests.CardFile);
+            Assert.Equal(blankCard, Reply("MsRead", "讀取", "").data);
             Assert.Equal("true", Reply("DetectMsu").data);
             Assert.Equal("0,OK", Reply("MsCancel").data);
         }

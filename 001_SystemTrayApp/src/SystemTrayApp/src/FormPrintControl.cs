@@ -8,8 +8,8 @@ namespace SystemTrayApp.src
 {
     /// <summary>
     /// Progress dialog of a passbook print: UtcPrinter.print runs on the background worker while
-    /// the form shows tips and a bar that rises each second. The worker's insert prompt (AlertClass)
-    /// is shown on this form's thread, its open-failure prompt (FormPrintError) from the worker.
+    /// the form shows tips and a bar that rises each second. The prompts of the print (AlertClass,
+    /// FormPrintError) are shown on this form's thread.
     /// </summary>
     public class FormPrintControl : Form
     {
@@ -47,6 +47,13 @@ namespace SystemTrayApp.src
             // The caller sets tips, buf and bCancelable before showing the form.
             labelMessage.Text = tips;
             buttonCancel.Visible = bCancelable;
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            // The print starts once the form is up, when its thread is known to the prompts that
+            // the print shows on it (AlertClass).
             backgroundWorker1.RunWorkerAsync();
         }
 

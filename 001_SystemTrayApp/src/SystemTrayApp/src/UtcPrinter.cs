@@ -368,7 +368,8 @@ namespace SystemTrayApp.src
 
                         FormPrintError f_print_error = new FormPrintError(messageShow, wsinfolist, buf);
                         f_print_error.StartPosition = FormStartPosition.CenterScreen;
-                        DialogResult result = f_print_error.ShowDialog();
+                        // Shown on the thread of the print dialog, as the insert prompt (AlertClass).
+                        DialogResult result = (DialogResult)AlertClass.owner.Invoke(new Func<DialogResult>(f_print_error.ShowDialog));
                         if (result == DialogResult.OK)
                         {
                             string sResult = f_print_error.ReturnValue;
