@@ -36,11 +36,7 @@ namespace SystemTrayApp
             // removed here, and not later by its finalizer (which hangs Mono), on the thread that
             // shows it, whichever thread exits (Ng2Agent exits from a worker).
             SynchronizationContext ui = SynchronizationContext.Current;
-            Thread uiThread = Thread.CurrentThread;
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
-            {
-                if (Thread.CurrentThread == uiThread) ni.Dispose(); else ui.Send(state => ni.Dispose(), null);
-            };
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => ui.Send(state => ni.Dispose(), null);
 
         }
 
