@@ -60,9 +60,10 @@ namespace DeviceApp.Tests
         /// <summary>
         /// Runs C# statements (Mono's csharp.exe) in a process laid out in run as start.sh lays out
         /// the program, so that its reads and writes beside the main module and under the working
-        /// directory meet in the same files.
+        /// directory meet in the same files. Gives back whether it ended within wait milliseconds
+        /// (it is ended then).
         /// </summary>
-        public static void RunScript(string run, string script)
+        public static bool RunScript(string run, string script, int wait = 60000)
         {
             string bin = InstallBin(run);
             foreach (string file in Directory.GetFiles(BinDir))
@@ -78,7 +79,9 @@ namespace DeviceApp.Tests
             using (Process p = Process.Start(psi))
             {
                 p.StandardInput.Close();
-                if (!p.WaitForExit(60000)) p.Kill();
+                if (p.WaitForExit(wait)) return true;
+                p.Kill();
+                return false;
             }
         }
 
