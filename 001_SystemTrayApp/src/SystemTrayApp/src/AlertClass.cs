@@ -16,8 +16,8 @@ namespace SystemTrayApp.src
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(AlertClass));
         /// <summary>
-        /// The dialog whose thread shows the prompts of print on this thread: FormPrintControl sets
-        /// it on its worker.
+        /// The print dialog of the print that runs on this thread; its thread shows the print's
+        /// prompts (this one and UtcPrinter's FormPrintError). FormPrintControl sets it on its worker.
         /// </summary>
         [ThreadStatic] internal static Control owner;
         private string tips = "";
