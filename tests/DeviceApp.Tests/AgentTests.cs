@@ -79,8 +79,7 @@ namespace DeviceApp.Tests
         public void ARefusedActivationEndsTheProgramOnceItsBoxIsClosed()
         {
             int port = TestSettings.FreePort();
-            var lines = new BlockingCollection<string>();
-            using Process mgm = StartMgm(port, lines);
+            using Process mgm = StartMgm(port, new BlockingCollection<string>());
             // The tray icon docks in a system tray, as on a desktop.
             using Process tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 200 --heighttype pixel --height 32 --SetDockType false") { UseShellExecute = false });
             string run = TestSettings.NewRun("<wsno>99</wsno>", "<wsno></wsno>", ":38080/", ":" + port + "/", "<port>38005</port>", "<port>38097</port>");
