@@ -32,22 +32,6 @@ namespace DeviceApp.Tests
             throw new TimeoutException("no " + start);
         }
 
-        /// <summary>
-        /// Clicks the OK button of the message box titled title once it shows (xdotool; 30 s at most).
-        /// </summary>
-        static void ClickOk(string title)
-        {
-            const string script = "for i in $(seq 150); do for w in $(xdotool search --onlyvisible --name .); do "
-                + "if [ \"$(xdotool getwindowname $w)\" = \"$1\" ]; then eval $(xdotool getwindowgeometry --shell $w); "
-                + "xdotool mousemove $((X + WIDTH / 2)) $((Y + HEIGHT - 22)); sleep 0.3; xdotool click 1 mousemove 0 0; exit 0; fi; done; sleep 0.2; done; exit 1";
-            var psi = new ProcessStartInfo("bash", "-c '" + script + "' bash " + title) { UseShellExecute = false };
-            using (Process p = Process.Start(psi))
-            {
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, "no box " + title);
-            }
-        }
-
         [Fact]
         public void AgentActivatesThenSaysHelloOnItsLink()
         {
@@ -80,14 +64,13 @@ namespace DeviceApp.Tests
         {
             int port = TestSettings.FreePort();
             using Process mgm = StartMgm(port, new BlockingCollection<string>());
-            // The tray icon docks in a system tray, as on a desktop.
-            using Process tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 200 --heighttype pixel --height 32 --SetDockType false") { UseShellExecute = false });
+            using Process tray = TestSettings.StartTray();
             string run = TestSettings.NewRun("<wsno>99</wsno>", "<wsno></wsno>", ":38080/", ":" + port + "/", "<port>38005</port>", "<port>38097</port>");
             using Process app = TestSettings.StartProgram(run);
             try
             {
                 // The stand-in refuses an empty wsno: the agent's box 連線失敗, then its OK button.
-                ClickOk("啟用");
+                TestSettings.Click("啟用", "X + WIDTH / 2", "Y + HEIGHT - 22");
                 Assert.True(app.WaitForExit(15000), "the program is still running");
                 Assert.Equal(255, app.ExitCode);
             }

@@ -57,6 +57,32 @@ namespace DeviceApp.Tests
             return Process.Start(psi);
         }
 
+        /// <summary>The system tray that the program's icon docks in, as on a desktop (the README's trayer).</summary>
+        public static Process StartTray() => Process.Start(new ProcessStartInfo("trayer", "--edge top --align right --widthtype pixel --width 200 --heighttype pixel --height 32 --SetDockType false") { UseShellExecute = false });
+
+        /// <summary>Runs a bash script with the arguments; gives back whether it ended with 0.</summary>
+        public static bool Bash(string script, params string[] args)
+        {
+            var psi = new ProcessStartInfo("bash", "-c '" + script + "' bash " + string.Join(" ", args)) { UseShellExecute = false };
+            using (Process p = Process.Start(psi))
+            {
+                p.WaitForExit();
+                return p.ExitCode == 0;
+            }
+        }
+
+        /// <summary>
+        /// Clicks at (x, y) once the window titled title shows (30 s at most): bash arithmetic on the
+        /// window's X, Y, WIDTH and HEIGHT (xdotool). Trayer's window is "panel".
+        /// </summary>
+        public static void Click(string title, string x, string y, int button = 1)
+        {
+            string script = "for i in $(seq 150); do for w in $(xdotool search --onlyvisible --name .); do "
+                + "if [ \"$(xdotool getwindowname $w)\" = \"$1\" ]; then eval $(xdotool getwindowgeometry --shell $w); "
+                + "xdotool mousemove $((" + x + ")) $((" + y + ")); sleep 0.3; xdotool click " + button + " mousemove 0 0; exit 0; fi; done; sleep 0.2; done; exit 1";
+            Xunit.Assert.True(Bash(script, title), "no window " + title);
+        }
+
         /// <summary>
         /// Runs C# statements (Mono's csharp.exe) in a process laid out in run as start.sh lays out
         /// the program, so that its reads and writes beside the main module and under the working

@@ -1,5 +1,9 @@
+using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DeviceApp.Tests
@@ -47,6 +51,45 @@ menus.GetType().GetMethod(""SwitchOffTWCA_DLL_Click"", System.Reflection.Binding
                 Assert.True(File.Exists(run + "/restarted"), "no new program");
             }
             finally { Directory.Delete(run, true); }
+        }
+
+        [Fact]
+        public void LogWindowShowsWhatArrivesOnUdpAndExitEndsTheProgram()
+        {
+            using Process tray = TestSettings.StartTray();
+            string run = TestSettings.NewRun("<port>38005</port>", "<port>38094</port>");
+            using Process app = TestSettings.StartProgram(run);
+            // The tray icon's right click opens the menu; the item at y (in trayer's panel).
+            void Menu(string y)
+            {
+                TestSettings.Click("panel", "X + WIDTH - 13", "Y + 13", 3);
+                Thread.Sleep(1000);
+                TestSettings.Click("panel", "X + WIDTH - 174", y);
+            }
+            try
+            {
+                // The menu's listener on UDP 10000 gets two lines, then 顯示執行紀錄 (the menu's first
+                // item) shows them, and the window's Copy hands them on.
+                Assert.True(TestSettings.Bash("for i in $(seq 150); do ss -Hlun sport = :10000 | grep -q . && exit 0; sleep 0.2; done; exit 1"), "no listener");
+                using (var udp = new UdpClient())
+                    foreach (string line in new[] { "遠端 第一行 remote one\r\n", "remote two\r\n" })
+                        udp.Send(Encoding.UTF8.GetBytes(line), Encoding.UTF8.GetByteCount(line), "127.0.0.1", 10000);
+                Menu("Y + 27");
+                TestSettings.Click("執行日誌檢視", "X + 429", "Y + HEIGHT - 16");
+                Thread.Sleep(500);
+                Assert.Equal("遠端 第一行 remote one\r\nremote two\r\n", Clipboard.GetText());
+
+                // Exit, the menu's last item.
+                Menu("Y + 384");
+                Assert.True(app.WaitForExit(15000), "the program is still running");
+                Assert.Equal(0, app.ExitCode);
+            }
+            finally
+            {
+                if (!app.HasExited) app.Kill();
+                tray.Kill();
+                Directory.Delete(run, true);
+            }
         }
     }
 }
