@@ -80,7 +80,7 @@ menus.GetType().GetMethod(""SwitchOffTWCA_DLL_Click"", System.Reflection.Binding
                 Assert.Equal("遠端 第一行 remote one\r\nremote two\r\n", Clipboard.GetText());
 
                 // Exit, the menu's last item.
-                Menu("Y + 384");
+                Menu("Y + 391");
                 Assert.True(app.WaitForExit(15000), "the program is still running");
                 Assert.Equal(0, app.ExitCode);
             }

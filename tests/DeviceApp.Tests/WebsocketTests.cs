@@ -143,6 +143,7 @@ namespace DeviceApp.Tests
         [Theory]
         [InlineData("NoSuchAction", null, "{\"returnCode\":\"-1\"}")]
         [InlineData("SetMk", "", "{\"returnCode\":\"-1\",\"description\":\"工作站驗證碼不能為空\"}")]
+        [InlineData("SetMk", "WS01s3cret", "{\"returnCode\":\"-1\",\"description\":\"工作站驗證碼格式錯誤\"}")]
         public void FixedAnswerCommandsAnswerTheirCode(string action, string data, string expected)
         {
             Assert.Equal(expected, Reply(action, "HOST3", data).data);
@@ -164,6 +165,10 @@ namespace DeviceApp.Tests
             Assert.Equal("", Reply("Eject").data);
             Assert.Equal(0x0C, File.ReadAllBytes(DeviceTests.PrinterFile).Skip((int)before).Last());
             Assert.Equal("true", Reply("DetectPrinter").data);
+
+            // A stripe read while the devices are busy is answered at once.
+            lock (typeof(SystemTrayApp.src.UtcPrinter).GetField("lockPrinter", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+                Assert.Equal("-1,磁刷機開啟失敗!", Reply("MsRead", "讀取", "").data);
         }
 
         [Fact]
@@ -180,7 +185,7 @@ namespace DeviceApp.Tests
                 for (int i = 0; i < 100; i++, Thread.Sleep(200))
                     using (var ws = Connect("wss://127.0.0.1:38095/"))
                         if (ws.ReadyState == WebSocketState.Open) break;
-                var print = new WsCommandMessage { action = "WindowsPrint", tip = "報表", format = "BASE64", data = Base64("Windows 列印 PRINT\n第二行 second line") };
+                var print = new WsCommandMessage { action = "WindowsPrint", tip = "報表", format = "BASE64", data = Base64("Windows 列印 PRINT\n第二行 second line\n\f第二頁 page two") };
                 Assert.Equal("0,OK", JsonConvert.DeserializeObject<WsCommandMessage>(Ask(print, 0, "wss://127.0.0.1:38095/")[0].message).data);
             }
             finally
@@ -202,6 +207,7 @@ namespace DeviceApp.Tests
                 }
             }
             Assert.Contains("第二行 second line", pdfText);
+            Assert.Contains("第二頁 page two", pdfText);
         }
 
         [Theory]

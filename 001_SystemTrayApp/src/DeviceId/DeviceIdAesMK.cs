@@ -30,9 +30,8 @@ namespace DeviceId
         /// <param name="mkey"></param>
         /// <returns></returns>
         public static string SetAES256MK(string host, string mkey) {
-            // mkey is expected as "workstationId:secret", split at the first colon. Without a
-            // colon, IndexOf gives -1 and Substring(0, -1) throws ArgumentOutOfRangeException
-            // after the machine file was created.
+            // mkey is expected as "workstationId:secret", split at the first colon. A key without
+            // a colon is refused, as an empty one, before the workstation file is written.
             CheckHostFileName(host);
             string value = "";
             int workStationSplit = mkey.IndexOf(":");
@@ -54,6 +53,9 @@ namespace DeviceId
             // leaves an empty machine.dat behind.
             if (mkey.Equals("")) {
                 return "工作站驗證碼不能為空";
+            }
+            if (workStationSplit < 0) {
+                return "工作站驗證碼格式錯誤";
             }
 
             projectDir = Config.PROGRAM_MAIN_PATH;

@@ -135,13 +135,22 @@ namespace P11dll
         }
 
         /// <summary>
-        /// Both BSTRs are passed by pointer. The native side sees the PIN as UTF-16 text.
+        /// Both BSTRs are passed by pointer. The native side sees the PIN as UTF-16 text; the PIN's
+        /// copy is cleared when it is freed.
         /// </summary>
         public int Login(string pin)
         {
             var tempPin = Marshal.StringToBSTR(pin);
             var tempPfx = Marshal.StringToBSTR("");
-            return _Login(tempPin, tempPfx);
+            try
+            {
+                return _Login(tempPin, tempPfx);
+            }
+            finally
+            {
+                Marshal.ZeroFreeBSTR(tempPin);
+                Marshal.FreeBSTR(tempPfx);
+            }
         }
 
         public int Logout()
@@ -207,13 +216,27 @@ namespace P11dll
         public int SignPKCS1(string plaintext)
         {
             var temptext = Marshal.StringToBSTR(plaintext);
-            return _SignPKCS1(temptext);
+            try
+            {
+                return _SignPKCS1(temptext);
+            }
+            finally
+            {
+                Marshal.FreeBSTR(temptext);
+            }
         }
 
         public int SignPkcs1Hashed(string plaintext, int dwFlags)
         {
             var temptext = Marshal.StringToBSTR(plaintext);
-            return _SignPkcs1Hashed(temptext, 0);
+            try
+            {
+                return _SignPkcs1Hashed(temptext, dwFlags);
+            }
+            finally
+            {
+                Marshal.FreeBSTR(temptext);
+            }
         }
 
         public string GetPKCS1Data()
@@ -228,7 +251,14 @@ namespace P11dll
         public int SignPKCS7(string plaintext)
         {
             var temptext = Marshal.StringToBSTR(plaintext);
-            return _SignPKCS7(temptext);
+            try
+            {
+                return _SignPKCS7(temptext);
+            }
+            finally
+            {
+                Marshal.FreeBSTR(temptext);
+            }
         }
 
         public string GetPKCS7Data()
@@ -240,7 +270,14 @@ namespace P11dll
         public int VerifyPKCS7(string p7)
         {
             var tempp7 = Marshal.StringToBSTR(p7);
-            return _VerifyPKCS7(tempp7);
+            try
+            {
+                return _VerifyPKCS7(tempp7);
+            }
+            finally
+            {
+                Marshal.FreeBSTR(tempp7);
+            }
         }
 
         public string GetGPKICardNo()

@@ -86,6 +86,7 @@ namespace SystemTrayApp
             menu.Items.Add(item);
 
             // MSRE
+            sep = new ToolStripSeparator();
             menu.Items.Add(sep);
 
             item = new ToolStripMenuItem();
@@ -157,7 +158,14 @@ namespace SystemTrayApp
 
             Task.Factory.StartNew(() =>
             {
-                UDPListen();
+                try
+                {
+                    UDPListen();
+                }
+                catch (Exception e)
+                {
+                    logger.Error("UDPListen", e);
+                }
             });
 
             //當開啟 Websocket，client 端會依照設定檔進行對應 Device 的連線動作。
@@ -414,6 +422,7 @@ namespace SystemTrayApp
             catch (Exception ex)
             {
                 logger.Error("passbook-test失敗", ex);
+                FlexibleMessageBox.Show("測試列印失敗。", "DeviceApp", MessageBoxButtons.OK);
             }
 
 
@@ -451,6 +460,7 @@ namespace SystemTrayApp
             catch (Exception ex)
             {
                 logger.Error("passbook-cover-test失敗", ex);
+                FlexibleMessageBox.Show("測試列印失敗。", "DeviceApp", MessageBoxButtons.OK);
             }
 
 
@@ -475,6 +485,7 @@ namespace SystemTrayApp
             catch (Exception ex)
             {
                 logger.Error("windows-test失敗", ex);
+                FlexibleMessageBox.Show("測試列印失敗。", "DeviceApp", MessageBoxButtons.OK);
             }
         }
 

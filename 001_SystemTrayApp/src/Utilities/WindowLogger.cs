@@ -71,6 +71,7 @@ namespace Utilities
                     errorForm.Height = baseForm.Height;
                     errorForm.Left = baseForm.Left;
                     errorForm.Top = baseForm.Top;
+                    errorForm.StartPosition = FormStartPosition.Manual;
                 }
             }
 
@@ -82,7 +83,8 @@ namespace Utilities
                 errorForm.Height = DefaultHeight;
             }
 
-            errorForm.StartPosition = FormStartPosition.CenterScreen;
+            if (errorForm.StartPosition != FormStartPosition.Manual)
+                errorForm.StartPosition = FormStartPosition.CenterScreen;
             errorForm.TopLevel = true;
             errorForm.TopMost = true;
             errorForm.ShowInTaskbar = false;
@@ -251,7 +253,7 @@ namespace Utilities
             Action action = () =>
             {
                 errorBox.Text = text ?? string.Empty;
-                TrimLog();
+                TrimLog(text);
                 errorBox.SelectionStart = errorBox.TextLength;
                 errorBox.ScrollToCaret();
                 errorBox.Update();
@@ -278,9 +280,10 @@ namespace Utilities
 
         /// <summary>
         /// Keeps only the newest 500 lines and writes them back to logext as well, so Copy and
-        /// Refresh match what is shown. For example, 620 lines skip the first 120.
+        /// Refresh match what is shown. For example, 620 lines skip the first 120. logext is
+        /// replaced only while it still holds the text shown, so lines appended since are kept.
         /// </summary>
-        private void TrimLog()
+        private void TrimLog(string text)
         {
             var lines = errorBox.Lines;
             if (lines.Length <= MaxLines)
@@ -288,7 +291,7 @@ namespace Utilities
 
             var trimmed = lines.Skip(lines.Length - MaxLines).ToArray();
             errorBox.Lines = trimmed;
-            logext = string.Join("\r\n", trimmed);
+            System.Threading.Interlocked.CompareExchange(ref logext, string.Join("\r\n", trimmed), text);
         }
     }
 }

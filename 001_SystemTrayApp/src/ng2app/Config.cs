@@ -127,9 +127,11 @@ namespace ng2app
         public static ConcurrentDictionary<string, string> getConfig()
         {
             SingletonSession ss = SingletonSession.GetInstance;
-            if (ss.settingsDictionary == null)
-                ss.settingsDictionary = readFile();
-            return ss.settingsDictionary;
+            // Read once into a local: resetConfig and SaveFile clear the field without this lock.
+            var dict = ss.settingsDictionary;
+            if (dict == null)
+                ss.settingsDictionary = dict = readFile();
+            return dict;
         }
 
         /// <summary>
@@ -142,7 +144,7 @@ namespace ng2app
             var path = Process.GetCurrentProcess().MainModule.FileName;
             var dir = Path.GetDirectoryName(path);
             logger.Info("Load config.xml from " + dir);
-            TextReader reader = new StreamReader(dir + "/config.xml");
+            using TextReader reader = new StreamReader(dir + "/config.xml");
             logger.Info("Load config.xml ok ");
             XmlSerializer deserializer = new XmlSerializer(typeof(Settings));
             ss.settingsBO = (Settings)deserializer.Deserialize(reader);

@@ -28,7 +28,9 @@ namespace ng2app
         }
         public override void Close()
         {
-            Flush();
+            // Text already printed by an earlier Flush is not printed again as an empty job.
+            if (GetStringBuilder().Length > 0)
+                Flush();
             base.Close();
         }
         /// <summary>
@@ -105,14 +107,17 @@ namespace ng2app
                     result = ex.Message;
                 }
             }
+            printDocument.Dispose();
+            font1.Dispose();
             base.Flush();
         }
 
         void OnBeginPrint(object sender, PrintEventArgs e)
         {
             // Called once per job. It splits on "\n" and strips the "\r", so CRLF and LF input
-            // print the same.
+            // print the same. Each job starts at its first line.
             lines = this.ToString().Split('\n');
+            linesPrinted = 0;
             int i = 0;
             foreach (string s in lines)
             {
@@ -150,10 +155,12 @@ namespace ng2app
                 while (linesPrinted < lines.Length)
                 {
                     string line = lines[linesPrinted];
-                    // 換頁控制碼 \x0C (Form Feed)、<ff>
+                    // 換頁控制碼 \x0C (Form Feed)、<ff>; text after the code starts the next page.
                     if (line.StartsWith("\x0C") || line.StartsWith("<ff>"))
                     {
-                        linesPrinted++;
+                        lines[linesPrinted] = line.Substring(line.StartsWith("<ff>") ? 4 : 1);
+                        if (lines[linesPrinted].Length == 0)
+                            linesPrinted++;
                         e.HasMorePages = linesPrinted < lines.Length;
                         return;
                     }

@@ -88,10 +88,10 @@ namespace ng2app
 
                 // GetResponse throws a WebException for non-2xx statuses, so error replies take
                 // the retry path and never reach the status check.
-                var response = webRequest.GetResponse();
+                using var response = webRequest.GetResponse();
                 logger.Debug("Ng2Agent activateAgent RECV StatusCode:" + ((HttpWebResponse)response).StatusCode.ToString());
-                var res = response.GetResponseStream();
-                StreamReader sr = new StreamReader(res);
+                using var res = response.GetResponseStream();
+                using StreamReader sr = new StreamReader(res);
                 string content = sr.ReadToEnd();
                 logger.Debug("Ng2Agent activateAgent RECV:" + content);
                 sr.Close();
@@ -151,11 +151,16 @@ namespace ng2app
 
             };
             // Every close, including a failed Connect, runs a full reactivation and opens a new
-            // socket after 10 seconds. The old socket is not closed or detached.
+            // socket after 10 seconds, on a thread of its own: a failed Connect raises this on the
+            // connecting thread, and the reconnects would otherwise nest on its stack. The old
+            // socket is not closed or detached.
             appToServletWebsocket.OnClose += (sender, e) => {
                 logger.Info("Ng2Agent Websocket Closed, reconnecting ....:" + e);
-                Thread.Sleep(10000);
-                reconnect();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    Thread.Sleep(10000);
+                    reconnect();
+                });
             };
             appToServletWebsocket.Connect();
             WsMessage wsMessage = new WsMessage();

@@ -6,7 +6,7 @@ namespace ng2app
     {
         static readonly log4net.ILog logger = log4net.LogManager.GetLogger(typeof(PrinterBase));
         /// <summary>
-        /// Starts at index 1, so the first line of buf, whatever it holds, is never printed.
+        /// Prints every line of buf; "ok", or the print error that the writer recorded.
         /// waterMark is not used.
         /// </summary>
         public static string WindowsPrint(string printername, string waterMark, string buf)
@@ -14,12 +14,12 @@ namespace ng2app
             LPrintWriter lpw = new LPrintWriter(printername);
             var lines = StringExtension.Split(buf, "\n");
             lpw.TextColor = System.Drawing.Color.Black;
-            for (int i = 1; i < lines.Length; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
                 lpw.WriteLine(lines[i]);
             }
             lpw.Close();
-            return "ok";
+            return "".Equals(lpw.result) ? "ok" : lpw.result;
         }
 
         /// <summary>

@@ -110,12 +110,12 @@ namespace SystemTrayApp.src
             try
             {
                 logger.Info("invokeFromWorker action="+action);
-                this.TopMost = false;
                 // This goes to the static formControl, which is the most recently constructed
                 // instance and not necessarily this one. Invoke blocks the worker until the UI
                 // thread has run the call.
                 formControl.Invoke((MethodInvoker)(() =>
                 {
+                    this.TopMost = false;
                     // GetMethod(string) finds only public methods, so the target must stay public
                     // and keep this exact name. A missing name gives a null here; the exception
                     // travels back through Invoke and is only logged at Debug level, so a renamed
@@ -187,7 +187,7 @@ namespace SystemTrayApp.src
                                 }
                                 else if (rtnValue.Equals("0"))
                                 {
-
+                                    times++;
                                     invokeFromWorker("setNormalFromWindow");
                                     openResult = dllmsu.OpenMsu("LOCAL", msuComPort);
                                     if (openResult == 0)
@@ -704,7 +704,7 @@ namespace SystemTrayApp.src
                         break;
                     }
                 }
-                FormMsuError2 f = new FormMsuError2();
+                using FormMsuError2 f = new FormMsuError2();
                 f.StartPosition = FormStartPosition.CenterScreen;
                 System.Windows.Forms.DialogResult Result = f.ShowDialog();
 
@@ -714,7 +714,7 @@ namespace SystemTrayApp.src
             }
             else
             {
-                FormMsuError f = new FormMsuError(errorMessage);
+                using FormMsuError f = new FormMsuError(errorMessage);
                 f.StartPosition = FormStartPosition.CenterScreen;
                 f.BringToFront();
                 System.Windows.Forms.DialogResult Result = f.ShowDialog();

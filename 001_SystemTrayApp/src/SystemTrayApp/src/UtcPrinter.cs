@@ -474,8 +474,8 @@ namespace SystemTrayApp.src
 
         /// <summary>
         /// Starts a stripe read on a background thread and returns at once; the result goes back
-        /// over the websocket. If the lock is not free within 500 ms, the request is dropped and no
-        /// reply is sent.
+        /// over the websocket. If the lock is not free within 500 ms, the request is answered at
+        /// once with the open failure.
         /// </summary>
         public void ms_read(string tips, string buf, StaWebsocketController ws, WsMessage wsmsg)
         {
@@ -484,20 +484,30 @@ namespace SystemTrayApp.src
             {
                 try
                 {
-                    // These statics hand the request to the worker thread; a later request
-                    // overwrites them, including the values a running read still needs.
-                    asyncWs = ws;
-                    asyncWsmsg = wsmsg;
-                    asyncWsinfo = buf;
-                    asyncTips = tips;
-                    asyncMsdata = "";
-                    msReadThread = new Thread(new ThreadStart(ms_readImpl));
+                    // These statics hand the request to the worker thread, which sets them once it
+                    // holds the lock, so a later request waits for the read before it.
+                    msReadThread = new Thread(() =>
+                    {
+                        lock (lockPrinter)
+                        {
+                            asyncWs = ws;
+                            asyncWsmsg = wsmsg;
+                            asyncWsinfo = buf;
+                            asyncTips = tips;
+                            asyncMsdata = "";
+                            ms_readImpl();
+                        }
+                    });
                     msReadThread.Start();
                 }
                 finally
                 {
                     Monitor.Exit(lockPrinter);
                 }
+            }
+            else
+            {
+                ws.asyncSend(ResponseText(wsmsg, tips, "-1," + "磁刷機開啟失敗!"));
             }
             logger.Debug("MS_Read Exit");
         }
@@ -595,6 +605,8 @@ namespace SystemTrayApp.src
                 {
                     logger.Error("MSREAD: -2,磁刷機開啟失敗!", e);
                     string sResultMessage = "-2," + "磁刷機開啟失敗!";
+                    if ("IBM4777".Equals(ng2app.Config.getConfig()["msuName"])) TorleRio.IBM4777Dll.Instance().CloseMsu();
+                    else TorleRio.PromagMrwDll.Instance().CloseMsu();
 
                     if (asyncWs == null)
                     {
@@ -793,13 +805,15 @@ namespace SystemTrayApp.src
                 var iBM9068Dll = TorleRio.IBM9068Dll.Instance();
 
                 int iResultFromPrint = 0;
-                // This does not check the open result.
                 string com = config["printerComPort"];
                 logger.Debug("print: OpenPrinter()" + com);
 
                 iResultFromPrint = iBM9068Dll.OpenPrinter("LOCAL", com);    // 本地端連接
 
-                iBM9068Dll.ParseContext("&EJT&");
+                if (iResultFromPrint == 0)
+                {
+                    iBM9068Dll.ParseContext("&EJT&");
+                }
                 iBM9068Dll.ClosePrinter();     // 關閉連線
             }
             return "";
