@@ -3,10 +3,12 @@
  * The printer is attached when the environment variable PRINTER_FILE names a file: every byte
  * PrtWriteDevice receives is appended to that file, and a passbook is always in the slot
  * (status[0] bit value 8). With PRINTER_FILE unset or empty, opening fails with 1294, "No such
- * device name exists on this system", which IBM9068Dll.checkRC knows. */
+ * device name exists on this system", which IBM9068Dll.checkRC knows. With PRINTER_COVER set, the
+ * cover is open: the status query answers 1292. */
 #include <stdio.h>
 #include <stdlib.h>
 
+#define RC_COVER_OPEN 1292
 #define RC_NO_DEVICE 1294
 #define RC_HARDWARE 1295
 #define RC_IN_TRANSACTION 1299
@@ -62,6 +64,8 @@ unsigned short PrtDeviceStatus(int handle, unsigned short device, unsigned int w
 {
     if (!opened || handle != 1)
         return RC_NO_DEVICE;
+    if (getenv("PRINTER_COVER") && *getenv("PRINTER_COVER"))
+        return RC_COVER_OPEN;
     for (int i = 0; i < *count; i++)
         status[i] = 0;
     if (*count > 0 && printer_file())

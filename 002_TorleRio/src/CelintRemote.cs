@@ -30,7 +30,8 @@ namespace TorleRio
     {
       string moc = Config.getConfig()["printerName"];
 
-      Thread udpThread = new Thread(new ThreadStart(udpBroadcastService));
+      // Background threads, so that they do not keep the process alive once the program ends.
+      Thread udpThread = new Thread(new ThreadStart(udpBroadcastService)) { IsBackground = true };
       udpThread.Start();
     }
 
@@ -133,7 +134,16 @@ namespace TorleRio
       String remoteAddr = "";
       while (true)
       {
-        count = (int)socket.ReceiveFrom(bytes, ref receiveEndpoint);
+        try
+        {
+          count = (int)socket.ReceiveFrom(bytes, ref receiveEndpoint);
+        }
+        catch (SocketException e)
+        {
+          // A datagram larger than the buffer; the service goes on with the next one.
+          logger.Debug("Broadcast UDP receive " + e.Message);
+          continue;
+        }
         receivedText = Encoding.UTF8.GetString(bytes, 0, count);
         remoteAddr = ((IPEndPoint)((object)receiveEndpoint)).Address.ToString();
         String received = String.Format("Broadcast UDP received: {0} from: {1}", receivedText, remoteAddr);
@@ -143,7 +153,7 @@ namespace TorleRio
           if (receivedText.Equals("FindMelsalioDeviceApp"))
           {
             IPEndPoint remote = new IPEndPoint(IPAddress.Parse(remoteAddr), Int32.Parse(tcpPort));
-            Socket serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            using Socket serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             byte[] sendbuf = Encoding.UTF8.GetBytes(Config.getConfig()["deviceName"]);
             if (sendbuf.Length!=0) serverSocket.SendTo(sendbuf, remote);
           } else
@@ -202,7 +212,7 @@ namespace TorleRio
     {
       String deviceName = Config.getConfig()["printerName"];
 
-      tcpThread = new Thread(new ThreadStart(StartSecureListeningIBM9068));
+      tcpThread = new Thread(new ThreadStart(StartSecureListeningIBM9068)) { IsBackground = true };
       bForceAbort = false;
       tcpThread.Start();
     }
@@ -277,7 +287,7 @@ namespace TorleRio
         IPEndPoint localEndPoint = new IPEndPoint(ipAddress, Int32.Parse(tcpPort));
 
         // Create a TCP/IP  socket.
-        Socket sender = new Socket(ipAddress.AddressFamily,
+        using Socket sender = new Socket(ipAddress.AddressFamily,
             SocketType.Stream, ProtocolType.Tcp);
 
         // Connect the socket to the remote endpoint. Catch any errors.
@@ -358,6 +368,7 @@ namespace TorleRio
         {
           logger.Debug("Unexpected exception : " + e.ToString());
         }
+        sender.Close();
 
       }
       catch (Exception e)
@@ -442,9 +453,9 @@ namespace TorleRio
           {
             sslStream.AuthenticateAsServer(serverCertificate, clientCertificateRequired: true, enabledSslProtocols: SslProtocols.Tls12, checkCertificateRevocation: false);
           }
-          catch (AuthenticationException sslError)
+          catch (Exception sslError) when (sslError is AuthenticationException || sslError is System.IO.IOException)
           {
-            // 鉴权失败程序从监听开始重新进行
+            // 鉴权失败或連線中斷，程序从监听开始重新进行
             handler.Close();
 
             logger.Debug("Close IBM9068 Socket " + sslError.Message);
@@ -465,34 +476,46 @@ namespace TorleRio
             logger.Debug("Close IBM9068 Socket");
           } else
           {
-            while (true)
+            try
             {
-              if (bForceAbort) break;
-              int bytesRec = secureSocketRead(sslStream, bytes, bytes.Length);
-              if (bytesRec == 0) break;
-              string msg = Encoding.UTF8.GetString(bytes, 0, bytesRec);
-              if (msg.StartsWith("INIT"))
+              while (true)
               {
-                sslStream.Write(ackbuffer);
-              }
-              else if (msg.StartsWith("PRNT"))
-              {
-                String context = msg.Substring(4);
-
-                if (ibmprinter.ParseContext(context))
+                if (bForceAbort) break;
+                int bytesRec = secureSocketRead(sslStream, bytes, bytes.Length);
+                if (bytesRec == 0) break;
+                string msg = Encoding.UTF8.GetString(bytes, 0, bytesRec);
+                if (msg.StartsWith("INIT"))
                 {
                   sslStream.Write(ackbuffer);
                 }
-                else
+                else if (msg.StartsWith("PRNT"))
                 {
-                  sslStream.Write(nakbuffer);
+                  String context = msg.Substring(4);
+
+                  if (ibmprinter.ParseContext(context))
+                  {
+                    sslStream.Write(ackbuffer);
+                  }
+                  else
+                  {
+                    sslStream.Write(nakbuffer);
+                  }
                 }
               }
+              handler.Shutdown(SocketShutdown.Both);
             }
-
-            handler.Shutdown(SocketShutdown.Both);
-            handler.Close();
-            ibmprinter.ClosePrinter();
+            catch (Exception e)
+            {
+              // The workstation dropped the connection, or sent a frame that fails: only its
+              // session ends.
+              logger.Debug("IBM9068 Socket " + e.Message);
+            }
+            finally
+            {
+              // The printer and the socket are released however the session ends.
+              ibmprinter.ClosePrinter();
+              handler.Close();
+            }
             sw.Restart();
             logger.Debug("Shutdown IBM9068 Service");
           }
@@ -506,9 +529,18 @@ namespace TorleRio
         logger.Info("存摺印錄機遠端 IP 不正確設定.");
         logger.Debug(e.ToString());
       }
+      finally
+      {
+        listener.Close();
+      }
       logger.Debug("Shutdown IBM9068 Thread Service");
     }
 
+    /// <summary>
+    /// Both ends of a remote link present the certificate of torlerio.pfx, which every workstation
+    /// holds: a certificate that does not chain to a trusted root is accepted only when it is that
+    /// one.
+    /// </summary>
     public static bool ValidateServerCertificate( object sender, X509Certificate certificate, X509Chain chain,   SslPolicyErrors sslPolicyErrors)
     {
       if (certificate == null) return false;
@@ -517,17 +549,30 @@ namespace TorleRio
         logger.Debug("unautenticated Celint " + certificate.Subject);
         return false;
       }
+      if (sslPolicyErrors != SslPolicyErrors.None
+          && certificate.GetCertHashString() != new X509Certificate2(Application.StartupPath + "/torlerio.pfx", "<certificate-password>").GetCertHashString())
+      {
+        logger.Debug("unautenticated Celint " + sslPolicyErrors);
+        return false;
+      }
       return true;
     }
 
+    /// <summary>
+    /// Reads one frame (two-byte length, then the body), however TCP splits it; a body longer
+    /// than maxLength is cut to maxLength.
+    /// </summary>
     static int secureSocketRead(SslStream secureSocket, byte[] bytes, Int32 maxLength)
     {
       byte[] bMsgLen = new byte[2];
-      int bytesRec = secureSocket.Read(bMsgLen, 0, bMsgLen.Length);
+      int bytesRec = 0, n;
+      while (bytesRec < bMsgLen.Length && (n = secureSocket.Read(bMsgLen, bytesRec, bMsgLen.Length - bytesRec)) > 0) bytesRec += n;
       int msgLen = (bMsgLen[0] * 256) + bMsgLen[1];
 
       byte[] chars = new byte[msgLen];
-      bytesRec = secureSocket.Read(chars, 0, msgLen);
+      bytesRec = 0;
+      while (bytesRec < msgLen && (n = secureSocket.Read(chars, bytesRec, msgLen - bytesRec)) > 0) bytesRec += n;
+      bytesRec = Math.Min(bytesRec, maxLength);
       Buffer.BlockCopy(chars, 0, bytes, 0, bytesRec);
       return bytesRec;
     }
@@ -642,7 +687,7 @@ namespace TorleRio
           {
             while (true)
             {
-              if (bForceAbort) break;
+              if (bForceMsuAbort) break;
               int bytesRec = secureSocketRead(sslStream, bytes, bytes.Length);
               if (bytesRec == 0) break;
               DumpDebug("MRW Recv",bytes,bytesRec);

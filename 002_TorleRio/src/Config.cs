@@ -26,14 +26,16 @@ namespace TorleRio
         public static ConcurrentDictionary<string, string> getConfig()
         {
             SingletonSession singletonSession = SingletonSession.GetInstance;
-            // Lazy evaulation: Load configuration when only being called.
-            if (singletonSession.settingsDictionary == null)
+            // Lazy evaulation: Load configuration when only being called. Read once into a local:
+            // SaveFile clears the field without this lock.
+            var settings = singletonSession.settingsDictionary;
+            if (settings == null)
             {
                 // Also fills settingsBO as a side effect; after SaveFile clears the dictionary,
                 // the next call rereads the file just written.
-                singletonSession.settingsDictionary = readFile();
+                singletonSession.settingsDictionary = settings = readFile();
             }
-            return singletonSession.settingsDictionary;
+            return settings;
         }
 
         private static ConcurrentDictionary<string, string> readFile()
@@ -46,9 +48,8 @@ namespace TorleRio
 
             XmlSerializer reader = new XmlSerializer(typeof(Settings));
 
-            // A missing or malformed config.xml throws here and the reader is not closed on that
-            // path.
-            System.IO.TextReader tempReader = new StreamReader(appPath + "/config.xml");
+            // A missing or malformed config.xml throws here; the reader is closed on that path too.
+            using System.IO.TextReader tempReader = new StreamReader(appPath + "/config.xml");
             singletonSession.settingsBO = (Settings)reader.Deserialize(tempReader);
             tempReader.Close();
 

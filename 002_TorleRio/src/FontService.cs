@@ -70,14 +70,14 @@ namespace TorleRio
         public static byte[] Windows4bytesUnicodePattern(string inBuf)
         {
             //Make 24*24 dpi image
-            Bitmap imgOut = new Bitmap(24, 24, PixelFormat.Format32bppPArgb);
+            using Bitmap imgOut = new Bitmap(24, 24, PixelFormat.Format32bppPArgb);
             RectangleF dRect = new RectangleF(0, 0, imgOut.Width, imgOut.Height);
-            Graphics g = Graphics.FromImage(imgOut);
+            using Graphics g = Graphics.FromImage(imgOut);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
 
-            Font font = new Font("Tahoma", 18);
-            StringFormat centerFormat = new StringFormat();
+            using Font font = new Font("Tahoma", 18);
+            using StringFormat centerFormat = new StringFormat();
             centerFormat.Alignment = StringAlignment.Center;
             centerFormat.LineAlignment = StringAlignment.Center;
 
@@ -175,19 +175,19 @@ namespace TorleRio
         public static byte[] Windows4bytesUnicodePatternIBM9068InAWDB_NMing0F(string inBuf)
         {
             //Make 24*24 dpi image
-            Bitmap imgOut = new Bitmap(24, 24 + 6, PixelFormat.Format32bppPArgb);
+            using Bitmap imgOut = new Bitmap(24, 24 + 6, PixelFormat.Format32bppPArgb);
             RectangleF dRect = new RectangleF(0, 0, imgOut.Width, imgOut.Height);
-            Graphics g = Graphics.FromImage(imgOut);
+            using Graphics g = Graphics.FromImage(imgOut);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
 
-            StringFormat centerFormat = new StringFormat();
+            using StringFormat centerFormat = new StringFormat();
             centerFormat.Alignment = StringAlignment.Center;
             centerFormat.LineAlignment = StringAlignment.Center;
 
             //Big5 fonts
-            Font font1 = new Font("新細明體-ExtB", 20, System.Drawing.FontStyle.Regular);
-            Font font2 = new Font("AWDB_NMing02", 20, System.Drawing.FontStyle.Regular);
+            using Font font1 = new Font("新細明體-ExtB", 20, System.Drawing.FontStyle.Regular);
+            using Font font2 = new Font("AWDB_NMing02", 20, System.Drawing.FontStyle.Regular);
 
             // Text starting with a high surrogate goes to AWDB_NMing02; everything else uses the
             // ExtB font.
@@ -211,17 +211,17 @@ namespace TorleRio
                 return Windows4bytesUnicodePatternIBM9068InAWDB_NMing0F(inBuf);
             }
             //Make 24*24 dpi image
-            Bitmap imgOut = new Bitmap(24, 24, PixelFormat.Format32bppPArgb);
+            using Bitmap imgOut = new Bitmap(24, 24, PixelFormat.Format32bppPArgb);
             RectangleF dRect = new RectangleF(0, 0, imgOut.Width, imgOut.Height);
-            Graphics g = Graphics.FromImage(imgOut);
+            using Graphics g = Graphics.FromImage(imgOut);
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
 
-            StringFormat centerFormat = new StringFormat();
+            using StringFormat centerFormat = new StringFormat();
             centerFormat.Alignment = StringAlignment.Center;
             centerFormat.LineAlignment = StringAlignment.Center;
 
-            Font font = new Font("Tahoma", (float)18, System.Drawing.FontStyle.Regular);
+            using Font font = new Font("Tahoma", (float)18, System.Drawing.FontStyle.Regular);
 
             g.DrawString(inBuf, font, System.Drawing.Brushes.Black, dRect, centerFormat);
             g.Flush();

@@ -103,6 +103,8 @@ namespace TorleRio
             else bRemoteDevice = true;
             if (bRemoteDevice && printerName.Equals("LOCAL") == false)
             {
+                // A link left from an earlier open is closed before the new one replaces it.
+                securePrinterSocket?.Close();
                 securePrinterSocket = secureSocketClientConect(printerName);
                 if (securePrinterSocket == null)
                 {
@@ -147,6 +149,9 @@ namespace TorleRio
                     if (ret != 0)
                     {
                         logger.Info("OpenMsu fail, Open WNT77MAG.dll init Fail  " + ret);
+                        // The port is closed again, so the next open starts over.
+                        MagClose(intPtrHandle);
+                        intPtrHandle = 0;
                         return -1;
                     }
                     initFlag = 1;
@@ -172,6 +177,11 @@ namespace TorleRio
             //QA感測器離開的時後會二次click Close 導致當掉不夠嚴謹
             logger.Debug("CloseMsu Try Enter");
             dtCancel = DateTime.Now;
+            if (bRemoteDevice)
+            {
+                secureSocketClientClose();
+                return 0;
+            }
             // Read may hold lock4777Obj while it is blocked inside the driver. The wait is capped
             // at 100 ms, and if it runs out, close gives up and still returns 0.
             if (System.Threading.Monitor.TryEnter(lock4777Obj, 100)) //In case Read Stuck in this object locker, We can't lock it, otherwise will deadlock
@@ -215,7 +225,7 @@ namespace TorleRio
             if (bRemoteDevice)
             {
                 byte[] buff = new byte[] { 0x52, 0x45, 0x41, 0x44 };
-                secureSocketClient(buff, buff.Length);
+                if (!secureSocketClient(buff, buff.Length)) return "-1,msuRead Fail";
                 byte[] reply = new byte[256];
                 // The reply is read in two parts: first a single status byte, then the body. The
                 // status byte is read but not checked. If that first read returns nothing, control
@@ -290,7 +300,7 @@ namespace TorleRio
                 {
                     string data = "WRITE" + msrString;
                     byte[] buff = System.Text.Encoding.Default.GetBytes(data);
-                    secureSocketClient(buff, buff.Length);
+                    if (!secureSocketClient(buff, buff.Length)) return false;
                     byte[] reply = new byte[256];
                     int receive = securePrinterSocket.Read(reply, 0, 1);
                     if (receive == 1)
@@ -351,7 +361,7 @@ namespace TorleRio
                 // abort.
                 string data = "CANCEL";
                 byte[] buff = System.Text.Encoding.Default.GetBytes(data);
-                secureSocketClient(buff, buff.Length);
+                if (!secureSocketClient(buff, buff.Length)) return false;
                 byte[] reply = new byte[256];
                 int receive = securePrinterSocket.Read(reply, 0, 1);
 
@@ -393,13 +403,16 @@ namespace TorleRio
             return false;
         }
 
-        private static void secureSocketClient(byte[] buff, int length)
+        /// <summary>
+        /// False when the request could not be sent, so the caller reads no reply.
+        /// </summary>
+        private static bool secureSocketClient(byte[] buff, int length)
         {
             byte[] reply = new byte[1024];
             if (securePrinterSocket == null)
             {
                 logger.Info("secureSocketClient :  null");
-                return;
+                return false;
             }
             try
             {
@@ -413,6 +426,7 @@ namespace TorleRio
                 securePrinterSocket.Write(sendBuffer);
 
                 DumpDebug("MRWClient Send", sendBuffer, sendBuffer.Length);
+                return true;
             }
             catch (ArgumentNullException e)
             {
@@ -426,11 +440,13 @@ namespace TorleRio
             {
                 logger.Debug("Unexpected exception : " + e.ToString());
             }
+            return false;
         }
 
         private static void secureSocketClientClose()
         {
-            securePrinterSocket.Close();
+            securePrinterSocket?.Close();
+            securePrinterSocket = null;
         }
 
         private static SslStream secureSocketClientConect(string remoteIPAddress)
@@ -492,6 +508,7 @@ namespace TorleRio
                 {
                     logger.Info("socketClientConect Unexpected exception :  " + e.ToString());
                 }
+                sender.Close();
             }
             catch (SocketException e)
             {
@@ -673,7 +690,7 @@ namespace TorleRio
                 {
                     StringBuilder msg = new StringBuilder("Auto detecting com port COM").Append(i).Append("...");
                     // Each attempt overwrites intPtrHandle. On success, the handle is closed
-                    // again, but intPtrHandle is not reset to 0.
+                    // again and intPtrHandle reset to 0.
                     ushort ret = MagOpenParms(ref intPtrHandle, i, mode, optionS);
                     if (ret != 0)
                     {
@@ -691,6 +708,7 @@ namespace TorleRio
             if (comPos >= 0)
             {
                 MagClose(intPtrHandle);
+                intPtrHandle = 0;
                 logger.Debug("Auto detection has found an IBM4777 device is connected on COM" + comPos);
                 return comPos;
             }
@@ -703,9 +721,11 @@ namespace TorleRio
             String comport = Config.getConfig()["msuComPort"];
             logger.Debug("detectComPort: OpenMsu()" + comport);
             // Presence is tested by opening and then closing the configured local port. Any
-            // failure to open is reported as not connected.
+            // failure to open is reported as not connected. A port that a session holds open is
+            // left open.
+            bool opened = intPtrHandle == 0;
             if (OpenMsu("LOCAL", comport) != 0) return false;
-            CloseMsu();
+            if (opened) CloseMsu();
             return true;
         }
     }

@@ -383,8 +383,8 @@ namespace TorleRio
         }
 
         /// <summary>
-        /// A timeout (1290) retries with no limit until another code comes back. The method returns
-        /// 0 after a retry whatever that retry found.
+        /// A timeout (1290) retries with no limit, in a loop, until another code comes back. The
+        /// method returns 0 after a retry whatever that retry found.
         /// </summary>
         private int checkStatus(long timeOut)
         {
@@ -395,8 +395,15 @@ namespace TorleRio
             {
                 if (rc == 1290)
                 {  // Device operation timeout expired  O.K. Device is in another transaction 410-01 410-02
-                    size = 10;
-                    this.checkStatus(timeOut);
+                    do
+                    {
+                        size = 6;
+                        rc = innerPrtDeviceStatus(this.intPtrHandle, 1, (uint)timeOut, stat, ref size);
+                    } while (rc == 1290);
+                    if (rc != 0)
+                    {
+                        logger.Info("checkStatus fail, Open IBM9068 Fail  " + rc);
+                    }
                 }
                 else
                 {
@@ -732,7 +739,8 @@ namespace TorleRio
                     return false;
                 }
 
-                if (this.DetectPaperOnce())
+                // A handle closed during detection (cover open) ends the wait too.
+                if (this.DetectPaperOnce() || this.intPtrHandle == 0)
                 {
                     break;
                 }
@@ -900,6 +908,7 @@ namespace TorleRio
                         rd = 0x00;
 
                         byte[] codePoint = this.AddFont(stringBuff.Substring(chineseIndex, 2));
+                        this.utcRransmitUdcImageToDevice();
                         chineseIndex++;
                         chineseIndex++;
                         str[bStrLen + 3] = (byte)(codePoint[0]);
@@ -927,6 +936,7 @@ namespace TorleRio
                             rd = 0x00;
 
                             byte[] codePoint = this.AddFont(stringBuff.Substring(chineseIndex, 1));
+                            this.utcRransmitUdcImageToDevice();
                             chineseIndex++;
                             str[bStrLen + 3] = (byte)(codePoint[0]);
                             str[bStrLen + 4] = (byte)(codePoint[1]);
@@ -962,8 +972,9 @@ namespace TorleRio
                 }
             }
 
-            // Images are transmitted before the final purge, so glyph definitions reach the device
-            // ahead of the buffered text that uses them.
+            // Each new image is transmitted as soon as its code point is assigned, before any flush
+            // can send that code point, so glyph definitions reach the device ahead of the text
+            // that uses them; this call only sets up the image store on the first print.
             this.utcRransmitUdcImageToDevice();
 
             str[0] = (byte)(STX);
@@ -1281,7 +1292,7 @@ namespace TorleRio
             int i, j = 0;
             j = inputBuf.Length;
 
-            char firstBufferChar = wBuffer[0];
+            char firstBufferChar = wBuffer.Length > 0 ? wBuffer[0] : '\0';
             i = 0;
             while (i < j)
             {
@@ -1427,7 +1438,7 @@ namespace TorleRio
                 case "FINE":
                     if (parameterString == "")
                     {
-                        number = 0;
+                        parameterString = "0";
                     }
                     if (!this.MoveFine(parameterString))
                     {
@@ -1572,7 +1583,7 @@ namespace TorleRio
 
         private static void secureSocketClientClose()
         {
-            securePrinterSocket.Close();
+            securePrinterSocket?.Close();
         }
 
         /// <summary>
@@ -1593,19 +1604,20 @@ namespace TorleRio
                                  0x54
                              };
 
-            X509Certificate2 clientCertificate = new X509Certificate2(
-                Application.StartupPath + "/torlerio.pfx", "<certificate-password>");
-
-            X509CertificateCollection clientCertificatesCollection = new X509CertificateCollection(new X509Certificate[] { clientCertificate });
-
+            TcpClient tmpclient = null;
             try
             {
+                X509Certificate2 clientCertificate = new X509Certificate2(
+                    Application.StartupPath + "/torlerio.pfx", "<certificate-password>");
+
+                X509CertificateCollection clientCertificatesCollection = new X509CertificateCollection(new X509Certificate[] { clientCertificate });
+
                 IPAddress ipAddress = System.Net.IPAddress.Parse(remoteIPAddress);
                 String port = Config.getConfig()["printerTcpPort"];
                 IPEndPoint remoteEP = new IPEndPoint(ipAddress, int.Parse(port));
                 IPEndPoint localEp = new IPEndPoint(ipAddress, int.Parse(port));
 
-                TcpClient tmpclient = new TcpClient(remoteIPAddress, int.Parse(port));
+                tmpclient = new TcpClient(remoteIPAddress, int.Parse(port));
 
                 SslStream sslStream =
                     new SslStream(
@@ -1662,13 +1674,14 @@ namespace TorleRio
             {
                 logger.Info("socketClientConect " + e.ToString());
             }
+            tmpclient?.Close();
             return null;
         }
         #endregion
         #region prtDeviceStatus, checkRC
         /// <summary>
-        /// Like checkStatus, a timeout repeats the query with no limit. The status array comes back
-        /// in every case.
+        /// Like checkStatus, a timeout repeats the query with no limit, in a loop. The status array
+        /// comes back in every case.
         /// </summary>
         public ushort[] prtDeviceStatus(long wait)
         {
@@ -1685,11 +1698,12 @@ namespace TorleRio
 
             if (rc != 0)
             {
-                if (rc == 1290)
+                while (rc == 1290)
                 {  // Device operation timeout expired   O.K. Device is in another transaction 410-01 410-02
-                    this.prtDeviceStatus(wait);
+                    length = 6;
+                    rc = IBM9068Dll.PrtDeviceStatus(this.intPtrHandle, 1, (uint)wait, status, ref length);
                 }
-                else
+                if (rc != 0)
                 {
                     this.checkRC(rc);
                 }

@@ -47,9 +47,7 @@ namespace TorleRio
             // OnBeginPrint trims it.
             String[] buffl = buf.Split("\n");
             lpt1_writer.TextColor = Color.Black;
-            // Starts at index 1, so the text before the first newline is never printed.
-            // WindowsPrintWithFormType starts at 0.
-            for (int fontCount = 1; fontCount < buffl.Length; fontCount++)
+            for (int fontCount = 0; fontCount < buffl.Length; fontCount++)
             {
                 lpt1_writer.WriteLine(buffl[fontCount]);
             }
@@ -64,7 +62,6 @@ namespace TorleRio
             lpt1_writer.formType = formType;
             String[] buffl = buf.Split("\n");
             lpt1_writer.TextColor = Color.Black;
-            // Starts at index 0 and prints every line, unlike WindowsPrint.
             for (int fontCount = 0; fontCount < buffl.Length; fontCount++)
             {
                 lpt1_writer.WriteLine(buffl[fontCount]);
@@ -112,8 +109,10 @@ namespace TorleRio
 
         public override void Close()
         {
-            // Close flushes first, so the buffered text is printed before the writer is closed.
-            Flush();
+            // Close flushes first, so the buffered text is printed before the writer is closed; text
+            // that an earlier Flush printed is not printed again as an empty job.
+            if (GetStringBuilder().Length > 0)
+                Flush();
             base.Close();
         }
 
@@ -175,6 +174,9 @@ namespace TorleRio
                 // again.
                 this.GetStringBuilder().Length = 0;
             }
+            font.Dispose();
+            font02.Dispose();
+            font0F.Dispose();
             base.Flush();
         }
 
@@ -182,8 +184,9 @@ namespace TorleRio
         private void OnBeginPrint(object sender,
             PrintEventArgs e)
         {
-            // Split the string in to lines and count them
+            // Split the string in to lines and count them; each job starts at its first line.
             lines = ToString().Split(new char[] { '\n' });
+            linesPrinted = 0;
             // Trim line endings in the array of strings
             int i = 0;
             // Strips the "\r" of "\r\n" endings so it is not drawn as a character.
@@ -202,7 +205,7 @@ namespace TorleRio
             int top = ConfigPaper.getPaper(formType).topMargin;
             // Measured but never used. Horizontal steps come from fontWidth in the paper config.
             SizeF size = e.Graphics.MeasureString("中", font);
-            Brush brush = new SolidBrush(textColor);
+            using Brush brush = new SolidBrush(textColor);
             int lineHeight = ConfigPaper.getPaper(formType).lineHeight;
             float fontWidth = ConfigPaper.getPaper(formType).fontWidth;
             bool stripe = ConfigPaper.getPaper(formType).stripe;
@@ -211,12 +214,15 @@ namespace TorleRio
 
             while (linesPrinted < lines.Length)
             {
-                // A line starting with form feed or "<ff>" ends the page. The marker line itself
-                // is not drawn. If it is the last line, no blank page follows.
+                // A line starting with form feed or "<ff>" ends the page. The marker itself is not
+                // drawn; text after it starts the next page. If it is the last line, no blank page
+                // follows.
                 if (lines[linesPrinted].StartsWith("\f") || lines[linesPrinted].StartsWith("<ff>"))
                 {
                     e.HasMorePages = true;
-                    linesPrinted++;
+                    lines[linesPrinted] = lines[linesPrinted].Substring(lines[linesPrinted].StartsWith("<ff>") ? 4 : 1);
+                    if (lines[linesPrinted].Length == 0)
+                        linesPrinted++;
                     if (linesPrinted >= lines.Length)
                     {
                         e.HasMorePages = false;

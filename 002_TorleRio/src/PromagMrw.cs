@@ -90,9 +90,9 @@ namespace TorleRio
         {
             if (bRemoteDevice)
             {
-                // The remote send writes a length byte and then reads one reply into a scratch
-                // buffer, so each send waits for the device.
-                secureSocketClient(sendBytes, len);
+                // The remote send writes a length byte and then reads one reply into the fifo, so
+                // each send waits for the device.
+                if (!secureSocketClient(sendBytes, len)) return (-1);
             }
             else
             if (bMock)
@@ -248,8 +248,8 @@ namespace TorleRio
             return (0);
         }
         /// <summary>
-        /// Reads up to 256 bytes. It stops after about 50 empty or timed-out tries, so a slow card
-        /// can be cut short. Bytes received before that point are returned.
+        /// Reads up to 256 bytes. It stops after about 50 empty or timed-out tries in a row, so a
+        /// slow card can be cut short. Bytes received before that point are returned.
         /// </summary>
         private byte[] Rcv_Data()
         {
@@ -273,6 +273,7 @@ namespace TorleRio
                         continue;
                     }
                     buf[BufIdx] = (byte)data;
+                    retry_Count = 0;
                 }
                 catch (TimeoutException ex)
                 {
@@ -388,8 +389,8 @@ namespace TorleRio
 
             if (buf[0] == STX)
             {
-                // Assumes buf has at least 2 bytes once it starts with STX. A single STX byte
-                // throws IndexOutOfRange.
+                // A single STX byte reads as no data.
+                if (buf.Length < 2) return (null);
                 switch (buf[1])
                 {
                     //Bad indle
@@ -695,7 +696,11 @@ namespace TorleRio
             }
             return null;
         }
-        static private void secureSocketClient(byte[] buff, int length)
+        /// <summary>
+        /// Sends one payload and puts the reply in the fifo that RealRead reads; false when the link
+        /// failed.
+        /// </summary>
+        static private bool secureSocketClient(byte[] buff, int length)
         {
             byte[] bytes = new byte[1024];
             try
@@ -708,7 +713,11 @@ namespace TorleRio
                     Buffer.BlockCopy(buff, 0, msg, 1, length);
                     msg[0] = (byte)length;
                     securePrinterSocket.Write(msg);
-                    securePrinterSocket.Read(bytes, 0, bytes.Length);
+                    int bytesRec = securePrinterSocket.Read(bytes, 0, bytes.Length);
+                    byte[] reply = new byte[bytesRec];
+                    Buffer.BlockCopy(bytes, 0, reply, 0, bytesRec);
+                    fifo.Push(reply);
+                    return true;
                 }
                 catch (ArgumentNullException ane)
                 {
@@ -727,10 +736,11 @@ namespace TorleRio
             {
                 Console.WriteLine(e.ToString());
             }
+            return false;
         }
         static private void secureSocketClientClose()
         {
-            securePrinterSocket.Close();
+            securePrinterSocket?.Close();
         }
 
         static private SslStream secureSocketClientConect(string remoteIPAddress)
@@ -741,6 +751,7 @@ namespace TorleRio
             X509Certificate2 certificate = new X509Certificate2(Application.StartupPath+"/torlerio.pfx", "<certificate-password>");
             X509CertificateCollection clientCertificates = new X509CertificateCollection(
                 new X509Certificate[] { certificate });
+            TcpClient client = null;
             try
             {
                 IPAddress remoteIP = IPAddress.Parse(remoteIPAddress);
@@ -750,7 +761,7 @@ namespace TorleRio
 
                 IPEndPoint localEndPoint = new IPEndPoint(remoteIP, Int32.Parse(printerTcpPort));
 
-                TcpClient client = new TcpClient(remoteIPAddress, Int32.Parse(printerTcpPort));
+                client = new TcpClient(remoteIPAddress, Int32.Parse(printerTcpPort));
                 SslStream sslStream = new SslStream(
                 client.GetStream(),
                 false,
@@ -801,6 +812,7 @@ namespace TorleRio
             {
                 logger.Info("socketClientConect " + e.ToString());
             }
+            client?.Close();
             return null;
         }
     }

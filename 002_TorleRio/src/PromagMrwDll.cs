@@ -179,7 +179,7 @@ namespace TorleRio
 
                 // The remote reply is one response-type byte followed by the payload in a separate
                 // read; the second read returns whatever one Read call delivers, up to 256 bytes.
-                int iLen = securePrinterSocket.Read(buffer, 0, 1);
+                int iLen = securePrinterSocket?.Read(buffer, 0, 1) ?? 0;
 
                 if (iLen == 1)
                 {
@@ -200,6 +200,8 @@ namespace TorleRio
                     // status prefix added here.
                     return System.Text.Encoding.Default.GetString(data);
                 }
+                // No link, or the remote unit closed it: the port here was never opened.
+                return "-1,msuRead Fail";
             }
 
             // Read msr data
@@ -262,7 +264,7 @@ namespace TorleRio
 
                 byte[] buffer = new byte[256];
 
-                int iLen = securePrinterSocket.Read(buffer, 0, 1);
+                int iLen = securePrinterSocket?.Read(buffer, 0, 1) ?? 0;
 
                 if (iLen == 1)
                 {
@@ -283,6 +285,7 @@ namespace TorleRio
                     else
                         return false;
                 }
+                return false;
             }
 
 
@@ -494,6 +497,7 @@ namespace TorleRio
             }
 
             securePrinterSocket.Close();
+            securePrinterSocket = null;
         }
 
         private static SslStream secureSocketClientConect(string remoteIPAddress)
@@ -576,6 +580,7 @@ namespace TorleRio
                     logger.Info("socketClientConect Unexpected exception :  " + e.ToString());
 
                 }
+                securePrinterClient.Close();
             }
 
             catch (SocketException se)

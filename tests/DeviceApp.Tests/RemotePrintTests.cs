@@ -22,7 +22,12 @@ namespace DeviceApp.Tests
     /// </summary>
     public class RemotePrintTests
     {
-        /// <summary>A client of the print service, as IBM9068Dll's remote side connects (the service starts 3 s late).</summary>
+        static readonly X509Certificate2 Workstation = new X509Certificate2(Path.Combine(TestSettings.BinDir, "torlerio.pfx"), "<certificate-password>");
+
+        /// <summary>
+        /// A client of the print service, as IBM9068Dll's remote side connects (the service starts
+        /// 3 s late); it trusts the workstations' certificate, torlerio.pfx.
+        /// </summary>
         static SslStream Connect(int port, X509CertificateCollection certificates)
         {
             TcpClient tcp = null;
@@ -31,19 +36,39 @@ namespace DeviceApp.Tests
                 try { tcp = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 }; }
                 catch (SocketException) { Thread.Sleep(100); }
             }
-            var ssl = new SslStream(tcp.GetStream(), false, RemoteServer.ValidateServerCertificate);
+            var ssl = new SslStream(tcp.GetStream(), false, (s, c, ch, e) => c.GetCertHashString() == Workstation.GetCertHashString());
             ssl.AuthenticateAsClient("MelsalioSslSocketCertificate", certificates, SslProtocols.Tls12, false);
             return ssl;
         }
 
-        /// <summary>Sends a frame (two-byte length, then the text) and gives back the three-byte reply.</summary>
-        static string Send(SslStream ssl, string text)
+        /// <summary>
+        /// Sends a frame (two-byte length, then the text), in pieces as TCP may deliver it when
+        /// asked, and gives back the three-byte reply.
+        /// </summary>
+        static string Send(SslStream ssl, string text, bool inPieces = false)
         {
             byte[] body = Encoding.UTF8.GetBytes(text);
-            ssl.Write(new[] { (byte)(body.Length / 256), (byte)(body.Length % 256) }.Concat(body).ToArray());
+            byte[] frame = new[] { (byte)(body.Length / 256), (byte)(body.Length % 256) }.Concat(body).ToArray();
+            foreach (var piece in inPieces ? new[] { frame.Take(2), frame.Skip(2).Take(7), frame.Skip(9) } : new[] { frame })
+            {
+                ssl.Write(piece.ToArray());
+                ssl.Flush();
+                if (inPieces) Thread.Sleep(300);
+            }
             var reply = new byte[3];
             ssl.Read(reply, 0, 3);
             return BitConverter.ToString(reply);
+        }
+
+        /// <summary>A certificate with the workstations' subject that the test issues itself (openssl).</summary>
+        static X509Certificate2 SelfIssued()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "self-" + Guid.NewGuid())).FullName;
+            Assert.True(TestSettings.Bash("cd $1 && openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=MelsalioSslSocketCertificate -days 1 -keyout k.pem -out c.pem"
+                + " && openssl pkcs12 -export -in c.pem -inkey k.pem -passout pass:x -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -out self.pfx", dir));
+            var certificate = new X509Certificate2(Path.Combine(dir, "self.pfx"), "x");
+            Directory.Delete(dir, true);
+            return certificate;
         }
 
         [Fact]
@@ -52,7 +77,7 @@ namespace DeviceApp.Tests
             int port = TestSettings.FreePort();
             string bin = TestSettings.BinDir, printerFile = Path.Combine(bin, "remote-printer.bin");
             File.Delete(printerFile);
-            var certificate = new X509Certificate2(Path.Combine(bin, "torlerio.pfx"), "<certificate-password>");
+            var certificates = new X509CertificateCollection { Workstation };
             // The service loads torlerio.pfx from Application.StartupPath, the folder of the assembly
             // the process started, so it runs in a process started from the bin folder (csharp.exe
             // copied there runs the calls; the launcher copy makes config.xml beside MainModule).
@@ -68,12 +93,21 @@ namespace DeviceApp.Tests
                 try
                 {
                     Assert.ThrowsAny<Exception>(() => Send(Connect(port, null), "INIT"));
-                    using (SslStream ssl = Connect(port, new X509CertificateCollection { certificate }))
+                    Assert.ThrowsAny<Exception>(() => Send(Connect(port, new X509CertificateCollection { SelfIssued() }), "INIT"));
+                    // A client gone during the handshake ends only its own connection.
+                    new TcpClient("127.0.0.1", port).Close();
+                    using (SslStream ssl = Connect(port, certificates))
                     {
-                        Assert.Equal("00-01-06", Send(ssl, "INIT"));
-                        Assert.Equal("00-01-06", Send(ssl, "PRNT遠端列印 REMOTE\n"));
+                        // A frame longer than the service's buffer is still one frame.
+                        Assert.Equal("00-01-06", Send(ssl, "INIT" + new string('x', 9000)));
+                        Assert.Equal("00-01-06", Send(ssl, "PRNT遠端列印 REMOTE\n", true));
                         Assert.Equal("00-01-06", Send(ssl, "PRNT&EJT&"));
                     }
+                    // A frame that fails ends its session only, and frees the printer for the next.
+                    using (SslStream ssl = Connect(port, certificates))
+                        Record.Exception(() => Send(ssl, "PRNT&SKIP=x&"));
+                    using (SslStream ssl = Connect(port, certificates))
+                        Assert.Equal("00-01-06", Send(ssl, "INIT"));
                 }
                 finally
                 {
@@ -82,8 +116,8 @@ namespace DeviceApp.Tests
                 }
             }
             string printed = BitConverter.ToString(File.ReadAllBytes(printerFile));
-            Assert.Contains(BitConverter.ToString(Encoding.GetEncoding(950).GetBytes("遠端列印 REMOTE\r\n")), printed);
-            Assert.EndsWith("-0C", printed);
+            // The text, then the eject; each later session's open probes the printer with a CR.
+            Assert.Contains(BitConverter.ToString(Encoding.GetEncoding(950).GetBytes("遠端列印 REMOTE\r\n\f")), printed);
         }
 
         [Fact]
