@@ -577,7 +577,10 @@ namespace TorleRio
       return bytesRec;
     }
 
-    static void secureSocketSend(SslStream secureSocket, byte[] buff, int length)
+    /// <summary>
+    /// Sends one framed result and waits for its acknowledgement; false when that failed.
+    /// </summary>
+    static bool secureSocketSend(SslStream secureSocket, byte[] buff, int length)
     {
       byte[] bytes = new Byte[32];
 
@@ -595,7 +598,7 @@ namespace TorleRio
 
         // Receive the response from the remote device.
         int bytesRec = secureSocket.Read(bytes, 0, bytes.Length);
-
+        return true;
       }
       catch (ArgumentNullException ane)
       {
@@ -609,6 +612,7 @@ namespace TorleRio
       {
         logger.Debug("Unexpected exception : " + e.ToString());
       }
+      return false;
     }
 
     private static void StartSecureListeningPromagMrw()
@@ -701,7 +705,8 @@ namespace TorleRio
               {
                 string selectedString = promagMsu.MS_Read();
                 byte[] selectedBuff = System.Text.Encoding.Default.GetBytes(selectedString);
-                secureSocketSend(sslStream, selectedBuff, selectedBuff.Length);
+                // A result that did not reach the workstation ends its session.
+                if (!secureSocketSend(sslStream, selectedBuff, selectedBuff.Length)) break;
                 DumpDebug("MRW Send", selectedBuff, selectedBuff.Length);
               }  else if (msg.StartsWith("WRITE"))
               {
@@ -710,7 +715,7 @@ namespace TorleRio
                 string resultString = "0";
                 if (!mrwresult) resultString = "-1";
                 byte[] resultBuff = System.Text.Encoding.Default.GetBytes(resultString);
-                secureSocketSend(sslStream, resultBuff, resultBuff.Length);
+                if (!secureSocketSend(sslStream, resultBuff, resultBuff.Length)) break;
                 DumpDebug("MRW Send", resultBuff, resultBuff.Length);
               }  else if (msg.StartsWith("CANCEL"))
               {

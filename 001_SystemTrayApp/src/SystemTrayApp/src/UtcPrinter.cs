@@ -133,7 +133,7 @@ namespace SystemTrayApp.src
                             // cancels; closing it with anything other than OK shows it again.
                             while (isSubmit)
                             {
-                                FormMsuError f_msu_error = new FormMsuError(sMessageShow);
+                                using FormMsuError f_msu_error = new FormMsuError(sMessageShow);
                                 f_msu_error.StartPosition = FormStartPosition.CenterScreen;
                                 DialogResult result = f_msu_error.ShowDialog();
                                 if (result == DialogResult.OK)
@@ -199,7 +199,7 @@ namespace SystemTrayApp.src
                             bool isSubmit = true;
                             while (isSubmit)
                             {
-                                FormMsuError f_msu_error = new FormMsuError(sMessageShow);
+                                using FormMsuError f_msu_error = new FormMsuError(sMessageShow);
                                 f_msu_error.StartPosition = FormStartPosition.CenterScreen;
                                 DialogResult result = f_msu_error.ShowDialog();
                                 if (result == DialogResult.OK)
