@@ -521,8 +521,6 @@ namespace TorleRio
           }
         }
 
-        listener.Close();
-
       }
       catch (Exception e)
       {
