@@ -10,8 +10,8 @@ set -e
 ROOT="$(cd "$(dirname "$0")" && pwd)"
 RUN_DIR="$(mkdir -p "${RUN_DIR:-$ROOT/run}" && cd "${RUN_DIR:-$ROOT/run}" && pwd)"
 BIN="$RUN_DIR/C:/ProgramData/ESMART_HOME/MELSALIODeviceAPP/bin"
-OUT="$ROOT/001_SystemTrayApp/bin/Debug/net48"
-[ -f "$OUT/DeviceApp.exe" ] || dotnet build "$ROOT/001_SystemTrayApp/DeviceApp.csproj" >/dev/null
+OUT="$ROOT/DeviceApp/bin/Debug/net48"
+[ -f "$OUT/DeviceApp.exe" ] || dotnet build "$ROOT/DeviceApp/DeviceApp.csproj" >/dev/null
 mkdir -p "$BIN"
 # Settings saved by the program (config.xml, paper.xml) are kept from one start to the next.
 for f in "$OUT"/*; do
