@@ -22,7 +22,7 @@ namespace TorleRio
         public static int TRACK_3 = 0x01;
         public static int RETURN_WHEN_READ_FAILED = 0x8000;
 
-        private byte[] CLIENT_ACK = { 0x06 };
+        private byte[] CLIENT_ACK = { ACK };
         internal string prName = "";
         protected static readonly object lock4777Obj = new object();
         private static readonly ILog logger = LogManager.GetLogger(typeof(IBM4777Dll));
@@ -66,7 +66,7 @@ namespace TorleRio
 
         [System.Runtime.InteropServices.DllImport("WNT77MAG.dll")]
         public static extern ushort MagEncodeData([System.Runtime.InteropServices.In] int handle, [System.Runtime.InteropServices.In] ushort length, [System.Runtime.InteropServices.In] byte[] msrData);
-        internal static readonly byte ESQ = 0x1B;
+        internal static readonly byte ESC = 0x1B;
         internal static readonly byte ENQ = 0x05;
         internal static readonly byte ACK = 0x06;
         internal static readonly byte STX = 0x02;
@@ -88,10 +88,10 @@ namespace TorleRio
 
         public override int OpenMsu(String printerName, String comport)
         {
-            String o = Config.getConfig()["mock"];
+            String mock = Config.getConfig()["mock"];
             // In mock mode, no device or socket is opened. Read then returns the contents of
             // msre-test.txt, and write always succeeds.
-            if ("true".Equals(o))
+            if ("true".Equals(mock))
             {//hack for Mock
                 bMock = true;
                 return 0;
@@ -182,9 +182,9 @@ namespace TorleRio
                 secureSocketClientClose();
                 return 0;
             }
-            // Read may hold lock4777Obj while it is blocked inside the driver. The wait is capped
+            // OpenMsu may hold lock4777Obj while it is blocked inside the driver. The wait is capped
             // at 100 ms, and if it runs out, close gives up and still returns 0.
-            if (System.Threading.Monitor.TryEnter(lock4777Obj, 100)) //In case Read Stuck in this object locker, We can't lock it, otherwise will deadlock
+            if (System.Threading.Monitor.TryEnter(lock4777Obj, 100)) //In case OpenMsu Stuck in this object locker, We can't lock it, otherwise will deadlock
             {
                 try
                 {
@@ -192,7 +192,7 @@ namespace TorleRio
                     if (intPtrHandle > 0)
                     {
                         logger.Debug("CloseMsu: MagClose " + intPtrHandle);
-                        ushort ret = MagClose(intPtrHandle);
+                        MagClose(intPtrHandle);
                         // The handle is cleared, so the next OpenMsu opens the port again instead
                         // of returning early.
                         intPtrHandle = 0;
@@ -233,7 +233,6 @@ namespace TorleRio
                 int receive = securePrinterSocket.Read(reply, 0, 1);
                 if (receive == 1)
                 {
-                    int ack = reply[0];
                     // The body is whatever one Read call returns, up to 256 bytes. Nothing here
                     // checks that the body arrived in full.
                     receive = securePrinterSocket.Read(reply, 0, reply.Length);
@@ -245,9 +244,7 @@ namespace TorleRio
                     return System.Text.Encoding.Default.GetString(newBuff);
                 }
             }
-            // 0x8000 is RETURN_WHEN_READ_FAILED. 0x3 asks for tracks 2 and 3, following the
-            // TRACK_2 and TRACK_3 bits.
-            ushort track = 0x8000 | 0x3;
+            ushort track = (ushort)(RETURN_WHEN_READ_FAILED | TRACK_2 | TRACK_3);
             byte[] credentialDataBuffer = new byte[512];
             ushort dataMaxLength = 512;
             try
@@ -305,7 +302,6 @@ namespace TorleRio
                     int receive = securePrinterSocket.Read(reply, 0, 1);
                     if (receive == 1)
                     {
-                        int ack = reply[0];
                         receive = securePrinterSocket.Read(reply, 0, reply.Length);
 
                         DumpDebug("MRWClient Recv", reply, receive);
@@ -367,7 +363,6 @@ namespace TorleRio
 
                 if (receive == 1)
                 {
-                    int ack = reply[0];
                     receive = securePrinterSocket.Read(reply, 0, reply.Length);
                     DumpDebug("MRWClient Recv", reply, receive);
                     //Send ACK back;
@@ -408,7 +403,6 @@ namespace TorleRio
         /// </summary>
         private static bool secureSocketClient(byte[] buff, int length)
         {
-            byte[] reply = new byte[1024];
             if (securePrinterSocket == null)
             {
                 logger.Info("secureSocketClient :  null");
@@ -532,14 +526,14 @@ namespace TorleRio
                 // length byte's value and then one more, so the next record starts at b + len + 1.
                 for (int b = 0; b < readBuffer.Length; b += readBuffer[b], b++)
                 {
-                    int len = (int)readBuffer[b];
+                    int len = readBuffer[b];
                     if (len == '\0') break;
                     if (len > 1)
                     {
                         // The data is len - 3 bytes long. For a record with length 5, two data
                         // bytes are copied from b + 3 and b + 4.
                         byte[] trackData = new byte[len - 3];
-                        int trackIndex = (int)readBuffer[b + 1];
+                        int trackIndex = readBuffer[b + 1];
                         for (int i = 0; i < trackData.Length; i++)
                         {
                             // The device gives digit values, and adding '0' turns them into
@@ -723,9 +717,9 @@ namespace TorleRio
             // Presence is tested by opening and then closing the configured local port. Any
             // failure to open is reported as not connected. A port that a session holds open is
             // left open.
-            bool opened = intPtrHandle == 0;
+            bool wasClosed = intPtrHandle == 0;
             if (OpenMsu("LOCAL", comport) != 0) return false;
-            if (opened) CloseMsu();
+            if (wasClosed) CloseMsu();
             return true;
         }
     }

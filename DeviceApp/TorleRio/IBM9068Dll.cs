@@ -28,14 +28,14 @@ namespace TorleRio
 
         #region Command
 
-        internal static readonly byte ESQ = (byte)(0x1B);
-        internal static readonly byte ENQ = (byte)(0x05);
-        internal static readonly byte ACK = (byte)(0x06);
-        internal static readonly byte STX = (byte)(0x02);
-        internal static readonly byte ETX = (byte)(0x03);
-        internal static readonly byte NAK = (byte)(0x15);
-        internal static readonly byte CR = (byte)(0x0d);
-        internal static readonly byte LF = (byte)(0x0a);
+        internal static readonly byte ESC = 0x1B;
+        internal static readonly byte ENQ = 0x05;
+        internal static readonly byte ACK = 0x06;
+        internal static readonly byte STX = 0x02;
+        internal static readonly byte ETX = 0x03;
+        internal static readonly byte NAK = 0x15;
+        internal static readonly byte CR = 0x0d;
+        internal static readonly byte LF = 0x0a;
 
         internal static readonly byte MI_DATA = 0x30;
         internal static readonly byte MI_STAT = 0x31;
@@ -44,7 +44,7 @@ namespace TorleRio
         internal static readonly byte CC = 0X1b;
         internal static readonly byte CC_MS_READ = 0x7b;
         internal static readonly byte EF_MS_WRITE = 0x57;
-        internal static readonly byte PR_MS_WRITE = unchecked((byte)0x87);
+        internal static readonly byte PR_MS_WRITE = 0x87;
         internal static readonly byte MS_WRITE_START = 0x2b;
         internal static readonly byte MS_WRITE_END = 0x2c;
 
@@ -216,8 +216,7 @@ namespace TorleRio
                 m_iBufLen = 0;
                 return 0;
             }
-            int w = this.m_iBufLen;
-            this.Send_hData(m_Buffer, w);
+            this.Send_hData(m_Buffer, m_iBufLen);
 
             System.Threading.Thread.Sleep(100);
             m_iBufLen = 0;
@@ -526,8 +525,8 @@ namespace TorleRio
 
         protected void udcResetImage()
         {
-            byte[] rrestImage = { 0x1b, 0x7e, 0x0e, 0x00, 0x01, 0x1b };
-            this.Send_hData(rrestImage, rrestImage.Length);
+            byte[] resetImage = { 0x1b, 0x7e, 0x0e, 0x00, 0x01, 0x1b };
+            this.Send_hData(resetImage, resetImage.Length);
         }
 
         /// <summary>
@@ -544,11 +543,11 @@ namespace TorleRio
         }
 
         /// <summary>
-        /// The first call only creates the dictionaries and sends nothing. Later calls send the
+        /// When the dictionaries do not exist yet, the call only creates them and sends nothing. Later calls send the
         /// images only when there are new ones. Images go straight to the driver rather than
         /// through m_Buffer, so this path works only with a local printer.
         /// </summary>
-        protected void utcRransmitUdcImageToDevice()
+        protected void utcTransmitUdcImageToDevice()
         {
             if(gUdcs == null)
             {
@@ -602,11 +601,10 @@ namespace TorleRio
                     //not encounter the udcChar, render the image.
                     this.bNeedTransmitImageToDevice = true;
 
-                    uint uNext = baseCodePoint;
-                    codePoint[0] = (byte)((uNext >> 8) & 0xFF);
-                    codePoint[1] = (byte)(uNext & 0xFF);
+                    codePoint[0] = (byte)((baseCodePoint >> 8) & 0xFF);
+                    codePoint[1] = (byte)(baseCodePoint & 0xFF);
 
-                    //making the render image bye array.
+                    //making the render image byte array.
                     byte[] imageToRender = new byte[renderImage.Length + bitmapFont.Length];
                     Buffer.BlockCopy(renderImage, 0, imageToRender, 0, renderImage.Length);
                     Buffer.BlockCopy(bitmapFont, 0, imageToRender, renderImage.Length, bitmapFont.Length);
@@ -643,9 +641,6 @@ namespace TorleRio
 
         private byte[] AddFont(string charFromWindows)
         {
-            byte[] numCode = new byte[150];
-            byte[] text = new byte[2];
-
             byte[] ibm9068CharPattern = FontService.Windows4bytesUnicodePatternIBM9068(charFromWindows);
             return this.utdRenderImage(charFromWindows, ibm9068CharPattern);
         }
@@ -659,7 +654,7 @@ namespace TorleRio
             for (int i = 1; i <= 3; i++)
             {
                 logger.Debug("DetectPaperCheckWithWrite 開始執行第 " + i + "/3 次嘗試...");
-                byte[] sendData = new byte[] { 0x0D };
+                byte[] sendData = new byte[] { CR };
                 ushort length = 1;
                 ushort rc = this.innerPrtWriteDevice(this.intPtrHandle, 1, sendData, ref length);
 
@@ -674,7 +669,7 @@ namespace TorleRio
         #region isOnline
 
         /// <summary>
-        /// Bit 8 of the first status word is taken to mean paper is present. Code 1292 closes the
+        /// The 0x08 bit of the first status word is taken to mean paper is present. Code 1292 closes the
         /// device and still reports true.
         /// </summary>
         public bool isOnline()
@@ -780,9 +775,9 @@ namespace TorleRio
                 this.setupIndicators(INDICATOR_1_ON);
                 System.Threading.Thread.Sleep(50);
                 ushort rc1;
-                byte[] enq = { 0x0D };
-                ushort enqLen = 1;
-                rc1 = this.innerPrtWriteDevice(this.intPtrHandle, 1, enq, ref enqLen);
+                byte[] sendData = { CR };
+                ushort length = 1;
+                rc1 = this.innerPrtWriteDevice(this.intPtrHandle, 1, sendData, ref length);
 
                 if (rc1 != 0)
                 {
@@ -846,9 +841,6 @@ namespace TorleRio
                 stringBuff = stringBuff.Replace("\n", "\r\n");
             }
 
-            byte[] bStr = new byte[1024];
-            bStr.Initialize();
-
             int chineseIndex = 0;
             int bStrLen = 0;
             int textLen = stringBuff.Length;
@@ -893,14 +885,14 @@ namespace TorleRio
                     // skips both units.
                     if (FontService.gsIs4Unicode(stringBuff[chineseIndex]))
                     {
-                        string aaa = BitConverter.ToString(Encoding.Default.GetBytes(stringBuff.Substring(chineseIndex, 2)));
-                        logger.Debug(stringBuff.Substring(chineseIndex, 2) + "->" + aaa);
-                        str[0] = (byte)(STX);
-                        str[1] = (byte)(bStrLen + 1); rd += (byte)(str[1]);
+                        string hex = BitConverter.ToString(Encoding.Default.GetBytes(stringBuff.Substring(chineseIndex, 2)));
+                        logger.Debug(stringBuff.Substring(chineseIndex, 2) + "->" + hex);
+                        str[0] = STX;
+                        str[1] = (byte)(bStrLen + 1); rd += str[1];
                         str[2] = MI_DATA; rd += str[2];
-                        str[bStrLen + 3] = (byte)(ETX); rd += str[bStrLen + 3];
-                        str[bStrLen + 4] = (byte)(rd);
-                        str[bStrLen + 5] = (byte)(0x00);
+                        str[bStrLen + 3] = ETX; rd += str[bStrLen + 3];
+                        str[bStrLen + 4] = rd;
+                        str[bStrLen + 5] = 0x00;
                         byte[] bStr1 = new byte[bStrLen];
                         Buffer.BlockCopy(str, 3, bStr1, 0, bStrLen);
                         this.Send_hDataBuf(bStr1, bStrLen);
@@ -908,27 +900,27 @@ namespace TorleRio
                         rd = 0x00;
 
                         byte[] codePoint = this.AddFont(stringBuff.Substring(chineseIndex, 2));
-                        this.utcRransmitUdcImageToDevice();
+                        this.utcTransmitUdcImageToDevice();
                         chineseIndex++;
                         chineseIndex++;
-                        str[bStrLen + 3] = (byte)(codePoint[0]);
-                        str[bStrLen + 4] = (byte)(codePoint[1]);
+                        str[bStrLen + 3] = codePoint[0];
+                        str[bStrLen + 4] = codePoint[1];
                         bStrLen++;
                         bStrLen++;
                     }
                     else
                     {
-                        byte[] big5Valus = FontService.GetBig5Bytes(stringBuff.Substring(chineseIndex, 1));
+                        byte[] big5Values = FontService.GetBig5Bytes(stringBuff.Substring(chineseIndex, 1));
                         // A character with no Big5 encoding is also downloaded as an image, and it
                         // takes up one UTF-16 unit.
-                        if (big5Valus == null)
+                        if (big5Values == null)
                         {
-                            str[0] = (byte)(STX);
-                            str[1] = (byte)(bStrLen + 1); rd += (byte)(str[1]);
+                            str[0] = STX;
+                            str[1] = (byte)(bStrLen + 1); rd += str[1];
                             str[2] = MI_DATA; rd += str[2];
-                            str[bStrLen + 3] = (byte)(ETX); rd += str[bStrLen + 3];
-                            str[bStrLen + 4] = (byte)(rd);
-                            str[bStrLen + 5] = (byte)(0x00);
+                            str[bStrLen + 3] = ETX; rd += str[bStrLen + 3];
+                            str[bStrLen + 4] = rd;
+                            str[bStrLen + 5] = 0x00;
                             byte[] bStr1 = new byte[bStrLen];
                             Buffer.BlockCopy(str, 3, bStr1, 0, bStrLen);
                             this.Send_hDataBuf(bStr1, bStrLen);
@@ -936,10 +928,10 @@ namespace TorleRio
                             rd = 0x00;
 
                             byte[] codePoint = this.AddFont(stringBuff.Substring(chineseIndex, 1));
-                            this.utcRransmitUdcImageToDevice();
+                            this.utcTransmitUdcImageToDevice();
                             chineseIndex++;
-                            str[bStrLen + 3] = (byte)(codePoint[0]);
-                            str[bStrLen + 4] = (byte)(codePoint[1]);
+                            str[bStrLen + 3] = codePoint[0];
+                            str[bStrLen + 4] = codePoint[1];
                             bStrLen++;
                             bStrLen++;
                         }
@@ -947,16 +939,16 @@ namespace TorleRio
                         {
                             // Big5 gives one byte for single-byte characters and two for
                             // double-byte ones.
-                            if (big5Valus.Length == 1)
+                            if (big5Values.Length == 1)
                             {
-                                str[bStrLen + 3] = big5Valus[0];
+                                str[bStrLen + 3] = big5Values[0];
                                 chineseIndex++;
                                 bStrLen++;
                             }
                             else
                             {
-                                str[bStrLen + 3] = big5Valus[0];
-                                str[bStrLen + 4] = big5Valus[1];
+                                str[bStrLen + 3] = big5Values[0];
+                                str[bStrLen + 4] = big5Values[1];
                                 chineseIndex++;
                                 bStrLen++;
                                 bStrLen++;
@@ -975,14 +967,14 @@ namespace TorleRio
             // Each new image is transmitted as soon as its code point is assigned, before any flush
             // can send that code point, so glyph definitions reach the device ahead of the text
             // that uses them; this call only sets up the image store on the first print.
-            this.utcRransmitUdcImageToDevice();
+            this.utcTransmitUdcImageToDevice();
 
-            str[0] = (byte)(STX);
-            str[1] = (byte)(bStrLen + 1); rd += (byte)(str[1]);
+            str[0] = STX;
+            str[1] = (byte)(bStrLen + 1); rd += str[1];
             str[2] = MI_DATA; rd += str[2];
-            str[bStrLen + 3] = (byte)(ETX); rd += str[bStrLen + 3];
-            str[bStrLen + 4] = (byte)(rd);
-            str[bStrLen + 5] = (byte)(0x00);
+            str[bStrLen + 3] = ETX; rd += str[bStrLen + 3];
+            str[bStrLen + 4] = rd;
+            str[bStrLen + 5] = 0x00;
             byte[] bStr2 = new byte[bStrLen];
             Buffer.BlockCopy(str, 3, bStr2, 0, bStrLen);
             this.Send_hDataBuf(bStr2, bStrLen);
@@ -1059,8 +1051,6 @@ namespace TorleRio
         /// </summary>
         public bool SetLPI(int lpi)
         {
-            byte[] setLpiIsSet = new byte[20];
-
             if (this.nCPI == 0 && !this.notSetCLPI)
             {
                 this.nLPI = lpi;
@@ -1068,24 +1058,23 @@ namespace TorleRio
                 return true;
             }
 
-            setLpiIsSet.Initialize();
             switch (lpi)
             {
                 case 5:
-                    byte[] lp3 = { 0x1b, 0x7e, 0x03, 0x00, 0x01, 0x32 };
-                    this.Send_hData(lp3, lp3.Length);
+                    byte[] lpi5 = { 0x1b, 0x7e, 0x03, 0x00, 0x01, 0x32 };
+                    this.Send_hData(lpi5, lpi5.Length);
                     break;
                 case 6:
-                    byte[] lp4 = { 0x1b, 0x7e, 0x03, 0x00, 0x01, 0x3c };
-                    this.Send_hData(lp4, lp4.Length);
+                    byte[] lpi6 = { 0x1b, 0x7e, 0x03, 0x00, 0x01, 0x3c };
+                    this.Send_hData(lpi6, lpi6.Length);
                     break;
                 case 8:
-                    byte[] lp4p5 = { 0x1b, 0x7e, 0x03, 0x00, 0x01, 0x50 };
-                    this.Send_hDataBuf(lp4p5);
+                    byte[] lpi8 = { 0x1b, 0x7e, 0x03, 0x00, 0x01, 0x50 };
+                    this.Send_hDataBuf(lpi8);
                     break;
                 default:
-                    byte[] lp6 = { 0x1B, 0x7E, 0x03, 0x00, 0x01, 0x32 };
-                    this.Send_hData(lp6, lp6.Length);
+                    byte[] lpiDefault = { 0x1B, 0x7E, 0x03, 0x00, 0x01, 0x32 };
+                    this.Send_hData(lpiDefault, lpiDefault.Length);
                     break;
             }
 
@@ -1129,23 +1118,22 @@ namespace TorleRio
         /// </summary>
         public bool SkipnLine(int nLine)
         {
-            byte[] buf = new byte[9];
             int z = (byte)(nLine);
             if (nLine < 0)
             {
                 z = (byte)(System.Math.Abs(nLine));
                 byte[] comd = { 0x1b, 0x25, 0x38, 0x00, 0x00 };
-                int skipVaule = 24;
+                int skipValue = 24;
                 switch (this.nLPI)
                 {
                     case 6:
-                        skipVaule = 20;
+                        skipValue = 20;
                         break;
                     case 8:
-                        skipVaule = 15;
+                        skipValue = 15;
                         break;
                 }
-                z = z * skipVaule;
+                z = z * skipValue;
                 comd[4] = (byte)(z);
                 this.Send_hDataBuf(comd);
             }
@@ -1154,7 +1142,7 @@ namespace TorleRio
                 z = (byte)(nLine);
                 for (int i = 0; i < z; i++)
                 {
-                    byte[] cp = { 0x0d, 0x0a };
+                    byte[] cp = { CR, LF };
                     this.Send_hDataBuf(cp);
                 }
             }
@@ -1167,7 +1155,6 @@ namespace TorleRio
         /// </summary>
         internal bool MoveFine(string value)
         {
-            byte[] comd = new byte[9];
             int z = 0;
 
             z = (byte)(System.Math.Abs(int.Parse(value)));
@@ -1286,25 +1273,24 @@ namespace TorleRio
             inputBuf = inputBuf.Replace('\t', ' ');
 
             string wBuffer = inputBuf;
-            int tmpBufLen, tmpStrLen;
+            int nextAmp, tmpStrLen;
             string commandString;
 
             int i, j = 0;
             j = inputBuf.Length;
 
-            char firstBufferChar = wBuffer.Length > 0 ? wBuffer[0] : '\0';
             i = 0;
             while (i < j)
             {
                 if (wBuffer[i] == '&')
                 {
-                    tmpBufLen = wBuffer.IndexOf("&", i + 1);
-                    if (tmpBufLen == -1)
+                    nextAmp = wBuffer.IndexOf("&", i + 1);
+                    if (nextAmp == -1)
                     {
                         this.PrintText(wBuffer.Substring(i));
                         return true;
                     }
-                    tmpStrLen = tmpBufLen - i;
+                    tmpStrLen = nextAmp - i;
                     commandString = wBuffer.Substring(i + 1, tmpStrLen - 1);
                     if (tmpStrLen >= 3)
                     {
@@ -1323,35 +1309,35 @@ namespace TorleRio
                                 //&DET
                                 this.PrintText(wBuffer.Substring(i + 1));
                             }
-                            i = tmpBufLen + 1;
+                            i = nextAmp + 1;
                         }
                         else
                         {
                             string pb = wBuffer.Substring(i, tmpStrLen - 1);
                             this.PrintText(pb);
-                            i = tmpBufLen - 1;
+                            i = nextAmp - 1;
                         }
                     }
                     else
                     {
                         string pb = wBuffer.Substring(i, tmpStrLen);
                         this.PrintText(pb);
-                        i = tmpBufLen;
+                        i = nextAmp;
                     }
                 }
                 else
                 {
-                    tmpBufLen = wBuffer.IndexOf("&", i + 1);
-                    if (tmpBufLen == -1)
+                    nextAmp = wBuffer.IndexOf("&", i + 1);
+                    if (nextAmp == -1)
                     {
                         i = i - 1;
                         this.PrintText(wBuffer.Substring(i + 1));
                         return true;
                     }
-                    tmpStrLen = tmpBufLen - i;
+                    tmpStrLen = nextAmp - i;
                     string pb = wBuffer.Substring(i, tmpStrLen);
                     this.PrintText(pb);
-                    i = tmpBufLen;
+                    i = nextAmp;
                 }
             }
 
@@ -1365,12 +1351,12 @@ namespace TorleRio
         /// </summary>
         internal int DeParam(string commandBuf)
         {
-            string[] tmpChar = commandBuf.Split('=');
-            string command = tmpChar[0].ToUpper();
+            string[] parts = commandBuf.Split('=');
+            string command = parts[0].ToUpper();
             string parameterString = "";
-            if (tmpChar.Length > 1)
+            if (parts.Length > 1)
             {
-                parameterString = tmpChar[1];
+                parameterString = parts[1];
             }
             int number = 0;
             switch (command)
@@ -1551,7 +1537,7 @@ namespace TorleRio
 
                     if (securePrinterSocket.Read(recvbuff, 0, recvbuff.Length) == 3)
                     {
-                        if (recvbuff[2] == 0x06)
+                        if (recvbuff[2] == ACK)
                         {
                             return true;
                         }
@@ -1604,7 +1590,7 @@ namespace TorleRio
                                  0x54
                              };
 
-            TcpClient tmpclient = null;
+            TcpClient tcpClient = null;
             try
             {
                 X509Certificate2 clientCertificate = new X509Certificate2(
@@ -1617,11 +1603,11 @@ namespace TorleRio
                 IPEndPoint remoteEP = new IPEndPoint(ipAddress, int.Parse(port));
                 IPEndPoint localEp = new IPEndPoint(ipAddress, int.Parse(port));
 
-                tmpclient = new TcpClient(remoteIPAddress, int.Parse(port));
+                tcpClient = new TcpClient(remoteIPAddress, int.Parse(port));
 
                 SslStream sslStream =
                     new SslStream(
-                        tmpclient.GetStream(),
+                        tcpClient.GetStream(),
                         false,
                         new RemoteCertificateValidationCallback(RemoteServer.ValidateServerCertificate),
                         null
@@ -1643,7 +1629,7 @@ namespace TorleRio
                         Console.WriteLine("Inner exception: {0}", e.InnerException.Message);
                     }
                     Console.WriteLine("Authentication failed - closing the connection.");
-                    tmpclient.Close();
+                    tcpClient.Close();
                     return null;
                 }
 
@@ -1674,7 +1660,7 @@ namespace TorleRio
             {
                 logger.Info("socketClientConect " + e.ToString());
             }
-            tmpclient?.Close();
+            tcpClient?.Close();
             return null;
         }
         #endregion

@@ -38,7 +38,7 @@ namespace TorleRio
         internal string prName = "";
 
         internal int nLPI, nCPI, nDOUB;
-        internal static readonly byte ESQ = 0x1B;
+        internal static readonly byte ESC = 0x1B;
         internal static readonly byte ENQ = 0x05;
         internal static readonly byte ACK = 0x06;
         internal static readonly byte STX = 0x02;
@@ -78,9 +78,7 @@ namespace TorleRio
                 m_iBufLen = 0;
                 return (0);
             }
-            int sendLen = m_iBufLen;
-
-            Send_hData(m_Buffer, sendLen);
+            Send_hData(m_Buffer, m_iBufLen);
             // Pauses 100 ms after each batch so the device has time before the next send.
             Thread.Sleep(100);
             m_iBufLen = 0;
@@ -224,14 +222,11 @@ namespace TorleRio
 
         public int Send_hData(byte[] sendBytes)
         {
-            int length = 0;
-
             PurgeBuffer();
 
             if (sendBytes == null)
                 return (-3);
-            length = sendBytes.Length;
-            RealSend(sendBytes, length);
+            RealSend(sendBytes, sendBytes.Length);
             return (0);
         }
         /// <summary>
@@ -239,12 +234,9 @@ namespace TorleRio
         /// </summary>
         public int Send_hData(byte[] sendBytes, int sendLength)
         {
-            int length = 0;
-
             if (sendBytes == null)
                 return (-3);
-            length = sendLength;
-            RealSend(sendBytes, length);
+            RealSend(sendBytes, sendLength);
             return (0);
         }
         /// <summary>
@@ -409,9 +401,9 @@ namespace TorleRio
                             if (buf[len] == 0x3F || buf[len] == 0x3C) break;
                         }
                         len -= 2;
-                        byte[] bbb = new byte[len];
-                        Buffer.BlockCopy(buf, 2, bbb, 0, len);
-                        return Encoding.Default.GetString(bbb);
+                        byte[] track = new byte[len];
+                        Buffer.BlockCopy(buf, 2, track, 0, len);
+                        return Encoding.Default.GetString(track);
                     case (byte)'<':
                     case (byte)'>':
                     default:
@@ -478,11 +470,11 @@ namespace TorleRio
 
             // Frame is STX ';' data '?' ETX BCC. For "12" that is 02 3B 31 32 3F 03 and then the
             // XOR check byte.
-            hBuf[0] = 0x02;
+            hBuf[0] = STX;
             hBuf[1] = (byte)';';
             Buffer.BlockCopy(strBuf, 0, hBuf, 2, strBuf.Length);
             hBuf[strBuf.Length + 2] = 0x3f;
-            hBuf[strBuf.Length + 3] = 0x03;
+            hBuf[strBuf.Length + 3] = ETX;
             hBuf[strBuf.Length + 4] = ChsumWrite(hBuf, strBuf.Length + 4);
 
             Send_hData(hBuf, strBuf.Length + 5);
@@ -507,7 +499,7 @@ namespace TorleRio
         {
             byte acc = 0;
             // XOR of bytes 1 to i_iLen-1, skipping the leading STX. For 02 3B 31 32 3F 03 the
-            // result is 3B^31^32^3F^03 = 0x0A.
+            // result is 3B^31^32^3F^03 = 0x04.
             for (int index = 1; index < i_iLen; index++)
             {
 
@@ -524,7 +516,7 @@ namespace TorleRio
                 crc ^= chstr[count];
             // XORs in STX again, so a frame that starts with STX has its STX cancelled. This
             // matches ChsumWrite, which skips byte 0.
-            crc ^= 0x02;
+            crc ^= STX;
             return (crc);
 
         }
@@ -622,7 +614,7 @@ namespace TorleRio
                     byte[] msg = new byte[length];
                     Buffer.BlockCopy(buff, 0, msg, 0, length);
                     printerSocket.Send(msg);
-                    int bytesRec = printerSocket.Receive(bytes);
+                    printerSocket.Receive(bytes);
                 }
                 catch (ArgumentNullException ane)
                 {
@@ -674,7 +666,7 @@ namespace TorleRio
                     sender.Send(msg);
                     // Receive the response from the remote device.  
                     byte[] bytes = new byte[8];
-                    int bytesRec = sender.Receive(bytes);
+                    sender.Receive(bytes);
                     return (sender);
                 }
                 catch (ArgumentNullException ane)
@@ -792,7 +784,7 @@ namespace TorleRio
                     byte[] rspBytes = new byte[8];
                     // The 8-byte INIT reply is read and dropped. Any reply counts as a successful
                     // connect.
-                    int bytesRec = sslStream.Read(rspBytes, 0, rspBytes.Length);
+                    sslStream.Read(rspBytes, 0, rspBytes.Length);
                     return (sslStream);
                 }
                 catch (ArgumentNullException ane)

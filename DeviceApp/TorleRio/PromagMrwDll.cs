@@ -24,14 +24,14 @@ namespace TorleRio
         private bool bMock;
         private bool bRemoteDevice;
 
-        internal static readonly byte ESQ = 0x1B,
+        internal static readonly byte ESC = 0x1B,
             ENQ = 0x05,
             ACK = 0x06,
             STX = 0x02,
             ETX = 0x03,
             NAK = 0x15;
 
-        private byte[] CLIENT_ACK = {0x06};
+        private byte[] CLIENT_ACK = {ACK};
 
         [DllImport("MRW.dll", EntryPoint = "Open", CallingConvention = CallingConvention.Cdecl)]
         public static extern int MrwOpen(Int32 i_iCommPort, String msg);
@@ -60,7 +60,7 @@ namespace TorleRio
         /// One shared instance is created lazily; the check is not locked, so two threads calling
         /// first at the same time can each build one.
         /// </summary>
-        public new static PromagMrwDll Instance()
+        public static PromagMrwDll Instance()
         {
             if (instance == null)
             {
@@ -165,9 +165,9 @@ namespace TorleRio
                 StreamReader reader =
                     new StreamReader(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) +
                                      "/msre-test.txt");
-                string jo = reader.ReadToEnd();
+                string line = reader.ReadToEnd();
                 reader.Close();
-                return "0," + jo;
+                return "0," + line;
             }
 
 
@@ -233,7 +233,7 @@ namespace TorleRio
 
             /*S2 determine actual length of returned track data*/
             for (length = 0; length < CTrack2.Length; length++)
-                if (CTrack2[length] == (byte)0)
+                if (CTrack2[length] == 0)
                 {
                     break;
                 }
@@ -339,9 +339,8 @@ namespace TorleRio
                     return false;
                 }
 
-                string temp = "CANCEL";
-                byte[] remote_msrString = System.Text.Encoding.Default.GetBytes(temp);
-                secureSocketClient(remote_msrString, remote_msrString.Length);
+                byte[] cancelCommand = System.Text.Encoding.Default.GetBytes("CANCEL");
+                secureSocketClient(cancelCommand, cancelCommand.Length);
 
                 byte[] buffer = new byte[256];
 
@@ -421,16 +420,14 @@ namespace TorleRio
                 }
                 var sb = new StringBuilder("Auto detecting com port");
                 sb.Append(" COM").Append(i).Append("...");
-                string str = "9600,o,7,1";
-
-                long lRet = MrwOpen(i, str);
+                long lRet = MrwOpen(i, "9600,o,7,1");
                 if (lRet != 0)
                 {
                     sb.Append(" ==> error code: ").Append(lRet);
                 }
                 else
                 {
-                    targetPortNo = (short)i;
+                    targetPortNo = i;
                     sb.Append(" ==> ok");
                     break;
                 }
@@ -455,8 +452,6 @@ namespace TorleRio
         /// </summary>
         private static void secureSocketClient(Byte[] buff, Int32 length)
         {
-            Byte[] bytesReceived = new Byte[1024];
-
             if (securePrinterSocket == null)
             {
                 logger.Info("secureSocketClient :  null");
@@ -520,14 +515,14 @@ namespace TorleRio
 
                 IPAddress ipAddress = IPAddress.Parse(remoteIPAddress);
 
-                string temp = Config.getConfig()["msuTcpPort"];
-                IPEndPoint remoteEP = new IPEndPoint(ipAddress, int.Parse(temp));
+                string msuTcpPort = Config.getConfig()["msuTcpPort"];
+                IPEndPoint remoteEP = new IPEndPoint(ipAddress, int.Parse(msuTcpPort));
                 // The TcpClient resolves the address and port itself; the msuTcpPort setting must
                 // be a valid integer or int.Parse throws.
-                IPEndPoint localEndPoint = new IPEndPoint(ipAddress, int.Parse(temp));
+                IPEndPoint localEndPoint = new IPEndPoint(ipAddress, int.Parse(msuTcpPort));
 
                 // Create a TCP/IP socket.
-                TcpClient securePrinterClient = new TcpClient(remoteIPAddress, int.Parse(temp));
+                TcpClient securePrinterClient = new TcpClient(remoteIPAddress, int.Parse(msuTcpPort));
 
                 SslStream secureStream =
                 new SslStream(securePrinterClient.GetStream(), false,

@@ -24,7 +24,7 @@ namespace TorleRio
     private static bool bForceMsuAbort = false;
     private static bool bForceUdpAbort = false;
 
-    public static Form dropDownEvent = null;    
+    public static Form workstationListForm = null;    
 
     public static void startBroadcastService()
     {
@@ -72,10 +72,10 @@ namespace TorleRio
       }
     }
 
-    public static void udpBroadcastServiceClient(Form userDropdownEvent)
+    public static void udpBroadcastServiceClient(Form userWorkstationListForm)
     {
       string tcpPort = Config.getConfig()["printerTcpPort"];
-      dropDownEvent = userDropdownEvent;
+      workstationListForm = userWorkstationListForm;
       udpBroadcastMessage(Encoding.UTF8.GetBytes("FindMelsalioDeviceApp"), Int32.Parse(tcpPort));
     }
 
@@ -136,7 +136,7 @@ namespace TorleRio
       {
         try
         {
-          count = (int)socket.ReceiveFrom(bytes, ref receiveEndpoint);
+          count = socket.ReceiveFrom(bytes, ref receiveEndpoint);
         }
         catch (SocketException e)
         {
@@ -145,7 +145,7 @@ namespace TorleRio
           continue;
         }
         receivedText = Encoding.UTF8.GetString(bytes, 0, count);
-        remoteAddr = ((IPEndPoint)((object)receiveEndpoint)).Address.ToString();
+        remoteAddr = ((IPEndPoint)receiveEndpoint).Address.ToString();
         String received = String.Format("Broadcast UDP received: {0} from: {1}", receivedText, remoteAddr);
         logger.Debug(received);
         if (!isLocalIPAddress(remoteAddr))
@@ -173,13 +173,13 @@ namespace TorleRio
             }
 
             Config.SetWsinfos(wsinfos);
-            if (dropDownEvent!=null)
+            if (workstationListForm!=null)
             {
               try
               {
-                dropDownEvent.Invoke((MethodInvoker)delegate
+                workstationListForm.Invoke((MethodInvoker)delegate
                 {
-                  dropDownEvent.GetType().GetMethod("refreshWorkstation").Invoke(dropDownEvent, new object[] { });
+                  workstationListForm.GetType().GetMethod("refreshWorkstation").Invoke(workstationListForm, new object[] { });
                 });
 
               }
@@ -298,14 +298,14 @@ namespace TorleRio
           // Send the data through the socket.
           byte[] buffer = new byte[length];
           Buffer.BlockCopy(buff, 0, buffer, 0, length);
-          int bytesSent = sender.Send(buffer); 
+          sender.Send(buffer);
 
           // Receive the response from the remote device.
           int bytesRec = sender.Receive(bytes);
-          byte[] rids = new byte[bytesRec];
-          Buffer.BlockCopy(bytes, 0, rids, 0, bytesRec);
+          byte[] reply = new byte[bytesRec];
+          Buffer.BlockCopy(bytes, 0, reply, 0, bytesRec);
 
-          fifo.Push(rids);
+          fifo.Push(reply);
 
           // Release the socket.
           sender.Shutdown(SocketShutdown.Both);
@@ -388,7 +388,6 @@ namespace TorleRio
       byte[] bytes = new Byte[8192];
       
       System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
-      //  host running the application.
       String tcpAddr = Config.getConfig()["printerTcpIP"];
       if ("".Equals(tcpAddr)) // 沒有 TCP SOCKET 設定
       {
@@ -403,10 +402,10 @@ namespace TorleRio
       byte[] nakbuffer = { 0, 1, 5 };    // NAK
       String printerPageWaitMilliSecsString;
       Config.getConfig().TryGetValue("printerPageWaitMilliSecs", out printerPageWaitMilliSecsString);
-      int printerWaitSecs = 20000;
+      int printerWaitMilliSecs = 20000;
       if (printerPageWaitMilliSecsString!=null)
       {
-        printerWaitSecs = Int32.Parse(printerPageWaitMilliSecsString);
+        printerWaitMilliSecs = Int32.Parse(printerPageWaitMilliSecsString);
       }
       // Create a TCP/IP socket.
       Socket listener = new Socket(tcpIp.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
@@ -427,10 +426,10 @@ namespace TorleRio
           if (bForceAbort) break;
           sw.Stop();
           long elapse = sw.ElapsedMilliseconds;
-          if ((elapse<printerWaitSecs)&&(!NONBLOCKING_FLAG))
+          if ((elapse<printerWaitMilliSecs)&&(!NONBLOCKING_FLAG))
           {
-            logger.Debug("IBM9068 Wait for Printer   " + ((Int32)(printerWaitSecs- elapse)).ToString());
-            System.Threading.Thread.Sleep((Int32)(printerWaitSecs - elapse));
+            logger.Debug("IBM9068 Wait for Printer   " + ((Int32)(printerWaitMilliSecs- elapse)).ToString());
+            System.Threading.Thread.Sleep((Int32)(printerWaitMilliSecs - elapse));
             Socket.Select(checkonerecv, null, null, 1000);
             if (checkonerecv.Count==0)
             {
@@ -595,7 +594,7 @@ namespace TorleRio
 
 
         // Receive the response from the remote device.
-        int bytesRec = secureSocket.Read(bytes, 0, bytes.Length);
+        secureSocket.Read(bytes, 0, bytes.Length);
         return true;
       }
       catch (ArgumentNullException ane)
@@ -620,21 +619,21 @@ namespace TorleRio
       byte[] bytes = new Byte[4096];
 
       String tcpMrwIpAddr = Config.getConfig()["msuTcpIP"];
-      IPAddress tcpMrwIpPort = IPAddress.Parse(tcpMrwIpAddr); /* promag usb interface - socket interface */
+      IPAddress tcpMrwIp = IPAddress.Parse(tcpMrwIpAddr); /* promag usb interface - socket interface */
       String mrwTcpPort = Config.getConfig()["msuTcpPort"];
-      IPEndPoint mrwEndPoint = new IPEndPoint(tcpMrwIpPort, Int32.Parse(mrwTcpPort));
+      IPEndPoint mrwEndPoint = new IPEndPoint(tcpMrwIp, Int32.Parse(mrwTcpPort));
       String mrwComPort = Config.getConfig()["msuComPort"]; /* virtual port connect to msu writer */
 
       byte[] ackbuffer = { 1, 6 };    // ACK
       String printerPageWaitMilliSecsString;
       Config.getConfig().TryGetValue("printerPageWaitMilliSecs", out printerPageWaitMilliSecsString);
-      int printerWaitSecs = 20000;
+      int printerWaitMilliSecs = 20000;
       if (printerPageWaitMilliSecsString != null)
       {
-        printerWaitSecs = Int32.Parse(printerPageWaitMilliSecsString);
+        printerWaitMilliSecs = Int32.Parse(printerPageWaitMilliSecsString);
       }
       // Create a TCP/IP socket.
-      Socket listener = new Socket(tcpMrwIpPort.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+      Socket listener = new Socket(tcpMrwIp.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
       ArrayList checkonerecv = new ArrayList();
       int runningNo = 0;
       // Bind the socket to the local endpoint and
@@ -785,7 +784,7 @@ namespace TorleRio
       {
         if (mi_FifoData.Count < s32_Count)
         {
-          return null;              // 是
+          return null;
         }
 
         byte[] retVal = new byte[s32_Count];

@@ -96,7 +96,7 @@ namespace DeviceApp.Tests
                 {
                     // What RemoteServer.udpBroadcastService does when a workstation answers.
                     wsinfos.Add(ws);
-                    Form target = RemoteServer.dropDownEvent;
+                    Form target = RemoteServer.workstationListForm;
                     target.Invoke((MethodInvoker)(() => target.GetType().GetMethod("refreshWorkstation").Invoke(target, new object[] { })));
                     Click(f, "遠端列印");
                 });
@@ -104,7 +104,7 @@ namespace DeviceApp.Tests
             }
             finally { wsinfos.Remove(ws); }
             Assert.Equal(("0", "127.0.0.2"), (form.ReturnValue, form.ReturnIP));
-            Assert.Null(RemoteServer.dropDownEvent);
+            Assert.Null(RemoteServer.workstationListForm);
         }
 
         [Fact]

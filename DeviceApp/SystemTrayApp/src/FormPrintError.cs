@@ -48,9 +48,9 @@ namespace SystemTrayApp.src
         {
             // Once closed, the thread of this form no longer runs its messages, so an Invoke from
             // RemoteServer would wait for ever.
-            if (RemoteServer.dropDownEvent == this)
+            if (RemoteServer.workstationListForm == this)
             {
-                RemoteServer.dropDownEvent = null;
+                RemoteServer.workstationListForm = null;
             }
         }
 
