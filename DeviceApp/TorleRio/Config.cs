@@ -168,8 +168,7 @@ namespace TorleRio
             if (singletonSession.jsonWsinfo == null)
             {
                 singletonSession.jsonWsinfo = new RemoteWorkstation();
-                List<WorkstationInfo> list = new List<WorkstationInfo>();
-                singletonSession.jsonWsinfo.WorkStations = list;
+                singletonSession.jsonWsinfo.WorkStations = new List<WorkstationInfo>();
             }
             return singletonSession.jsonWsinfo.WorkStations;
         }

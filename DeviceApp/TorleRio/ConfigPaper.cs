@@ -15,7 +15,7 @@ namespace TorleRio
     /// </summary>
     public class ConfigPaper
     {
-        private static readonly log4net.ILog logger = log4net.LogManager.GetLogger(typeof(Config));
+        private static readonly log4net.ILog logger = log4net.LogManager.GetLogger(typeof(ConfigPaper));
 
         static EsmartPaper eSmartPapers;
         static Paper lastPaper = null;
@@ -121,23 +121,23 @@ namespace TorleRio
     /// </summary>
     public class EsmartPaper : ICollection
     {
-        ArrayList empArray = new ArrayList();
+        ArrayList papers = new ArrayList();
 
         public Paper this[int index]
         {
             get
             {
-                return (Paper)empArray[index];
+                return (Paper)papers[index];
             }
         }
 
         public void CopyTo(Array a, int index)
         {
-            empArray.CopyTo(a, index);
+            papers.CopyTo(a, index);
         }
         public int Count
         {
-            get { return empArray.Count; }
+            get { return papers.Count; }
         }
         public object SyncRoot
         {
@@ -149,11 +149,11 @@ namespace TorleRio
         }
         public IEnumerator GetEnumerator()
         {
-            return empArray.GetEnumerator();
+            return papers.GetEnumerator();
         }
         public void Add(Paper paper)
         {
-            empArray.Add(paper);
+            papers.Add(paper);
         }
 
         public string CollectionName;
@@ -172,7 +172,7 @@ namespace TorleRio
         public int lineHeight { get; set; }
         public float fontWidth { get; set; } = 6;
         public string fontName { get; set; } = "AWDB_NMing02";
-        public float fontSize { get; set; } = (float)7.5;
+        public float fontSize { get; set; } = 7.5f;
         public bool landscape { get; set; } = true;
         public int leftMargin { get; set; }
         public int topMargin { get; set; }

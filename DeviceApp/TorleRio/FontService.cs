@@ -40,8 +40,8 @@ namespace TorleRio
                 for (j = 0; j < 24; j++)
                 {
                     Color c = bmp.GetPixel(j, i);
-                    // Any pixel touched by the black anti-aliased text counts as a dot; fully
-                    // transparent background pixels stay off.
+                    // Only fully opaque pixels count as a dot; anti-aliased edges and the
+                    // transparent background stay off.
                     if (c.R == 1 || c.G == 1 || c.B == 1 || c.A == (255))
                     {
                         iaBuff[i][j] = 1;
@@ -84,8 +84,7 @@ namespace TorleRio
             g.DrawString(inBuf, font, System.Drawing.Brushes.Black, dRect, centerFormat);
             g.Flush();
 
-            byte[] msg = GetBytes(MakeBitmapToString(imgOut));
-            return msg;
+            return GetBytes(MakeBitmapToString(imgOut));
         }
 
         // create a 2D matrix with zero values
@@ -99,8 +98,8 @@ namespace TorleRio
             return result;
         }
 
-        // create a 2D matrix and copy the values from original one with inversion
-        private static int[][] MatrixInverse(int[][] matrix)
+        // create a 2D matrix and copy the values from original one, transposed
+        private static int[][] MatrixTranspose(int[][] matrix)
         {
             int size = matrix.Length;
             // Transposes a square matrix so rows become columns; a non-square input would be cut
@@ -115,7 +114,7 @@ namespace TorleRio
             }
             return result;
         }
-        // all the rows are enlarged with duplicated values
+        // each row is followed by an empty row, so the row count doubles
         private static int[][] MatrixWiden(int[][] matrix)
         {
             int size = matrix.Length;
@@ -160,7 +159,7 @@ namespace TorleRio
             string outBuf = "";
             // Transposed so each output group of 24 bits is one dot column, top to bottom, instead
             // of a row.
-            int[][] iaMatrix = MatrixInverse(iaBuff);
+            int[][] iaMatrix = MatrixTranspose(iaBuff);
 
             for (i = 0; i < 24; i++)
             {
@@ -197,8 +196,7 @@ namespace TorleRio
                 g.DrawString(inBuf, font1, System.Drawing.Brushes.Black, dRect, centerFormat);
             g.Flush();
 
-            byte[] msg = GetBytes(MakeBitmapIBMToString(inBuf, imgOut));
-            return msg;
+            return GetBytes(MakeBitmapIBMToString(inBuf, imgOut));
         }
 
 
@@ -221,13 +219,12 @@ namespace TorleRio
             centerFormat.Alignment = StringAlignment.Center;
             centerFormat.LineAlignment = StringAlignment.Center;
 
-            using Font font = new Font("Tahoma", (float)18, System.Drawing.FontStyle.Regular);
+            using Font font = new Font("Tahoma", 18, System.Drawing.FontStyle.Regular);
 
             g.DrawString(inBuf, font, System.Drawing.Brushes.Black, dRect, centerFormat);
             g.Flush();
 
-            byte[] msg = GetBytes(MakeBitmapIBMToString(inBuf, imgOut));
-            return msg;
+            return GetBytes(MakeBitmapIBMToString(inBuf, imgOut));
         }
 
         // deprecated because IBM9068 output twisted
@@ -256,7 +253,7 @@ namespace TorleRio
             //Serialize to bit string format
             string outBuf = "";
             // Produces 48 rows x 3 bytes = 144 bytes per glyph.
-            int[][] iaMatrix = MatrixWiden(MatrixInverse(iaBuff));
+            int[][] iaMatrix = MatrixWiden(MatrixTranspose(iaBuff));
 
             for (i = 0; i < (48); i++)
             {

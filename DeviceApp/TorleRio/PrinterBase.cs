@@ -47,9 +47,9 @@ namespace TorleRio
             // OnBeginPrint trims it.
             String[] buffl = buf.Split("\n");
             lpt1_writer.TextColor = Color.Black;
-            for (int fontCount = 0; fontCount < buffl.Length; fontCount++)
+            for (int i = 0; i < buffl.Length; i++)
             {
-                lpt1_writer.WriteLine(buffl[fontCount]);
+                lpt1_writer.WriteLine(buffl[i]);
             }
             lpt1_writer.Close();
             return ("ok");
@@ -62,9 +62,9 @@ namespace TorleRio
             lpt1_writer.formType = formType;
             String[] buffl = buf.Split("\n");
             lpt1_writer.TextColor = Color.Black;
-            for (int fontCount = 0; fontCount < buffl.Length; fontCount++)
+            for (int i = 0; i < buffl.Length; i++)
             {
-                lpt1_writer.WriteLine(buffl[fontCount]);
+                lpt1_writer.WriteLine(buffl[i]);
             }
             lpt1_writer.Close();
             return ("ok");
@@ -184,7 +184,7 @@ namespace TorleRio
         private void OnBeginPrint(object sender,
             PrintEventArgs e)
         {
-            // Split the string in to lines and count them; each job starts at its first line.
+            // Split the string in to lines; each job starts at its first line.
             lines = ToString().Split(new char[] { '\n' });
             linesPrinted = 0;
             // Trim line endings in the array of strings
@@ -243,7 +243,7 @@ namespace TorleRio
                 String buffl = lines[linesPrinted];
                 int count = 0;
                 string subStr = "";
-                float widthCount = (float)fontWidth;
+                float widthCount = fontWidth;
                 float printXCounter = printX;
                 int font_type = 0;
 
@@ -334,7 +334,7 @@ namespace TorleRio
             return false;
         }
         /// <summary>
-        /// Not called in the shown code.
+        /// Not called.
         /// </summary>
         public bool is4UnicodePlane2(char c)
         {

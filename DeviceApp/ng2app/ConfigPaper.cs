@@ -13,7 +13,7 @@ namespace ng2app
 {
     public class ConfigPaper
     {
-        private static readonly log4net.ILog logger = log4net.LogManager.GetLogger(typeof(Config));
+        private static readonly log4net.ILog logger = log4net.LogManager.GetLogger(typeof(ConfigPaper));
         private static EsmartPaper eSmartPapers;
         private static Paper lastPaper = null;
 
@@ -97,7 +97,7 @@ namespace ng2app
     public class EsmartPaper : ICollection
     {
         public String CollectionName;
-        private ArrayList empArray = new ArrayList();
+        private ArrayList papers = new ArrayList();
         public EsmartPaper()
         {
         }
@@ -106,16 +106,16 @@ namespace ng2app
         {
             get
             {
-                return (Paper)empArray[index];
+                return (Paper)papers[index];
             }
         }
         public void CopyTo(System.Array a, int index)
         {
-            empArray.CopyTo(a, index);
+            papers.CopyTo(a, index);
         }
         public int Count
         {
-            get { return empArray.Count; }
+            get { return papers.Count; }
         }
         public object SyncRoot
         {
@@ -127,11 +127,11 @@ namespace ng2app
         }
         public IEnumerator GetEnumerator()
         {
-            return empArray.GetEnumerator();
+            return papers.GetEnumerator();
         }
         public void Add(Paper paper)
         {
-            empArray.Add(paper);
+            papers.Add(paper);
         }
     }
     /// <summary>
