@@ -3,7 +3,7 @@ using System;
 namespace DeviceId
 {
     /// <summary>
-    /// Signals failure to set a file length.
+    /// Signals that PreCheckSetMk's test write did not grow the files by the expected length.
     /// </summary>
     public class SetMkPCFileLengthException : Exception
     {

@@ -43,7 +43,7 @@ namespace SystemTrayApp
             item.Click += new EventHandler(ShowExecuteLog_Click);
             item.Image = Properties.Resources.Explorer;
             menu.Items.Add(item);
-            log.frmEventInvokeTest();
+            log.BuildLayout();
 
             sep = new ToolStripSeparator();
             menu.Items.Add(sep);
@@ -304,7 +304,7 @@ namespace SystemTrayApp
             while (true)
             {
                 Byte[] data = newsock.Receive(ref remote_point);
-                // 加到remote 的累積log內容只要show log會呼叫remote log.frmEventInvokeTest();
+                // 加到remote 的累積log內容只要show log會呼叫remote log.BuildLayout();
                 log.logevent += Encoding.Default.GetString(data);
                 log.log = log.logevent;
             }

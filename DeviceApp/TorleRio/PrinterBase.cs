@@ -141,7 +141,7 @@ namespace TorleRio
             }
 
 
-            if (ConfigPaper.getPaper(formType).paperId == 0)
+            if (ConfigPaper.getPaper(formType).paperId == (int)PaperKind.Custom)
             {
                 /*customized paper size */
                 int height = ConfigPaper.getPaper(formType).height;

@@ -55,7 +55,7 @@ namespace Utilities
         /// Builds the window layout once. After isLayoutReady is set, every later call returns at
         /// once, so size and style changes here take effect only on the first call.
         /// </summary>
-        public void frmEventInvokeTest()
+        public void BuildLayout()
         {
             if (isLayoutReady)
                 return;
@@ -101,8 +101,8 @@ namespace Utilities
 
             errorBox.Top = 10;
             errorBox.Left = 5;
-            // Leaves a 20 px right margin and 30 px at the bottom for the button row. For example,
-            // a 734 px wide client area gives a 714 px wide box.
+            // Leaves a 15 px right margin (the box starts 5 px in) and 30 px at the bottom for the
+            // button row. For example, a 734 px wide client area gives a 714 px wide box.
             errorBox.Width = errorForm.ClientRectangle.Width - 20;
             errorBox.Height = errorForm.ClientRectangle.Height - 30 - errorBox.Top;
             errorBox.Font = new Font("Courier New", 9);
@@ -125,7 +125,7 @@ namespace Utilities
         /// </summary>
         public void LogErrorStart()
         {
-            frmEventInvokeTest();
+            BuildLayout();
 
             if (areButtonsReady)
             {

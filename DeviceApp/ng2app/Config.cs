@@ -29,9 +29,9 @@ namespace ng2app
         public override bool Equals(Object obj)
         {
             if (obj == null) return false;
-            WorkstationInfo objAsPart = obj as WorkstationInfo;
-            if (objAsPart == null) return false;
-            else return Equals(objAsPart);
+            WorkstationInfo workstation = obj as WorkstationInfo;
+            if (workstation == null) return false;
+            else return Equals(workstation);
         }
 
         public int SortByNameAscending(string name1, string name2)
@@ -42,14 +42,14 @@ namespace ng2app
         /// <summary>
         /// Throws if this wsno is null; a null wsno on the other side compares as smaller.
         /// </summary>
-        public int CompareTo(WorkstationInfo comparePart)
+        public int CompareTo(WorkstationInfo other)
         {
             // A null value means that this object is greater.
-            if (comparePart == null)
+            if (other == null)
                 return 1;
 
             else
-                return this.wsno.CompareTo(comparePart.wsno);
+                return this.wsno.CompareTo(other.wsno);
         }
 
         /// <summary>
@@ -155,12 +155,12 @@ namespace ng2app
             PropertyInfo[] props = typeof(Settings).GetProperties();
             foreach (PropertyInfo prop in props)
             {
-                var oj = prop.GetValue(ss.settingsBO);
-                if (oj != null)
+                var value = prop.GetValue(ss.settingsBO);
+                if (value != null)
                 {
-                    logger.Debug(prop.Name + "=" + oj?.ToString());
+                    logger.Debug(prop.Name + "=" + value?.ToString());
                     // Settings properties are all strings, so the cast keeps the value as is.
-                    dict.TryAdd(prop.Name, oj as string);
+                    dict.TryAdd(prop.Name, value as string);
                 }
                 else
                 {
@@ -229,18 +229,18 @@ namespace ng2app
             try
             {
                 logger.Info("Save config.xml to " + PROGRAM_MAIN_PATH);
-                TextWriter backup = new StreamWriter(PROGRAM_MAIN_PATH + "MELSALIODeviceAPP/bin/config.xml");
-                XmlSerializer deserializer = new XmlSerializer(typeof(Settings));
+                TextWriter writer = new StreamWriter(PROGRAM_MAIN_PATH + "MELSALIODeviceAPP/bin/config.xml");
+                XmlSerializer serializer = new XmlSerializer(typeof(Settings));
                 SingletonSession ss = SingletonSession.GetInstance;
-                deserializer.Serialize(backup, ss.settingsBO);
-                backup.Close();
+                serializer.Serialize(writer, ss.settingsBO);
+                writer.Close();
                 // Cleared only after a successful write; on failure the old dictionary stays
                 // cached.
                 ss.settingsDictionary = null;
             }
-            catch (Exception riddle)
+            catch (Exception ex)
             {
-                logger.Error("儲存設定檔發生問題", riddle);
+                logger.Error("儲存設定檔發生問題", ex);
             }
         }
 
@@ -356,7 +356,7 @@ namespace ng2app
             string path = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
             string dir = System.IO.Path.GetDirectoryName(path);
             // Values longer than 254 characters are truncated; a missing key yields "".
-            int i = GetPrivateProfileString("esmart", Key, "",temp,
+            GetPrivateProfileString("esmart", Key, "",temp,
                                             255, dir + @"\" + inipath);
             return temp.ToString();
         }

@@ -25,14 +25,14 @@ namespace ng2app
         {
             // Reloads on each call so edits to paper.xml take effect without restarting.
             readFile();
-            Paper a4Pape = null;
+            Paper a4Paper = null;
             // Returns the first paper whose friendlyName matches; otherwise the last paper named
             // "A4", or null if there is none.
             foreach (Paper paper in eSmartPapers)
             {
                 if (paper.name.Equals("A4"))
                 {
-                    a4Pape = paper;
+                    a4Paper = paper;
                 }
                 if (paper.friendlyName.Equals(paperName))
                 {
@@ -40,7 +40,7 @@ namespace ng2app
                     return paper;
                 }
             }
-            return a4Pape;
+            return a4Paper;
         }
 
         /// <summary>
@@ -63,23 +63,23 @@ namespace ng2app
         public static T DeserializeFromXml<T>(string inputFile)
         {
             XmlSerializer deserializer = new XmlSerializer(typeof(T));
-            T   personResponse;
+            T deserializedObject;
             // A missing or malformed file throws to the caller.
             using (TextReader reader = new StreamReader(inputFile))
             {
-                personResponse = (T)deserializer.Deserialize(reader);
+                deserializedObject = (T)deserializer.Deserialize(reader);
                 reader.Close();
             }
-            return personResponse;
+            return deserializedObject;
         }
 
         public static void SerializeToXml<T>(T objToSerialize, string outputFile)
         {
             var serializer = new XmlSerializer(objToSerialize.GetType());
-            using (TextWriter reader = new StreamWriter(outputFile))
+            using (TextWriter writer = new StreamWriter(outputFile))
             {
-                serializer.Serialize(reader, objToSerialize);
-                reader.Close();
+                serializer.Serialize(writer, objToSerialize);
+                writer.Close();
             }
         }
 

@@ -46,18 +46,18 @@ namespace ng2app
             float fontSize = ConfigPaper.getPaper(formType).fontSize;
             logger.Info("Pinter paperId  " + paperId);
             logger.Info("Pinter fontSize " + fontSize);
-            PaperSize ps = new System.Drawing.Printing.PaperSize();
+            PaperSize ps;
             // Only ids 3 and 8 pick a different size. Every other id falls to A4, including 0,
             // which is replaced by the custom size further down.
             switch (paperId)
             {
-                case 3:
+                case (int)PaperKind.Tabloid:
                     ps = new PaperSize("Tabloid", 1100, 1700) { RawKind = (int)System.Drawing.Printing.PaperKind.Tabloid };
                     break;
-                case 8:
+                case (int)PaperKind.A3:
                     ps = new PaperSize("A3", 1169, 1654) { RawKind = (int)System.Drawing.Printing.PaperKind.A3 };
                     break;
-                case 9: default:
+                case (int)PaperKind.A4: default:
                     ps = new PaperSize("A4", 827, 1169) { RawKind = (int)System.Drawing.Printing.PaperKind.A4 };
                     break;
             }
@@ -77,7 +77,7 @@ namespace ng2app
             }
             // paperId 0 means custom width and height, in hundredths of an inch, taken from the
             // paper config.
-            if (ConfigPaper.getPaper(formType).paperId == 0)//custom paper size
+            if (ConfigPaper.getPaper(formType).paperId == (int)PaperKind.Custom)//custom paper size
             {
                 var paperHeight = ConfigPaper.getPaper(formType).height;
                 var paperWidth = ConfigPaper.getPaper(formType).width;

@@ -73,13 +73,12 @@ namespace ng2app
             {
                 // The current matcherId, brno and wsno are sent, so reconnect must load them from
                 // config before calling this.
-                var activateMessage = generateActivaMessage(args, matcherId, brno, wsno, getDeployedVersion());
+                var activateMessage = generateActivateMessage(args, matcherId, brno, wsno, getDeployedVersion());
                 logger.Debug("matcherId=" + matcherId);
 
                 WebRequest webRequest = WebRequest.Create(Config.getConfig()["mgmUrl"]);
                 webRequest.Method = "POST";
-                string postData = activateMessage;
-                byte[] byteData = UTF8Encoding.UTF8.GetBytes(postData);
+                byte[] byteData = UTF8Encoding.UTF8.GetBytes(activateMessage);
                 webRequest.ContentLength = byteData.Length;
                 webRequest.ContentType = "application/json";
                 var postStream = webRequest.GetRequestStream();
@@ -102,9 +101,8 @@ namespace ng2app
                 // A null or missing status does not count as an error here.
                 if ("ERROR".Equals(activateResponse.status))
                 {
-                    MessageBoxButtons messageBoxButtons = MessageBoxButtons.OK;
-                    MessageBox.Show("連線失敗:" + activateResponse.description, "啟用", messageBoxButtons);
-                    // Environment.Exit blocks until the user dismisses the modal box above.
+                    MessageBox.Show("連線失敗:" + activateResponse.description, "啟用", MessageBoxButtons.OK);
+                    // The process ends only after the user dismisses the modal box above.
                     Environment.Exit(-1);
                 }
                 return Tuple.Create(matcherId, brno, wsno);
@@ -116,7 +114,7 @@ namespace ng2app
             }
         }
 
-        private static string generateActivaMessage(string[] args, string matcherId, string brno, string wsno, string version)
+        private static string generateActivateMessage(string[] args, string matcherId, string brno, string wsno, string version)
         {
             ActivateMessage activateMessage = new ActivateMessage();
             activateMessage.action = "Activate-Agent";

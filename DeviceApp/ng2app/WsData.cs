@@ -1,8 +1,8 @@
 namespace ng2app
 {
     /// <summary>
-    /// Property names are the JSON field names exchanged with the server, so renaming them changes
-    /// the wire format.
+    /// Property names are the JSON field names of the replies sent to the front end, so renaming
+    /// them changes the wire format.
     /// </summary>
     class GetMatcherIdData
     {

@@ -4,8 +4,8 @@ using System.Linq;
 namespace ng2app
 {
     /// <summary>
-    /// Field names are the JSON keys seen by the server. guid is not set anywhere in the agent code
-    /// shown, so it is always sent as null.
+    /// Field names are the JSON keys seen by the server. Replies (UtcPrinter.ResponseText) copy the
+    /// request's guid; Ng2Agent's own messages leave it null.
     /// </summary>
     public class WsMessage
     {
