@@ -233,11 +233,11 @@ namespace SystemTrayApp
 
         private void AboutTWCA_DLL_Click(object sender, EventArgs e)
         {
-            String vertionString = lib.GetVersion();
+            String versionString = lib.GetVersion();
             if (!isAboutLoaded)
             {
                 isAboutLoaded = true;
-                DialogResult result = FlexibleMessageBox.Show("\n範例企業\neSMART 平台 \nTWCA DLL 版號: " + vertionString,
+                DialogResult result = FlexibleMessageBox.Show("\n範例企業\neSMART 平台 \nTWCA DLL 版號: " + versionString,
                     "About", MessageBoxButtons.OK);
 
                 isAboutLoaded = false;
@@ -291,8 +291,7 @@ namespace SystemTrayApp
             if (result == DialogResult.Yes)
             {
                 Application.Restart();
-                // The listener threads of TorleRio.RemoteServer keep the process alive after the
-                // message loop ends: it ends here, as Exit ends it.
+                // The process ends here, as Exit ends it.
                 Environment.Exit(0);
             }
         }
@@ -403,9 +402,7 @@ namespace SystemTrayApp
                 
                 String content = fileStream.ReadToEnd();
                 fileStream.Close();
-                UtcPrinter utcPrinter2 = UtcPrinter.Instance();
-                String resultPrint = utcPrinter2.printWithProgressBar("測試單據", content, false);
-                string[] res = resultPrint.Split(',');
+                String resultPrint = utcPrinter.printWithProgressBar("測試單據", content, false);
 
                 if (resultPrint.Equals("0,OK"))
                 {
@@ -441,9 +438,7 @@ namespace SystemTrayApp
                 
                 String content = fileStream.ReadToEnd();
                 fileStream.Close();
-                UtcPrinter utcPrinter2 = UtcPrinter.Instance();
-                String resultPrint = utcPrinter2.printWithProgressBar("測試存摺封面", content, true);
-                string[] res = resultPrint.Split(',');
+                String resultPrint = utcPrinter.printWithProgressBar("測試存摺封面", content, true);
 
                 if (resultPrint.Equals("0,OK"))
                 {
@@ -479,7 +474,7 @@ namespace SystemTrayApp
                 String content = fileStream.ReadToEnd();
                 fileStream.Close();
                
-                String resultPrint = utcPrinter.printWindowsWithProgressBar("測試文件列印", content);
+                utcPrinter.printWindowsWithProgressBar("測試文件列印", content);
 
             }
             catch (Exception ex)
@@ -532,7 +527,7 @@ namespace SystemTrayApp
                 }
                 TorleRio.Config.SaveFile();
             }
-            //Get、config.json
+            // ng2app.Config reads config.xml again on its next use.
             Config.resetConfig();
         }
 

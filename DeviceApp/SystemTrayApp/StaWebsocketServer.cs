@@ -49,7 +49,7 @@ namespace SystemTrayApp
     {
         private static readonly ILog logger = LogManager.GetLogger(typeof(StaWebsocketServer));
         WebSocketSharp.Server.WebSocketServer wssv;
-        static readonly byte[] ba = System.Text.Encoding.ASCII.GetBytes("PFX_PASSWORD_PLACEHOLDER");
+        static readonly byte[] pfxPassword = System.Text.Encoding.ASCII.GetBytes("PFX_PASSWORD_PLACEHOLDER");
 
         public StaWebsocketServer()
         {
@@ -62,7 +62,7 @@ namespace SystemTrayApp
 
             try
             {
-                X509Certificate2 x509Cert = new X509Certificate2(certpath, System.Text.Encoding.ASCII.GetString(ba), X509KeyStorageFlags.UserKeySet);
+                X509Certificate2 x509Cert = new X509Certificate2(certpath, System.Text.Encoding.ASCII.GetString(pfxPassword), X509KeyStorageFlags.UserKeySet);
                 wssv.SslConfiguration.ServerCertificate = x509Cert;
                 string hash = X509Certificate.CreateFromCertFile(localpath + "/localhost.cer").GetCertHashString();
                 wssv.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12;
@@ -74,7 +74,6 @@ namespace SystemTrayApp
                      SslPolicyErrors sslPolicyErrors
                       )
                   {
-                      SslStream s = (SslStream)sender;
                       if (hash.Contains(x509Cert.Thumbprint)){
                           logger.Info("Read Cert File sucess");
                           return true;

@@ -50,7 +50,7 @@ namespace SystemTrayApp.src
         /// This is the progress-bar position in percent: it is set to 40 when work starts and rises
         /// by 1 each second.
         /// </summary>
-        int iCountDown = 0;
+        int iProgress = 0;
         int iWriteTimeout = TIMEOUT;
         private bool showProgressFlag = false;
 
@@ -75,7 +75,7 @@ namespace SystemTrayApp.src
             formControl = this;
         }
 
-        public String getReurnMessage()
+        public String getReturnMessage()
         {
             return this.returnMessage;
         }
@@ -121,7 +121,7 @@ namespace SystemTrayApp.src
                     // travels back through Invoke and is only logged at Debug level, so a renamed
                     // method fails silently.
                     MethodInfo theMethod = formControl.GetType().GetMethod(action);
-                    object invokeval = theMethod.Invoke(formControl, new object[] { });
+                    theMethod.Invoke(formControl, new object[] { });
                 }
                 ));
             }
@@ -145,7 +145,7 @@ namespace SystemTrayApp.src
         {
             string msgReturn = "-9,使用者取消";
             // The bar starts at 40 rather than 0.
-            iCountDown = 40;
+            iProgress = 40;
             lock (lockPrinter)
             {
                 logger.Debug("ms_write:" + tips + "->" + buf);
@@ -165,15 +165,15 @@ namespace SystemTrayApp.src
                     int times = 0;
                     if (openResult != 0)
                     {
-                        string tmpTips = tips;
-                        bool flagBoolean = true;
-                        while (flagBoolean == true)
+                        string promptMessage = tips;
+                        bool keepAsking = true;
+                        while (keepAsking == true)
                         {
                             // The progress form is minimized before the prompt, and the prompt's
                             // retry path restores it.
                             invokeFromWorker("minimizeFromWindow");
                             showProgressFlag = false;
-                            GetConfirmDialogInfo(from, tmpTips, out Result, out rtnValue, out rtnIP);
+                            GetConfirmDialogInfo(from, promptMessage, out Result, out rtnValue, out rtnIP);
                             showProgressFlag = true;
 
                             if (Result == System.Windows.Forms.DialogResult.OK)
@@ -192,8 +192,8 @@ namespace SystemTrayApp.src
                                     openResult = dllmsu.OpenMsu("LOCAL", msuComPort);
                                     if (openResult == 0)
                                     {
-                                        iCountDown = 40;
-                                        flagBoolean = false;
+                                        iProgress = 40;
+                                        keepAsking = false;
                                         break;
                                     }
                                     else
@@ -204,13 +204,13 @@ namespace SystemTrayApp.src
                                         openResult = dllmsu.OpenMsu("LOCAL", msuComPort);
                                         if (openResult == 0)
                                         {
-                                            flagBoolean = false;
+                                            keepAsking = false;
                                             break;
                                         }
                                         else
                                         {
-                                            tmpTips = "磁刷機開啟失敗! 請調整線路，再次寫入!";
-                                            logger.Debug("MSWRITE: " + tmpTips);
+                                            promptMessage = "磁刷機開啟失敗! 請調整線路，再次寫入!";
+                                            logger.Debug("MSWRITE: " + promptMessage);
                                         }
                                     }
                                 }
@@ -239,25 +239,25 @@ namespace SystemTrayApp.src
                             invokeFromWorker("setNormalFromWindow");
                             iWriteTimeout = TIMEOUT;
                             timerMsuWrite.Enabled = true;
-                            iCountDown = 40;
+                            iProgress = 40;
                             ret = dllmsu.MS_Write(msrdata);
                         }
                     }
                     if (!ret)
                     {
                         msgReturn = "-1,磁刷機寫入失敗!";
-                        string tmpTips = "磁刷機開啟失敗! 請調整線路，再次寫入!";
-                        bool flagBoolean = true;
+                        string promptMessage = "磁刷機開啟失敗! 請調整線路，再次寫入!";
+                        bool keepAsking = true;
                         // FormClosed sets this flag when the dialog closes with the cancel text.
                         // In that case the failure prompt is skipped and cancel is returned.
                         if (!closeFormMsreControl)
                         {
-                            while (flagBoolean == true)
+                            while (keepAsking == true)
                             {
                                 returnMessage = "-9,使用者取消";
                                 invokeFromWorker("minimizeFromWindow");
                                 showProgressFlag = false;
-                                GetConfirmDialogInfo(from, tmpTips, out Result, out rtnValue, out rtnIP);
+                                GetConfirmDialogInfo(from, promptMessage, out Result, out rtnValue, out rtnIP);
                                 showProgressFlag = true;
 
                                 if (Result == System.Windows.Forms.DialogResult.OK)
@@ -274,13 +274,13 @@ namespace SystemTrayApp.src
                                     }
                                     else if (rtnValue.Equals("0"))
                                     {
-                                        tmpTips = "磁刷機再次寫入!";
+                                        promptMessage = "磁刷機再次寫入!";
                                         invokeFromWorker("setNormalFromWindow");
                                         dllmsu.CloseMsu();
                                         openResult = dllmsu.OpenMsu("LOCAL", msuComPort);
                                         if (openResult == 0)
                                         {
-                                            flagBoolean = false;
+                                            keepAsking = false;
                                             iWriteTimeout = TIMEOUT;
                                             timerMsuWrite.Enabled = true;
                                             bool retMs_Write = dllmsu.MS_Write(msrdata);
@@ -296,15 +296,15 @@ namespace SystemTrayApp.src
                                                 }
                                                 else
                                                 {
-                                                    flagBoolean = true;
+                                                    keepAsking = true;
                                                 }
                                             }
                                             else { }
                                         }
                                         else
                                         {
-                                            tmpTips = "磁刷機開啟失敗! 請調整線路，再次寫入!";
-                                            logger.Debug("MSWRITE: " + tmpTips);
+                                            promptMessage = "磁刷機開啟失敗! 請調整線路，再次寫入!";
+                                            logger.Debug("MSWRITE: " + promptMessage);
                                         }
                                     }
                                     else
@@ -337,14 +337,14 @@ namespace SystemTrayApp.src
                     int times = 0;
                     if (openResult != 0)
                     {
-                        string tmpTips = tips;
-                        bool flagBoolean = true;
-                        while (flagBoolean == true)
+                        string promptMessage = tips;
+                        bool keepAsking = true;
+                        while (keepAsking == true)
                         {
                             returnMessage = "-9,使用者取消";
                             invokeFromWorker("minimizeFromWindow");
                             showProgressFlag = false;
-                            GetConfirmDialogInfo(from, tmpTips, out Result, out rtnValue, out rtnIP);
+                            GetConfirmDialogInfo(from, promptMessage, out Result, out rtnValue, out rtnIP);
                             showProgressFlag = true;
  
                             if (Result == System.Windows.Forms.DialogResult.OK)
@@ -363,8 +363,8 @@ namespace SystemTrayApp.src
                                     openResult = dllmsu.OpenMsu("LOCAL", msuComPort);
                                     if (openResult == 0)
                                     {
-                                        iCountDown = 40;
-                                        flagBoolean = false;
+                                        iProgress = 40;
+                                        keepAsking = false;
                                         break;
                                     }
                                     else
@@ -373,13 +373,13 @@ namespace SystemTrayApp.src
                                         openResult = dllmsu.OpenMsu("LOCAL", msuComPort);
                                         if (openResult == 0)
                                         {
-                                            flagBoolean = false;
+                                            keepAsking = false;
                                             break;
                                         }
                                         else
                                         {
-                                            tmpTips = "磁刷機開啟失敗! 請調整線路，再次寫入!";
-                                            logger.Debug("MSWRITE: " + tmpTips);
+                                            promptMessage = "磁刷機開啟失敗! 請調整線路，再次寫入!";
+                                            logger.Debug("MSWRITE: " + promptMessage);
                                         }
                                     }
                                 }
@@ -409,22 +409,22 @@ namespace SystemTrayApp.src
                             invokeFromWorker("setNormalFromWindow");
                             iWriteTimeout = TIMEOUT;
                             timerMsuWrite.Enabled = true;
-                            iCountDown = 40;
+                            iProgress = 40;
                             ret = dllmsu.MS_Write(msrdata);
                         }
                     }
                     if (!ret)
                     {
-                        string tmpTips = "磁刷機開啟失敗! 請調整線路，再次寫入!";
-                        bool flagBoolean = true;
+                        string promptMessage = "磁刷機開啟失敗! 請調整線路，再次寫入!";
+                        bool keepAsking = true;
                         if (!closeFormMsreControl)
                         {
-                            while (flagBoolean == true)
+                            while (keepAsking == true)
                             {
                                 returnMessage = "-9,使用者取消";
                                 invokeFromWorker("minimizeFromWindow");
                                 showProgressFlag = false;
-                                GetConfirmDialogInfo(from, tmpTips, out Result, out rtnValue, out rtnIP);
+                                GetConfirmDialogInfo(from, promptMessage, out Result, out rtnValue, out rtnIP);
                                 showProgressFlag = true;
 
                                 if (Result == System.Windows.Forms.DialogResult.OK)
@@ -439,16 +439,16 @@ namespace SystemTrayApp.src
                                     }
                                     else if (rtnValue.Equals("0"))
                                     {
-                                        tmpTips = "磁刷機再次寫入!";
+                                        promptMessage = "磁刷機再次寫入!";
                                         invokeFromWorker("setNormalFromWindow");
                                         dllmsu.CloseMsu();
                                         openResult = dllmsu.OpenMsu("LOCAL", msuComPort);
                                         if (openResult == 0)
                                         {
-                                            flagBoolean = false;
+                                            keepAsking = false;
                                             iWriteTimeout = TIMEOUT;
                                             timerMsuWrite.Enabled = true;
-                                            iCountDown = 40;
+                                            iProgress = 40;
                                             bool retMs_Write = dllmsu.MS_Write(msrdata);
                                             if (!retMs_Write)
                                             {
@@ -458,15 +458,15 @@ namespace SystemTrayApp.src
                                                 }
                                                 else
                                                 {
-                                                    flagBoolean = true;
+                                                    keepAsking = true;
                                                 }
                                             }
                                             else { }
                                         }
                                         else
                                         {
-                                            tmpTips = "磁刷機開啟失敗! 請調整線路，再次寫入!";
-                                            logger.Debug("MSWRITE: " + tmpTips);
+                                            promptMessage = "磁刷機開啟失敗! 請調整線路，再次寫入!";
+                                            logger.Debug("MSWRITE: " + promptMessage);
                                         }
                                     }
                                     else
@@ -502,7 +502,7 @@ namespace SystemTrayApp.src
         private string msReadWithProgress()
         {
             bw.ReportProgress(1);
-            iCountDown = 40;
+            iProgress = 40;
             showProgressFlag = true;
             // The read is synchronous. Its result is whatever UtcPrinter leaves in asyncMsdata,
             // and it is returned unchanged as returnMessage.
@@ -548,7 +548,6 @@ namespace SystemTrayApp.src
             this.initBackgroundWorker();
             labelMessage.Text = tips;
 
-            // The IsBusy guard keeps a second Load from starting the worker twice.
             if (!bw.IsBusy)
             {
                 this.progressBar1.Value = 0;
@@ -569,16 +568,16 @@ namespace SystemTrayApp.src
         private void timer1_Tick(object sender, EventArgs e)
         {
 			try {
-                iCountDown++;
+                iProgress++;
                 // Staying at or below 95 leaves the last step to the worker's ReportProgress(100).
                 // ProgressBar.Value must stay within 0..100 or it throws. Starting from 40, the
                 // bar reaches 95 after 55 one-second ticks.
-                if (iCountDown > 95) iCountDown = 95; //超過95由backgroundWorker控制
+                if (iProgress > 95) iProgress = 95; //超過95由backgroundWorker控制
                 // showProgressFlag is false while a prompt is open, so the bar freezes and this
                 // form does not pull itself in front of the prompt every second.
                 if (showProgressFlag)
                 {
-                    bw.ReportProgress(iCountDown);
+                    bw.ReportProgress(iProgress);
                     BringProcessToFront();
                 }
 
@@ -606,7 +605,7 @@ namespace SystemTrayApp.src
 
         }
 
-        private void FormMsreControl_FormClosied(object sender, FormClosedEventArgs e)
+        private void FormMsreControl_FormClosed(object sender, FormClosedEventArgs e)
         {
             UtcPrinter upr = UtcPrinter.Instance();
             // A result beginning with "0," counts as success, and the device needs no cancel.
@@ -696,17 +695,17 @@ namespace SystemTrayApp.src
             if (from.Equals("handler"))
             {
                 // Only the first matching form is closed.
-                foreach (Form tmpForm in Application.OpenForms)
+                foreach (Form openForm in Application.OpenForms)
                 {
-                    if (tmpForm is FormMsuError2)
+                    if (openForm is FormMsuError2)
                     {
-                        tmpForm.Close();
+                        openForm.Close();
                         break;
                     }
                 }
                 using FormMsuError2 f = new FormMsuError2();
                 f.StartPosition = FormStartPosition.CenterScreen;
-                System.Windows.Forms.DialogResult Result = f.ShowDialog();
+                f.ShowDialog();
 
                 dialogResult = f.DialogResult;
                 rtnValue = f.ReturnValue;
@@ -717,7 +716,7 @@ namespace SystemTrayApp.src
                 using FormMsuError f = new FormMsuError(errorMessage);
                 f.StartPosition = FormStartPosition.CenterScreen;
                 f.BringToFront();
-                System.Windows.Forms.DialogResult Result = f.ShowDialog();
+                f.ShowDialog();
 
                 dialogResult = f.DialogResult;
                 rtnValue = f.ReturnValue;
@@ -798,14 +797,15 @@ namespace SystemTrayApp.src
             this.ShowIcon = false;
             this.ShowInTaskbar = false;
             this.Text = "TDCC磁刷機";
-            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.FormMsreControl_FormClosied);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.FormMsreControl_FormClosed);
             this.Load += new System.EventHandler(this.FormMsreControl_Load);
             this.ResumeLayout(false);
         }
     }
     /// <summary>
-    /// This is a modal retry/cancel prompt. Every way it closes sets DialogResult.OK, so callers
-    /// tell the outcome apart only by ReturnValue.
+    /// This is a modal retry/cancel prompt. Both buttons and the timeout close it with
+    /// DialogResult.OK, so callers tell retry from cancel only by ReturnValue; closing it from the
+    /// title bar gives Cancel.
     /// </summary>
     public class FormMsuError : Form
     {
@@ -825,7 +825,7 @@ namespace SystemTrayApp.src
 
         #endregion
 
-        private string errorMessge = "";
+        private string errorMessage = "";
         /// <summary>
         /// At one-second ticks, 180 means the prompt cancels itself after three minutes.
         /// </summary>
@@ -849,13 +849,13 @@ namespace SystemTrayApp.src
             InitializeComponent();
             // The message is only copied to the text box in Load, which runs when the form is
             // shown.
-            this.errorMessge = errorMsg;
+            this.errorMessage = errorMsg;
 
         }
 
         private void FormMsuError_Load(object sender, EventArgs e)
         {
-            messageBox.Text = errorMessge;
+            messageBox.Text = errorMessage;
             messageBox.SelectAll();
             messageBox.SelectionAlignment = HorizontalAlignment.Center;
             timer1.Enabled = true;

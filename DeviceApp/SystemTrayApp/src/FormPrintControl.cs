@@ -22,7 +22,7 @@ namespace SystemTrayApp.src
         /// a cancel, or a print that throws, reads as a user cancel.
         /// </summary>
         public string returnMessage = "-1,使用者取消";
-        int iCountDown = 0;
+        int iProgress = 0;
         bool bCancel = false;
 
         private System.ComponentModel.IContainer components = null;
@@ -37,7 +37,7 @@ namespace SystemTrayApp.src
             InitializeComponent();
         }
 
-        public String getReurnMessage()
+        public String getReturnMessage()
         {
             return this.returnMessage;
         }
@@ -86,8 +86,8 @@ namespace SystemTrayApp.src
         private void timer1_Tick(object sender, EventArgs e)
         {
             // The last step to 100 is left to the end of the print.
-            if (iCountDown < 95) iCountDown++;
-            progressBar1.Value = iCountDown;
+            if (iProgress < 95) iProgress++;
+            progressBar1.Value = iProgress;
         }
 
         /// <summary>

@@ -20,9 +20,10 @@ using SystemTrayApp;
 namespace SystemTrayApp.src
 {
     /// <summary>
-    /// Singleton front for the passbook printer and magnetic stripe unit; every device call is
-    /// serialised on the static lockPrinter, and async replies go through the static async* fields,
-    /// so only one pending request can be answered at a time.
+    /// Singleton front for the passbook printer and magnetic stripe unit; print, eject, ms_write and
+    /// the stripe reads are serialised on the static lockPrinter (ms_cancel, the detect probes and
+    /// FormMsreControl's write, which has a lock of its own, do not take it), and async replies go
+    /// through the static async* fields, so only one pending request can be answered at a time.
     /// </summary>
     class UtcPrinter
     {
@@ -129,8 +130,8 @@ namespace SystemTrayApp.src
                         {
                             string sMessageShow = "磁刷機開啟失敗!";
                             bool isSubmit = true;
-                            // The dialog repeats until a retry opens the device or the user
-                            // cancels; closing it with anything other than OK shows it again.
+                            // Cancel returns -9 and a retry either opens the device or returns -1;
+                            // closing the dialog with anything other than OK shows it again.
                             while (isSubmit)
                             {
                                 using FormMsuError f_msu_error = new FormMsuError(sMessageShow);
@@ -139,7 +140,6 @@ namespace SystemTrayApp.src
                                 if (result == DialogResult.OK)
                                 {
                                     string sResult = f_msu_error.ReturnValue;
-                                    string sIP = f_msu_error.ReturnIP;
                                     if (sResult.Equals("-1"))
                                     {
                                         logger.Info("User Cancel Msu");                                        
@@ -205,7 +205,6 @@ namespace SystemTrayApp.src
                                 if (result == DialogResult.OK)
                                 {
                                     string sResult = f_msu_error.ReturnValue;
-                                    string sIP = f_msu_error.ReturnIP;
                                     if (sResult.Equals("-1"))
                                     {
                                         logger.Info("User Cancel Msu");
@@ -259,7 +258,7 @@ namespace SystemTrayApp.src
             msrcontrol.action = "read";
             msrcontrol.StartPosition = FormStartPosition.CenterScreen;
             msrcontrol.ShowDialog();
-            return msrcontrol.getReurnMessage();
+            return msrcontrol.getReturnMessage();
         }
 
         public string writeMsrWithProgressBar(string tips, string buf, string from)
@@ -271,7 +270,7 @@ namespace SystemTrayApp.src
             msrcontrol.from = from;
             msrcontrol.StartPosition = FormStartPosition.CenterScreen;
             msrcontrol.ShowDialog();
-            return msrcontrol.getReurnMessage();
+            return msrcontrol.getReturnMessage();
         }
 
         public string printWindowsWithProgressBar(string tips, string buf)
@@ -280,9 +279,7 @@ namespace SystemTrayApp.src
             control.printBuf = buf;
             control.StartPosition = FormStartPosition.CenterScreen;
             control.ShowDialog();
-            string result = control.result;
-
-            return result;
+            return control.result;
         }
 
         public string printWithProgressBar(string tips, string buf, bool cancelable)
@@ -293,7 +290,7 @@ namespace SystemTrayApp.src
             printControl.StartPosition = FormStartPosition.CenterScreen;
             printControl.bCancelable = cancelable;
             printControl.ShowDialog();
-            return printControl.getReurnMessage();
+            return printControl.getReturnMessage();
         }
 
         /// <summary>
@@ -403,10 +400,10 @@ namespace SystemTrayApp.src
                 buf = buf.Trim();
                 // Each "&EJT&"-separated chunk is one page; empty chunks, such as those from a
                 // leading or doubled separator, are skipped.
-                string[] tmp = ng2app.StringExtension.Split(buf, "&EJT&");
-                for (int j = 0; j < tmp.Length; j++)
+                string[] pages = ng2app.StringExtension.Split(buf, "&EJT&");
+                for (int j = 0; j < pages.Length; j++)
                 {
-                    var parsestr = tmp[j];
+                    var parsestr = pages[j];
 
                     if (parsestr.Length == 0)
                     {
@@ -442,17 +439,17 @@ namespace SystemTrayApp.src
                             emptyline = 0;
                         }
 
-                        bool iResult2;
+                        bool bParseResult;
                         try
                         {
-                            iResult2 = iBM9068Dll.ParseContext(line[i] + "\n");
+                            bParseResult = iBM9068Dll.ParseContext(line[i] + "\n");
                         }
                         catch (FormatException)
                         {
                             // A command whose parameter is not a number (IBM9068Dll.DeParam).
-                            iResult2 = false;
+                            bParseResult = false;
                         }
-                        if (!iResult2)
+                        if (!bParseResult)
                         {
                             logger.Info("print: error " + line[i]);
                             // This returns without ejecting; the printer is released for the next print.
@@ -515,7 +512,6 @@ namespace SystemTrayApp.src
         [HandleProcessCorruptedStateExceptions, SecurityCritical]
         public static void ms_readImpl()
         {
-            string asyncWsinfo1 = asyncWsinfo;
             logger.Debug("MSREAD: Try Start");
 
             lock (lockPrinter)
@@ -625,8 +621,6 @@ namespace SystemTrayApp.src
         /// </summary>
         public static void ms_readImplWithRemote()
         {
-            string _asyncWsinfo = asyncWsinfo;
-
             lock (lockPrinter)
             {
                 int iResult = 0;
@@ -667,9 +661,9 @@ namespace SystemTrayApp.src
                 }
                 else
                 {
-                    var iPromagMrwMrw = TorleRio.PromagMrwDll.Instance();
+                    var iPromagMrw = TorleRio.PromagMrwDll.Instance();
 
-                    iResult = iPromagMrwMrw.OpenMsu("LOCAL", s_com);   // 本地端連接
+                    iResult = iPromagMrw.OpenMsu("LOCAL", s_com);   // 本地端連接
 
                     if (iResult != 0)
                     {
@@ -684,9 +678,9 @@ namespace SystemTrayApp.src
                         return;
                     }
 
-                    string buf = iPromagMrwMrw.MS_Read();
+                    string buf = iPromagMrw.MS_Read();
                     asyncMsdata = buf;
-                    iPromagMrwMrw.CloseMsu();
+                    iPromagMrw.CloseMsu();
 
                     logger.Debug("MSREAD [" + buf + "]");
                     if (asyncWs == null)
@@ -925,7 +919,7 @@ namespace SystemTrayApp.src
                     {
                         fbd.SelectedPath = Directory.Exists(lastLocation) ? lastLocation : "C:\\";
                         fbd.ShowNewFolderButton = true;
-                        using (Form owner = GetNewFrom())
+                        using (Form owner = GetNewForm())
                         {
                             // 顯示「資料夾選擇對話視窗」
                             if (fbd.ShowDialog(owner) == DialogResult.OK)
@@ -983,22 +977,22 @@ namespace SystemTrayApp.src
                 string lastLocation = ng2app.IniUtil.IniReadValue("esmart", asyncTips, "MelsalioFileLocation.ini");
                 try
                 {
-                    using (OpenFileDialog fbd = new OpenFileDialog())
+                    using (OpenFileDialog ofd = new OpenFileDialog())
                     {
-                        fbd.InitialDirectory = Directory.Exists(lastLocation) ? lastLocation : "C:\\";
+                        ofd.InitialDirectory = Directory.Exists(lastLocation) ? lastLocation : "C:\\";
                         // For example, fileType "pdf" gives the filter "pdf files|*.pdf"; empty or
                         // null allows all files.
-                        fbd.Filter = string.IsNullOrEmpty(fileType) ? "All files (*.*)|*.*" : fileType + " files|*." + fileType;
-                        fbd.Title = "請選擇檔案";
+                        ofd.Filter = string.IsNullOrEmpty(fileType) ? "All files (*.*)|*.*" : fileType + " files|*." + fileType;
+                        ofd.Title = "請選擇檔案";
                         // The selected file does not have to exist yet, so a new file name can be
                         // typed in.
-                        fbd.CheckFileExists = false;
-                        using (Form owner = GetNewFrom())
+                        ofd.CheckFileExists = false;
+                        using (Form owner = GetNewForm())
                         {
-                            if (fbd.ShowDialog(owner) == DialogResult.OK)
+                            if (ofd.ShowDialog(owner) == DialogResult.OK)
                             {
                                 // 取得使用者選擇的檔案路徑
-                                fileName = fbd.FileName;
+                                fileName = ofd.FileName;
                                 ng2app.IniUtil.IniWriteValue("esmart", asyncTips, Path.GetDirectoryName(fileName), "MelsalioFileLocation.ini");
                             }
                         }
@@ -1024,7 +1018,7 @@ namespace SystemTrayApp.src
         /// windows even though the tray app has no visible window. Show, then Hide, creates its
         /// handle; the caller disposes it.
         /// </summary>
-        public static Form GetNewFrom()
+        public static Form GetNewForm()
         {
             Form owner = new Form();
             owner.Size = new Size(0, 0);
