@@ -13,7 +13,7 @@ BIN="$RUN_DIR/C:/ProgramData/ESMART_HOME/MELSALIODeviceAPP/bin"
 OUT="$ROOT/DeviceApp/bin/Debug/net48"
 [ -f "$OUT/DeviceApp.exe" ] || dotnet build "$ROOT/DeviceApp/DeviceApp.csproj" >/dev/null
 mkdir -p "$BIN"
-# Settings saved by the program (config.xml, paper.xml) are kept from one start to the next.
+# config.xml, which the program saves, and paper.xml are kept from one start to the next.
 for f in "$OUT"/*; do
   case "$(basename "$f")" in config.xml|paper.xml) cp -n "$f" "$BIN/" ;; *) cp -ru "$f" "$BIN/" ;; esac
 done

@@ -22,7 +22,7 @@ namespace DeviceApp.Tests
     /// </summary>
     public class RemotePrintTests
     {
-        static readonly X509Certificate2 Workstation = new X509Certificate2(Path.Combine(TestSettings.BinDir, "torlerio.pfx"), "<certificate-password>");
+        static readonly X509Certificate2 WorkstationCertificate = new X509Certificate2(Path.Combine(TestSettings.BinDir, "torlerio.pfx"), "<certificate-password>");
 
         /// <summary>
         /// A client of the print service, as IBM9068Dll's remote side connects (the service starts
@@ -36,7 +36,7 @@ namespace DeviceApp.Tests
                 try { tcp = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 }; }
                 catch (SocketException) { Thread.Sleep(100); }
             }
-            var ssl = new SslStream(tcp.GetStream(), false, (s, c, ch, e) => c.GetCertHashString() == Workstation.GetCertHashString());
+            var ssl = new SslStream(tcp.GetStream(), false, (s, c, ch, e) => c.GetCertHashString() == WorkstationCertificate.GetCertHashString());
             ssl.AuthenticateAsClient("MelsalioSslSocketCertificate", certificates, SslProtocols.Tls12, false);
             return ssl;
         }
@@ -77,7 +77,7 @@ namespace DeviceApp.Tests
             int port = TestSettings.FreePort();
             string bin = TestSettings.BinDir, printerFile = Path.Combine(bin, "remote-printer.bin");
             File.Delete(printerFile);
-            var certificates = new X509CertificateCollection { Workstation };
+            var certificates = new X509CertificateCollection { WorkstationCertificate };
             // The service loads torlerio.pfx from Application.StartupPath, the folder of the assembly
             // the process started, so it runs in a process started from the bin folder (csharp.exe
             // copied there runs the calls; the launcher copy makes config.xml beside MainModule).

@@ -140,7 +140,7 @@ namespace DeviceApp.Tests
         public static void Unmock()
         {
             foreach (object driver in new object[] { TorleRio.IBM9068Dll.Instance(), TorleRio.IBM4777Dll.Instance(), TorleRio.PromagMrwDll.Instance() })
-                driver.GetType().GetField("bMock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(driver, false);
+                driver.GetType().GetField("bMock", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(driver, false);
         }
 
         static T Load<T>(Dictionary<string, string> changes)

@@ -30,9 +30,7 @@ namespace DeviceApp.Tests
     /// class. StaWebsocketServer itself loads its certificate from Application.StartupPath, which
     /// under dotnet test is the SDK's testhost folder, so the server is set up here with the
     /// certificate from the test bin folder. The port is not the shipped one, so a running
-    /// DeviceApp does not get in the way. Under Mono every BackgroundWorker of a form completes on
-    /// the thread of the one WinForms synchronization control, which in the program is its main
-    /// thread running Application.Run; a thread here plays that part for the class.
+    /// DeviceApp does not get in the way.
     /// </summary>
     public class WsServerFixture : IDisposable
     {
