@@ -76,8 +76,15 @@ menus.GetType().GetMethod(""SwitchOffTWCA_DLL_Click"", System.Reflection.Binding
                         udp.Send(Encoding.UTF8.GetBytes(line), Encoding.UTF8.GetByteCount(line), "127.0.0.1", 10000);
                 Menu("Y + 27");
                 TestSettings.Click("執行日誌檢視", "X + 429", "Y + HEIGHT - 16");
-                Thread.Sleep(500);
-                Assert.Equal("遠端 第一行 remote one\r\nremote two\r\n", Clipboard.GetText());
+                // Mono's X11 clipboard now and then hands the text over as Latin-1 ("??"): it is read again.
+                const string copied = "遠端 第一行 remote one\r\nremote two\r\n";
+                string text = null;
+                for (int i = 0; i < 5 && text != copied; i++)
+                {
+                    Thread.Sleep(500);
+                    text = Clipboard.GetText();
+                }
+                Assert.Equal(copied, text);
 
                 // Exit, the menu's last item.
                 Menu("Y + 391");
