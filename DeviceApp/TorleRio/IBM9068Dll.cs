@@ -543,9 +543,9 @@ namespace TorleRio
         }
 
         /// <summary>
-        /// When the dictionaries do not exist yet, the call only creates them and sends nothing. Later calls send the
-        /// images only when there are new ones. Images go straight to the driver rather than
-        /// through m_Buffer, so this path works only with a local printer.
+        /// When the dictionaries do not exist yet, the call only creates them and sends nothing.
+        /// Later calls send the images only when there are new ones. Images go straight to the
+        /// driver rather than through m_Buffer, so this path works only with a local printer.
         /// </summary>
         protected void utcTransmitUdcImageToDevice()
         {
